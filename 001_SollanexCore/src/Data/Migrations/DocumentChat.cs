@@ -1,0 +1,12 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Sqlite.Metadata;
+
+#nullable disable
+
+namespace Sollanex.Core.Data.Migrations
+{
+    /// <inheritdoc />
+    public partial class DocumentChat : Migration
+    {
+    }
+}

@@ -1,0 +1,31 @@
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace Sollanex.Core.Domain;
+
+/// <summary>
+/// Members take implicit values from zero in declared order, so reordering changes stored numbers.
+/// </summary>
+public enum ChatStatus
+{
+    Working,
+    Done,
+    Failed,
+    Stopped
+}
+
+public static class SigningTags
+{
+    /// <summary>
+    /// Text tag marking a document as waiting for signature.
+    /// </summary>
+    public const string Awaiting = "awaiting";
+    public const string Signed = "signed";
+}
+
+public enum SignatureRequestStatus
+{
+    Draft,
+    Sent,
+    Completed,
+    Voided
+}

@@ -1,0 +1,121 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Microsoft.EntityFrameworkCore;
+using Sollanex.Api.Modules.Templates;
+using Sollanex.Core.Data;
+using Sollanex.Core.Domain;
+
+namespace Sollanex.Api.Modules.Assistant;
+
+public sealed partial class AssistantRunner
+{
+    // answers the conversation of a pass over a group of headings: the model
+    // replies, and may change any finished heading in the group, each changed
+    // heading getting a new version
+    private async Task ReplyToGroupAsync(SollanexDbContext db, StudyContext study,
+        IReadOnlyList<OutlineItem> group, SectionAssist assist,
+        AssistantTools tools, AssistantPhases phases,
+        AssistantPhases.Progress progress, CancellationToken ct)
+    {
+        // the finished headings of the group, with their blocks
+        var headings = new List<(OutlineItem Heading, SectionAssist Line, JsonArray Blocks)>();
+        // Only headings whose newest pass is done and has blocks can be changed by the reply.
+        foreach (var heading in group)
+        {
+            var line = await db.SectionAssists
+                .Include(a => a.Versions)
+                .Where(a => a.ProjectId == assist.ProjectId
+                         && a.HeadingId == heading.Id && !a.Whole)
+                .OrderByDescending(a => a.StartedAt)
+                .FirstOrDefaultAsync(ct);
+            if (line?.Status == AssistStatus.Done && line.SectionBlocks != null)
+                headings.Add((heading, line,
+                    JsonNode.Parse(line.SectionBlocks)!.AsArray()));
+        }
+
+        var history = assist.Messages.OrderBy(m => m.At).ToList();
+        var turn = await phases.ReplyGroupAsync(study, tools,
+            [.. headings.Select(p => new AssistantPhases.GroupPart(p.Heading,
+                p.Line.Research, p.Line.Draft, p.Line.SectionBlocks))],
+            [.. history.Select(m => (m.Role == AssistRole.User, m.Text))],
+            progress, ct);
+        var answered = clock.GetUtcNow();
+        // what the student said about the work, kept as facts of the study
+        await StudyFacts.KeepAsync(db, study, turn.Facts, answered, ct);
+
+        var highlights = 0;
+        var changed = false;
+        if (turn.Edits is { } edits)
+        {
+            // The writer's last message becomes the note on each version this reply makes.
+            var instruction = history.LastOrDefault(m => m.Role == AssistRole.User)?.Text ?? "";
+            var donated = new StudySources(db, study, answered);
+            // one change per heading, all of it recorded as a single new
+            // version; one left exactly as read is not a version
+            foreach (var part in edits.EnumerateArray().GroupBy(edit =>
+            {
+                var block = edit.GetProperty("block").GetString();
+                var named = edit.TryGetProperty("heading", out var h)
+                    ? h.GetString() : null;
+                // A block id locates its heading by the blocks it holds; without one, the heading
+                // is matched by id or number.
+                int index = headings.FindIndex(p => block is not null
+                    ? p.Blocks.Any(b => b?["id"]?.GetValue<string>() == block)
+                    : p.Heading.Id == named || p.Heading.Number == named);
+                // An edit outside the group fails the whole reply before anything is saved.
+                if (index < 0)
+                    throw new OpenAiException("The assistant referred to a part " +
+                        "of the document that isn't under this heading. " +
+                        "Ask it again.");
+                return index;
+            }))
+            {
+                var (_, line, origin) = headings[part.Key];
+                var after = SectionEdits.Apply(origin,
+                    JsonSerializer.SerializeToElement(part.ToList()));
+                // what this edit cites is merged with the sources the
+                // heading already carried
+                var carried = SectionDraft.Parse(line.Draft)["sources"]
+                    ?.AsArray() ?? [];
+                // Each heading gets its own copy of the sources, so citing one heading leaves
+                // another's unchanged.
+                await donated.CiteAsync(after,
+                    new(carried.Concat(JsonNode.Parse(turn.Sources ?? "[]")!
+                        .AsArray()).Select(s => s?.DeepClone()).ToArray()),
+                    ct);
+                var changes = SectionEdits.Diff(origin, after);
+                // Edits that change nothing make no version and leave the heading as it was.
+                if (changes.Count == 0) continue;
+                var whole = SectionEdits.After(origin, changes);
+                line.Draft = SectionDraft.With(line.Draft, whole,
+                    JsonNode.Parse(turn.Sources ?? "[]"));
+                line.Edits = changes.ToJsonString();
+                // Revised waits on the writer; the whole-section pass ends in Writing when it
+                // meets this.
+                line.Status = AssistStatus.Revised;
+                line.UpdatedAt = answered;
+                KeepVersion(db, line, whole,
+                    $"Changed from {study.HeadingLabel}: “{instruction}”",
+                    AssistantAuthor, answered);
+                highlights += SectionDraft.Highlights(line.Draft);
+                changed = true;
+                Changed(line.Id);
+            }
+        }
+
+        db.AssistMessages.Add(new()
+        {
+            AssistId = assist.Id, Role = AssistRole.Assistant, Text = turn.Reply,
+            Highlights = changed ? highlights : null,
+            Author = AssistantAuthor, At = answered,
+        });
+    }
+
+    private static JsonObject Round(string questions) =>
+        new()
+        {
+            ["questions"] = JsonNode.Parse(questions),
+            // the answers back, one student's headings at a time
+            ["answers"] = new JsonObject(),
+        };
+}

@@ -1,0 +1,6 @@
+namespace Sollanex.Api.Modules.Assistant;
+
+/// <summary>
+/// The shape of a child a draft supplies.
+/// </summary>
+public enum DraftShape { Blocks, Fields, Rows }

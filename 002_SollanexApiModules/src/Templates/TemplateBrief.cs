@@ -1,0 +1,1 @@
+namespace Sollanex.Api.Modules.Templates;
