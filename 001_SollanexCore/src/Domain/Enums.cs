@@ -13,6 +13,13 @@ public enum ChatStatus
     Stopped
 }
 
+/// <summary>Who wrote a chat message; stored as text.</summary>
+public enum ChatRole
+{
+    User,
+    Assistant
+}
+
 public static class SigningTags
 {
     /// <summary>

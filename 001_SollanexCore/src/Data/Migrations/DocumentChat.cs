@@ -8,5 +8,6 @@ namespace Sollanex.Core.Data.Migrations
     /// <inheritdoc />
     public partial class DocumentChat : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder) { }
     }
 }

@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 using Sollanex.Core.Data;
 
 /// <inheritdoc />
-[DbContext(typeof(SollanexDbContext))]
-[Migration("20261004154828_StudySources")]
 public partial class StudySources : Migration
 {
     /// <inheritdoc />
