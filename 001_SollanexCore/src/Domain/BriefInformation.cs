@@ -17,6 +17,7 @@ public sealed class BriefInformation
 {
     public Guid Id { get; init; } = Guid.CreateVersion7();
     public Guid ProjectId { get; init; }
+    public Project Project { get; init; } = null!;
     /// <summary>
     /// Kind is init-only, so a note never becomes a documents entry or the reverse; the Text and
     /// Files rules below depend on that.
@@ -48,6 +49,7 @@ public sealed class BriefInformationFile
     /// </summary>
     public Guid Id { get; init; } = Guid.CreateVersion7();
     public Guid InformationId { get; init; }
+    public BriefInformation Information { get; init; } = null!;
     public required string FileName { get; init; }
     public required string ContentType { get; init; }
     public long Size { get; init; }

@@ -22,6 +22,12 @@ public sealed class Project
     /// <summary>The folder it is sorted under, or none. Null when the folder is
     /// deleted — the project stays, unfiled, rather than disappearing with it.</summary>
     public Guid? FolderId { get; set; }
+
+    /// <summary>The version the document opens at; null while the project has none.</summary>
+    public Guid? OpenVersionId { get; set; }
+
+    /// <summary>The product profile the assistant keeps for this study, as JSON; null until made.</summary>
+    public string? Profile { get; set; }
     public DateTimeOffset CreatedAt { get; init; }
     public DateTimeOffset UpdatedAt { get; set; }
 
