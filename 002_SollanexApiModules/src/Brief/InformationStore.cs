@@ -77,7 +77,7 @@ public sealed class InformationStore(SollanexDbContext db, BriefFiles files, IUs
     public async Task<BriefAttachmentView> AddFileAsync(Guid projectId, Guid informationId, string? fileName, Stream content, CancellationToken ct)
     {
         var item = await ItemAsync(projectId, informationId, ct);
-        if (item.Kind != InformationKind.Description) throw new BriefException("A note takes no files. Add them as documents.");
+        if (item.Kind != InformationKind.Documents) throw new BriefException("A note takes no files. Add them as documents.");
         if (item.Files.Count >= MaxFilesPerItem)
             throw new BriefException($"One piece of information can hold at most {MaxFilesPerItem} files.");
 

@@ -56,7 +56,7 @@ public static class FolderEndpoints
         db.Folders.Add(folder);
         // The audit entry is added before the single save, so the folder and its audit record are
         // committed together.
-        db.Audit(user.Name, "folder.created", targetId: null, detail: folder.Name, now);
+        db.Audit(user.Name, "folder.created", projectId: null, detail: folder.Name, now);
         await db.SaveChangesAsync(ct);
 
         // A new folder has no projects yet, so its count is 0.

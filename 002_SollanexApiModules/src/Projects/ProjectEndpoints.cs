@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.EntityFrameworkCore;
 using Sollanex.Api.Infrastructure;
 using Sollanex.Api.Modules.Documents;
-using Sollanex.Api.Modules.Folders;
 using Sollanex.Api.Modules.Templates;
 using Sollanex.Core.Data;
 using Sollanex.Core.Domain;

@@ -127,7 +127,7 @@ public static class StudyLifecycleEndpoints
         if (project.DeletedAt is null)
             return TypedResults.Conflict("Delete the document first; it can then be deleted for good from Recently Deleted.");
 
-        await purge.PurgeAsync(new { Id = id }, user.Name, ct);
+        await purge.PurgeAsync([id], user.Name, ct);
         return TypedResults.NoContent();
     }
 }

@@ -1,6 +1,4 @@
-using Sollanex.Api.Modules.Templates.Detection;
 using Sollanex.Core;
-using TemplateTable = Sollanex.Api.Modules.Templates.Detection.TemplateTable;
 
 namespace Sollanex.Api.Modules.Templates;
 

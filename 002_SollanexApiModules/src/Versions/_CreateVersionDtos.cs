@@ -18,6 +18,32 @@ public sealed record VersionDetailsRequest(
     [property: StringLength(120)] string? Name,
     [property: StringLength(2000)] string? Notes);
 
+/// <summary>A version as the list shows it, without its document.</summary>
+public sealed record VersionSummary(
+    Guid Id,
+    string Name,
+    string? Notes,
+    string Number,
+    DateTimeOffset SavedAt,
+    string SavedBy,
+    bool HasDraft,
+    DateTimeOffset? DraftUpdatedAt);
+
+/// <summary>A version with its document: the draft when there is one, else the saved body.</summary>
+public sealed record VersionDetail(
+    Guid Id,
+    string Name,
+    string? Notes,
+    string Number,
+    int Major,
+    int Minor,
+    string? Sfdt,
+    bool HasDraft,
+    int Revision,
+    DateTimeOffset SavedAt,
+    string SavedBy,
+    DateTimeOffset? DraftUpdatedAt);
+
 /// <summary>
 /// CurrentRevision is the newer revision that SavedBy saved at SavedAt.
 /// </summary>
