@@ -8,6 +8,7 @@ using Sollanex.Api.Modules.Documents;
 using Sollanex.Api.Modules.Mcp;
 using Sollanex.Api.Modules.Projects;
 using Sollanex.Api.Modules.Reference;
+using Sollanex.Api.Modules.Signing;
 using Sollanex.Api.Modules.Templates;
 using Sollanex.Api.Modules.Versions;
 using Sollanex.Core;
@@ -72,10 +73,26 @@ builder.Services.AddHttpClient<OpenAiResponses>(http => http.Timeout = TimeSpan.
         PooledConnectionLifetime = TimeSpan.FromMinutes(5),
         ConnectTimeout = TimeSpan.FromSeconds(20),
     });
-builder.Services.AddHttpClient<ConnectorAccounts>(http => http.Timeout = TimeSpan.FromSeconds(30));
+var connectorClients = new[]
+{
+    builder.Services.AddHttpClient<ConnectorAccounts>(http => http.Timeout = TimeSpan.FromSeconds(30)),
+    builder.Services.AddHttpClient<IConnectorApi, ConnectorApi>(),
+};
+// The connectors' services have fixed addresses; a stand-in named here answers in their place.
+if (builder.Configuration["Connectors:ServicesUrl"] is { Length: > 0 } servicesUrl)
+    foreach (var client in connectorClients) client.AddHttpMessageHandler(() => new ConnectorStandIn(servicesUrl));
+builder.Services.AddHttpClient<IConnectorRenewal, ConnectorRenewal>();
 builder.Services.AddSingleton(services => ConnectorSecrets.From(connectorsKey, dataPath,
     services.GetRequiredService<ILoggerFactory>().CreateLogger("Connectors")));
 builder.Services.AddScoped<AssistantPhases>();
+// One for the process: it holds the answers running in the background, one per project.
+builder.Services.AddSingleton<ChatRunner>();
+
+builder.Services.AddScoped<SigningService>();
+builder.Services.AddHttpClient<ISigningCloud, SigningCloud>();
+// One for the process, so the routes and the background sync take the same per-project locks.
+builder.Services.AddSingleton<SigningLocks>();
+builder.Services.AddHostedService<SigningSync>();
 
 // One working agent for the whole process: it wakes on a study's work and drains
 // the jobs across every study at once until no study has work left.
@@ -128,6 +145,8 @@ app.MapDocumentEndpoints();
 app.MapVersionEndpoints();
 app.MapMcpEndpoints();
 app.MapAssistantEndpoints();
+app.MapChatEndpoints();
+app.MapSigningEndpoints();
 
 app.Run();
 

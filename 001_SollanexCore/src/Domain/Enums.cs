@@ -7,7 +7,7 @@ namespace Sollanex.Core.Domain;
 /// </summary>
 public enum ChatStatus
 {
-    Working,
+    Pending,
     Done,
     Failed,
     Stopped

@@ -2,8 +2,6 @@ using System.Text;
 using System.Text.Json.Nodes;
 using Syncfusion.DocIO.DLS;
 using Sollanex.Api.Modules.Documents;
-using Sollanex.Core.Modules.Assistant;
-using Sollanex.Core.Modules.Documents;
 
 namespace Sollanex.Api.Modules.Assistant;
 

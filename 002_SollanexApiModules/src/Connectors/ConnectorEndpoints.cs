@@ -100,7 +100,7 @@ public static class ConnectorEndpoints
         connection.UpdatedAt = now;
 
         // The audit entry and the change are saved together in one SaveChanges.
-        db.Audit(user.Name, "connector.connected", detail: service.Name + ": " + connection.Account, at: now);
+        db.Audit(user.Name, "connector.connected", null, service.Name + ": " + connection.Account, now);
         await db.SaveChangesAsync(ct);
 
         return TypedResults.Ok(Summary(service, connection));
@@ -120,7 +120,7 @@ public static class ConnectorEndpoints
         var now = clock.GetUtcNow();
         connection.Enabled = request.Enabled;
         connection.UpdatedAt = now;
-        db.Audit(user.Name, request.Enabled ? "connector.on" : "connector.off", detail: service.Name, at: now);
+        db.Audit(user.Name, request.Enabled ? "connector.on" : "connector.off", null, service.Name, now);
         await db.SaveChangesAsync(ct);
 
         return TypedResults.Ok(Summary(service, connection));
@@ -140,7 +140,7 @@ public static class ConnectorEndpoints
         if (connection is not null)
         {
             db.Connections.Remove(connection);
-            db.Audit(user.Name, "connector.disconnected", detail: service.Name, at: clock.GetUtcNow());
+            db.Audit(user.Name, "connector.disconnected", null, service.Name, clock.GetUtcNow());
             await db.SaveChangesAsync(ct);
         }
 

@@ -82,7 +82,7 @@ public sealed partial class GmailTools(
     private async Task<string> SearchAsync(JsonObject args, CancellationToken ct)
     {
         var query = Query(Text(args, "query"), Text(args, "from"),
-            after: When(args, "after"), before: When(args, "before", includesThatDay: true));
+            after: When(args, "after"), before: When(args, "before", endOfDay: true));
         // A missing top means DefaultTop; any value is then held between 1 and MaxTop, so 0
         // becomes 1 and 50 becomes 15.
         var top = Math.Clamp(Number(args, "top") ?? DefaultTop, 1, MaxTop);

@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using Sollanex.Api.Utilities;
 
 namespace Sollanex.Api.Modules.Signing;
 

@@ -1,21 +1,5 @@
 namespace Sollanex.Api.Modules.Signing;
 
-/// <summary>
-/// Per-signer display data; Fields and DateStamps default to null when the signer has none.
-/// </summary>
-public sealed record SignerView(
-    string Id,
-    string Name,
-    string Email,
-    string MessageHtml,
-    string PdfPath,
-    string? BodyColor,
-    string? DateColor,
-    string? HijriColor,
-    string? MarkerColor,
-    IReadOnlyList<SignatureFieldView>? Fields = null,
-    IReadOnlyList<DateStampView>? DateStamps = null);
-
 public sealed record RequestSignerView(
     string Id,
     string Name,

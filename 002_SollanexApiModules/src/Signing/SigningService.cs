@@ -69,6 +69,13 @@ public sealed class SigningService(
         await db.Projects.FirstOrDefaultAsync(p => p.Id == projectId, ct)
         ?? throw new SigningRefusal(404, "That document isn't there.");
 
+    /// <summary>
+    /// The study document lives in the project's open version: its draft when there is one, else
+    /// its save, as the editor is offered it (VersionEndpoints.ToDetail).
+    /// </summary>
+    private Task<ReportVersion> OpenAsync(Project project, CancellationToken ct) =>
+        db.ReportVersions.FirstAsync(v => v.Id == project.OpenVersionId, ct);
+
     public async Task<SigningView> ViewAsync(Guid projectId, CancellationToken ct)
     {
         if (!await db.Projects.AnyAsync(p => p.Id == projectId, ct))
@@ -249,7 +256,8 @@ public sealed class SigningService(
 
         // A signer with fields in the document stays until those fields are gone —
         // otherwise their field would be signed and never answered for.
-        using (WordDocument doc = WordDocuments.ToWord(project.Sfdt))
+        var open = await OpenAsync(project, ct);
+        using (WordDocument doc = WordDocuments.ToWord(open.DraftSfdt ?? open.Sfdt))
         {
             // This reads the saved document, so fields added in the editor but not yet saved don't
             // count.
@@ -282,7 +290,7 @@ public sealed class SigningService(
         var renderedAt = project.UpdatedAt;
         var signers = await SignersAsync(projectId, ct);
 
-        var (pdf, fields) = Render(project, signers);
+        var (pdf, fields) = Render(await OpenAsync(project, ct), signers);
 
         // Only signers who actually have a field in the document are asked — a signer
         // with nothing to sign would block completion forever. The full list was already
@@ -295,7 +303,7 @@ public sealed class SigningService(
                 Title: project.Name,
                 Signers: used.Select(s => new CloudSignerInput(s.Id, s.Name, s.Email)).ToList(),
                 Fields: fields,
-                Document: new CloudPdfInput(Convert.ToHexStringLower(SHA256.HashData(pdf)), pdf.LongLength)),
+                Pdf: new CloudPdfInput(Convert.ToHexStringLower(SHA256.HashData(pdf)), pdf.LongLength)),
             ct));
 
         // The row is saved as a Draft before the upload. It records the remote id, so a failure
@@ -358,16 +366,16 @@ public sealed class SigningService(
     }
 
     /// <summary>
-    /// The PDF and the field placements for the current state of <paramref name="project"/>.
+    /// The PDF and the field placements for the current state of the <paramref name="open"/> version.
     /// </summary>
     /// <remarks>
     /// Every placement found is resolved against the page it was found on — a field
     /// with no page in the PDF is refused.
     /// </remarks>
     private static (byte[] Pdf, List<CloudFieldInput> Fields) Render(
-        Project project, List<DocumentSigner> signers)
+        ReportVersion open, List<DocumentSigner> signers)
     {
-        using var doc = WordDocuments.ToWord(project.Sfdt);
+        using var doc = WordDocuments.ToWord(open.DraftSfdt ?? open.Sfdt);
         var markers = SignatureFields.In(doc);
         if (markers.Count == 0)
             throw new SigningRefusal(400, "Add a signature field first (Jural › Signature Field)");
@@ -534,6 +542,55 @@ public sealed class SigningService(
     }
 
     /// <summary>
+    /// One pass of the background sync: each sent request, each completed one whose signatures
+    /// aren't in the document yet, and each draft left unsent past <see cref="DraftsKeptFor"/>
+    /// is brought in line with the cloud, one project at a time under the same lock as the routes.
+    /// Answers how many were brought up to date; without a sign-in there is no one to ask as.
+    /// </summary>
+    public async Task<int> SyncAllAsync(CancellationToken ct)
+    {
+        if (SigningSession.Current(key, config) is not { } session) return 0;
+        var draftsBefore = clock.GetUtcNow() - DraftsKeptFor;
+        var due = await db.SignatureRequests.AsNoTracking()
+            .Where(r => r.Status == SignatureRequestStatus.Sent
+                || (r.Status == SignatureRequestStatus.Completed && r.AppliedAt == null)
+                || (r.Status == SignatureRequestStatus.Draft && r.CreatedAt < draftsBefore))
+            .Select(r => new { r.Id, r.ProjectId })
+            .ToListAsync(ct);
+
+        var synced = 0;
+        foreach (var item in due)
+        {
+            using var _ = await locks.HoldAsync(item.ProjectId, ct);
+            // Read again under the lock: a send, refresh or cancel may have moved it meanwhile.
+            var request = await db.SignatureRequests.FirstOrDefaultAsync(r => r.Id == item.Id, ct);
+            if (request is null || request.Status is SignatureRequestStatus.Voided
+                || request.Status == SignatureRequestStatus.Completed && request.AppliedAt is not null)
+                continue;
+            try
+            {
+                if (request.Status != SignatureRequestStatus.Draft)
+                    await AdoptAsync(request, await cloud.GetAsync(session, request.RemoteId!, ct), ct);
+                else if (request.RemoteId is null)
+                {
+                    // Never reached the cloud, so there is nothing there to settle.
+                    db.SignatureRequests.Remove(request);
+                    await db.SaveChangesAsync(ct);
+                }
+                else
+                    await SettleDraftAsync(session, request, await cloud.GetAsync(session, request.RemoteId, ct), ct);
+                synced++;
+            }
+            catch (SigningCloudException ex)
+            {
+                request.LastError = Cut(ex.Message);
+                await db.SaveChangesAsync(ct);
+            }
+        }
+        return synced;
+    }
+
+    /// <summary>
     /// Finish a request that was created at the cloud but never got to be sent.
     /// </summary>
     /// <remarks>
@@ -655,7 +712,8 @@ public sealed class SigningService(
                 signers.GetValueOrDefault(signature.SignerId) ?? signature.SignerId, when));
         }
 
-        using (WordDocument doc = WordDocuments.ToWord(project.Sfdt))
+        var open = await OpenAsync(project, ct);
+        using (WordDocument doc = WordDocuments.ToWord(open.DraftSfdt ?? open.Sfdt))
         {
             // Returns how many fields actually received a signature. Fields already replaced on an
             // earlier run match no name and count zero, so a repeated apply leaves the document
@@ -663,7 +721,10 @@ public sealed class SigningService(
             int applied = SignatureFields.Apply(doc, images, TimeZoneInfo.Local);
             if (applied > 0)
             {
-                project.Sfdt = WordDocuments.ToSfdt(doc);
+                // Written back where it was read; the revision moves, so a tab still holding the
+                // unsigned document gets a conflict instead of saving over the signatures.
+                if (open.HasDraft) open.DraftSfdt = WordDocuments.ToSfdt(doc); else open.Sfdt = WordDocuments.ToSfdt(doc);
+                open.Revision++;
                 project.SearchText = DocumentSearchText.Cut(doc.GetText());
                 project.UpdatedAt = clock.GetUtcNow();
                 db.Audit("Jural signing", "signing.applied", project.Id,
