@@ -94,11 +94,8 @@ public sealed class ChatRunner(IServiceScopeFactory scopes, ILogger<ChatRunner> 
             // Left pending, the answer shows as cut off once the run is no longer listed.
             log.LogError(e, "The chat answer {Answer} couldn't be recorded", answerId);
         }
-        finally
-        {
-            _running.TryRemove(projectId, out _);
-            stop.Dispose();
-        }
+        // The source isn't disposed: a Stop that found it a moment ago may still cancel it.
+        finally { _running.TryRemove(projectId, out _); }
     }
 
     /// <summary>The model's turns, with the tools it calls run in between, until it answers.</summary>
