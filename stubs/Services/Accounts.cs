@@ -34,8 +34,31 @@ sealed class Accounts
 
     public void Map(WebApplication app)
     {
+        // At the root and under /v1 alike: without Connectors:BaseUrl or Signing:BaseUrl, the engine asks at
+        // OpenAI:BaseUrl, which ends in /v1.
+        Map(app.MapGroup(""));
+        Map(app.MapGroup("/v1"));
+
+        // The upload and the signed file go by the secret in their link, as a presigned address would.
+        app.MapPut("/sign/uploads/{id}", async (string id, string? key, HttpContext http) =>
+        {
+            if (!_requests.TryGetValue(id, out var r) || key != r.Secret) return StandIn.Error(404, "No such upload.");
+            if (r.Status != "created") return Conflict("The request has been sent; its document can't change.");
+            using var body = new MemoryStream();
+            await http.Request.Body.CopyToAsync(body);
+            if (body.Length != r.Size || Convert.ToHexStringLower(SHA256.HashData(body.ToArray())) != r.Sha256)
+                return StandIn.Error(400, $"The upload ({body.Length} bytes) isn't the document the request declared ({r.Size} bytes, sha256 {r.Sha256}).");
+            r.Pdf = body.ToArray();
+            return Results.Ok();
+        });
+        app.MapGet("/sign/files/{id}", (string id, string? key) => _requests.TryGetValue(id, out var r) && key == r.Secret && r.Pdf is not null
+            ? Results.File(r.Pdf, "application/pdf", "signed.pdf") : StandIn.Error(404, "No such file."));
+    }
+
+    void Map(RouteGroupBuilder root)
+    {
         var signedOut = StandIn.Error(401, "Sign in to use this service.", "unauthorized");
-        var oauth = app.MapGroup("/oauth").AddEndpointFilter(StandIn.Requires(Key, signedOut));
+        var oauth = root.MapGroup("/oauth").AddEndpointFilter(StandIn.Requires(Key, signedOut));
         oauth.MapPost("/token", (JsonObject body) => Results.Json(Issue(body["provider"]?.ToString() ?? "", (int?)body["expiresIn"] ?? 3600)));
         oauth.MapPost("/refresh", (JsonObject body) =>
         {
@@ -55,7 +78,7 @@ sealed class Accounts
             return Results.NoContent();
         });
 
-        var sign = app.MapGroup("/sign/requests").AddEndpointFilter(StandIn.Requires(Key, signedOut));
+        var sign = root.MapGroup("/sign/requests").AddEndpointFilter(StandIn.Requires(Key, signedOut));
         sign.MapPost("", Create);
         sign.MapPost("/{id}/send", (string id) => Find(id, r => r.Status != "created" ? Conflict($"The request is {r.Status}; only a new request can be sent.")
             : r.Pdf is null ? Conflict("The document hasn't been uploaded.") : Change(r, "sent")));
@@ -66,21 +89,6 @@ sealed class Accounts
             : Change(r, "voided")));
         sign.MapGet("/{id}/signed", (string id, HttpContext http) => Find(id, r => r.Status != "completed" ? Conflict("The document isn't signed yet.")
             : Results.Json(new JsonObject { ["url"] = $"{StandIn.Self(http)}/sign/files/{r.Id}?key={r.Secret}" })));
-
-        // The upload and the signed file go by the secret in their link, as a presigned address would.
-        app.MapPut("/sign/uploads/{id}", async (string id, string? key, HttpContext http) =>
-        {
-            if (!_requests.TryGetValue(id, out var r) || key != r.Secret) return StandIn.Error(404, "No such upload.");
-            if (r.Status != "created") return Conflict("The request has been sent; its document can't change.");
-            using var body = new MemoryStream();
-            await http.Request.Body.CopyToAsync(body);
-            if (body.Length != r.Size || Convert.ToHexStringLower(SHA256.HashData(body.ToArray())) != r.Sha256)
-                return StandIn.Error(400, $"The upload ({body.Length} bytes) isn't the document the request declared ({r.Size} bytes, sha256 {r.Sha256}).");
-            r.Pdf = body.ToArray();
-            return Results.Ok();
-        });
-        app.MapGet("/sign/files/{id}", (string id, string? key) => _requests.TryGetValue(id, out var r) && key == r.Secret && r.Pdf is not null
-            ? Results.File(r.Pdf, "application/pdf", "signed.pdf") : StandIn.Error(404, "No such file."));
     }
 
     JsonObject Issue(string provider, int expiresIn)

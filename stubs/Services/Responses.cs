@@ -385,7 +385,7 @@ static partial class Responses
         {
             var s = LeadingKey().Replace(text.Trim().TrimStart('#', '-', '•', '*', '>', ' '), "").Trim();
             if (s.Length == 0 || s.EndsWith(':') || s.StartsWith("http") || !s.Any(char.IsLetter) || s.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length < 2) return null;
-            return s.Length <= 160 ? s : s[..s.LastIndexOf(' ', 160)];
+            return s.Length <= 160 ? s : s[..(s.LastIndexOf(' ', 160) is > 0 and var cut ? cut : 160)];
         }
 
         static string Words(string text, int count) => string.Join(' ', text.Split(' ', StringSplitOptions.RemoveEmptyEntries).Take(count)).TrimEnd('.', ',', ':', ';');
