@@ -1,25 +1,25 @@
 namespace Sollanex.Core.Domain;
 
 /// <summary>
-/// Where one section's assist request is on its way.
-/// <see cref="Understanding"/>/<see cref="Questions"/> are the exchange in the
-/// assist panel, <see cref="Researching"/> is the research step, and
-/// <see cref="Drafting"/>/<see cref="Drafted"/>/<see cref="Written"/> is the
+/// Where one section's assist request is on its way, by the names the API shows.
+/// <see cref="Planning"/>/<see cref="Answering"/> are the exchange in the
+/// assist panel, <see cref="Thinking"/> is the research step, and
+/// <see cref="Writing"/>/<see cref="Drafted"/>/<see cref="Written"/> is the
 /// creation line. <see cref="Failed"/> is terminal for any of them.
 /// </summary>
 public enum AssistStatus
 {
-    Understanding,
-    Questions,
-    Researching,
-    Drafting,
+    Planning,
+    Answering,
+    Thinking,
+    Writing,
     Drafted,
     Written,
     /// <summary>
-    /// Replying sits after Written but belongs to none of the three groups in the summary; the
+    /// Editing sits after Written but belongs to none of the three groups in the summary; the
     /// enum's numeric order should not be read as the order of the steps.
     /// </summary>
-    Replying,
+    Editing,
     /// <summary>
     /// Failed is terminal for every stage; Error carries the reason when the status is Failed.
     /// </summary>
@@ -65,8 +65,9 @@ public sealed class SectionAssist
     public string? Draft { get; set; }
     /// <summary>The accumulated edits.</summary>
     public string? Edits { get; set; }
-    /// <summary>Creation's live text — what has been produced so far while the status is
-    /// <see cref="AssistStatus.Drafting"/>; <see cref="Draft"/> is its final value.</summary>
+    /// <summary>What the pass is doing now, shown while it runs (<see cref="AssistStatus.Planning"/>,
+    /// <see cref="AssistStatus.Thinking"/>, <see cref="AssistStatus.Writing"/> or
+    /// <see cref="AssistStatus.Editing"/>); null when it is not running.</summary>
     public string? Working { get; set; }
     /// <summary>The failure reason, display text — status is <see cref="AssistStatus.Failed"/> when present.</summary>
     public string? Error { get; set; }
@@ -100,7 +101,7 @@ public sealed class AssistMessage
 }
 
 /// <summary>Which side of the conversation a message belongs to.</summary>
-public enum AssistRole { Consultant, Assistant }
+public enum AssistRole { User, Assistant }
 
 /// <summary>
 /// One saved part of a request's text, snapshotted at save time:

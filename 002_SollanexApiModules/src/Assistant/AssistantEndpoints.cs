@@ -471,7 +471,7 @@ public static class AssistantEndpoints
             {
                 db.SectionAssists.Remove(shown);
 
-                var notes = await db.StudyHeadings.Where(Own(db, projectId, headingId)).ToListAsync(ct);
+                var notes = await Own(db, projectId, headingId).ToListAsync(ct);
                 db.StudyHeadings.RemoveRange(notes);
                 await db.SaveChangesAsync(ct);
                 return TypedResults.NoContent();
@@ -575,7 +575,7 @@ public static class AssistantEndpoints
         // Queried again after the clear rather than reusing the earlier list, which is no longer
         // tracked.
         db.SectionAssists.RemoveRange(await db.SectionAssists.Where(a => a.ProjectId == projectId && headings.Contains(a.HeadingId)).ToListAsync(ct));
-        db.StudyHeadings.RemoveRange(await db.StudyHeadings.Where(Own(db, projectId, headingId)).ToListAsync(ct));
+        db.StudyHeadings.RemoveRange(await Own(db, projectId, headingId).ToListAsync(ct));
         db.StudyFacts.RemoveRange(await db.StudyFacts.Where(f => f.ProjectId == projectId && headings.Contains(f.HeadingId)).ToListAsync(ct));
         db.StudyLookups.RemoveRange(await db.StudyLookups.Where(l => l.ProjectId == projectId && headings.Contains(l.HeadingId)).ToListAsync(ct));
         db.Audit(user.Name, "assistant.reset", projectId, headingId, clock.GetUtcNow());

@@ -13,11 +13,11 @@ public sealed record ProductProfile(
 
     [property: JsonPropertyName("is")] string Is,
 
-    [property: JsonPropertyName("nameKind")] string NameKind,
+    [property: JsonPropertyName("name_kind")] string NameKind,
 
     [property: JsonPropertyName("generic"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? Generic,
 
-    [property: JsonPropertyName("genericAr"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? GenericAr,
+    [property: JsonPropertyName("generic_ar"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? GenericAr,
 
     [property: JsonPropertyName("terms")] IReadOnlyList<string> Terms,
 

@@ -413,7 +413,7 @@ public sealed partial class AssistantPhases(OpenAiResponses openAi, SaudiCities 
         IReadOnlyList<(bool Mine, string Text)> messages, Progress progress, CancellationToken ct)
     {
         var input = $"{study.Brief()}\n\n# The headings of {study.HeadingLabel} that are written\n\n{string.Join("\n\n", parts.Select(part =>
-            $"## {part.Heading.Number} {part.Heading.Title} (heading_id {part.Heading.Id})\r\n### Its research notes and their sources\r\n{Notes(part.Research)}\r\n### As it stands in the document now, block by block, each under its id\r\n{SectionDraft.Read(JsonNode.Parse(part.Blocks)!.AsArray(), names: id => study.Sources.FirstOrDefault(s => s.Id.ToString("N") == id)?.Name)}\r\n### Its sources, in the study's sources table\r\n{SectionDraft.ReadSources(part.Draft)}"))}";
+            $"## {part.Heading.Number} {part.Heading.Title} (heading_id {part.Heading.Id})\r\n### Its research notes and their sources\r\n{Notes(part.Research)}\r\n### As it stands in the document now, block by block, each under its id\r\n{SectionDraft.Read(JsonNode.Parse(part.Blocks)!.AsArray(), true, id => study.Sources.FirstOrDefault(s => s.Id.ToString("N") == id)?.Name)}\r\n### Its sources, in the study's sources table\r\n{SectionDraft.ReadSources(part.Draft)}"))}";
         var sent = new JsonArray([new JsonObject { ["role"] = "user", ["content"] = input }]);
         foreach (var (mine, text) in messages.TakeLast(MaxGroupMessages))
         {
@@ -424,7 +424,7 @@ public sealed partial class AssistantPhases(OpenAiResponses openAi, SaudiCities 
             ["reply"] = Str(),
             ["edits"] = new JsonObject
             {
-                ["anyOf"] = new JsonArray((JsonNode)SectionEdits.Schema(headings: true), new JsonObject { ["type"] = "null" }),
+                ["anyOf"] = new JsonArray((JsonNode)SectionEdits.Schema(group: true), new JsonObject { ["type"] = "null" }),
             },
             ["sources"] = SectionDraft.SourcesSchema(),
             ["findings"] = Nullable(Str()),
@@ -451,10 +451,10 @@ public sealed partial class AssistantPhases(OpenAiResponses openAi, SaudiCities 
         }
         var earlier = record.Versions.Take(record.Versions.Count - 1).ToList();
         var read = earlier.Take(1).Concat(earlier.Skip(1).TakeLast(VersionsRead - 1)).ToHashSet();
-        return $"{answered}\r\n\r\n## {study.HeadingLabel} as it stands in the document now, block by block, each under its id (the consultant's own edits included)\r\n{SectionDraft.Read(JsonNode.Parse(record.SectionBlocks ?? "[]")!.AsArray(), names: id => study.Sources.FirstOrDefault(s => s.Id.ToString("N") == id)?.Name)}"
+        return $"{answered}\r\n\r\n## {study.HeadingLabel} as it stands in the document now, block by block, each under its id (the consultant's own edits included)\r\n{SectionDraft.Read(JsonNode.Parse(record.SectionBlocks ?? "[]")!.AsArray(), true, id => study.Sources.FirstOrDefault(s => s.Id.ToString("N") == id)?.Name)}"
             + $"\r\n\r\n## Its sources, in the study's sources table\r\n{SectionDraft.ReadSources(record.Draft)}"
             + $"\r\n\r\n## Its earlier versions, oldest first\r\n{(earlier.Count == 0 ? "None: it stands as first written." : string.Join("\n\n", earlier.Select(v =>
-                $"### Version {v.Number}: {v.Note} ({v.By}, {v.At:d MMM yyyy HH:mm} UTC)" + (read.Contains(v) ? $"\n{SectionDraft.Read(JsonNode.Parse(v.Blocks)!.AsArray())}" : ""))))}";
+                $"### Version {v.Number}: {v.Note} ({v.By}, {v.At:d MMM yyyy HH:mm} UTC)" + (read.Contains(v) ? $"\n{SectionDraft.Read(JsonNode.Parse(v.Blocks)!.AsArray(), false)}" : ""))))}";
     }
 
     /// <summary>What a step brought back, as the assistant is shown it.</summary>
@@ -661,8 +661,8 @@ public sealed partial class AssistantPhases(OpenAiResponses openAi, SaudiCities 
             {
                 ["instructions"] = instructions,
                 ["input"] = query,
-                ["tools"] = new JsonArray([new JsonObject { ["type"] = "web_search" }]),
-            }, _ => Task.CompletedTask, ct, searchContext: "low");
+                ["tools"] = new JsonArray([new JsonObject { ["type"] = "web_search", ["search_context_size"] = "low" }]),
+            }, _ => Task.CompletedTask, ct);
             var output = shown["output"]?.AsArray() ?? [];
             var replies = output.Where(i => Type(i) == "message")
                 .SelectMany(m => m["content"]?.AsArray() ?? [])

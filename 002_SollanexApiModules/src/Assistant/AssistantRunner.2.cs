@@ -69,7 +69,7 @@ public sealed partial class AssistantRunner : BackgroundService
     }
 
     private static bool Working(AssistStatus status) =>
-        status is AssistStatus.Queued or AssistStatus.Researching
+        status is AssistStatus.Planning or AssistStatus.Thinking
             or AssistStatus.Writing;
 
     // reads the project's profile first when it has none yet, then plans the
@@ -157,7 +157,7 @@ public sealed partial class AssistantRunner : BackgroundService
             var line = await LatestAsync(heading.Id);
             // Finished or already being revised headings are skipped, so restarting a whole pass
             // resumes where it stopped.
-            if (line?.Status is AssistStatus.Done or AssistStatus.Revising) continue;
+            if (line?.Status is AssistStatus.Written or AssistStatus.Editing) continue;
             // A failed heading is written again from a new pass rather than retried in place.
             if (line?.Status == AssistStatus.Failed)
             {
@@ -170,7 +170,7 @@ public sealed partial class AssistantRunner : BackgroundService
                 line = new SectionAssist
                 {
                     ProjectId = assist.ProjectId, HeadingId = heading.Id,
-                    Status = AssistStatus.Queued, StartedBy = assist.StartedBy,
+                    Status = AssistStatus.Planning, StartedBy = assist.StartedBy,
                     StartedAt = now, UpdatedAt = now,
                 };
                 db.SectionAssists.Add(line);
@@ -214,15 +214,15 @@ public sealed partial class AssistantRunner : BackgroundService
             {
                 // The heading's pass is gone, so this whole pass ends as done.
                 case null:
-                    assist.Status = AssistStatus.Done;
+                    assist.Status = AssistStatus.Written;
                     assist.Part = null;
                     return;
-                case AssistStatus.AwaitingAnswers:
-                    assist.Status = AssistStatus.AwaitingAnswers;
+                case AssistStatus.Answering:
+                    assist.Status = AssistStatus.Answering;
                     return;
-                // A revised heading waits on the writer, so the whole pass stays in Writing and
+                // A drafted heading waits on the writer, so the whole pass stays in Writing and
                 // stops here.
-                case AssistStatus.Revised:
+                case AssistStatus.Drafted:
                     assist.Status = AssistStatus.Writing;
                     return;
                 case AssistStatus.Failed:
@@ -231,9 +231,9 @@ public sealed partial class AssistantRunner : BackgroundService
                     return;
             }
         }
-        // Reached only when every heading ended done or revising.
+        // Reached only when every heading ended written or being edited.
         assist.Part = null;
-        assist.Status = AssistStatus.Done;
+        assist.Status = AssistStatus.Written;
         db.AssistMessages.Add(new()
         {
             AssistId = assist.Id, Role = AssistRole.Assistant,
@@ -292,7 +292,7 @@ public sealed partial class AssistantRunner : BackgroundService
     {
         // Only a section made from instructions keeps a first draft here.
         if (SectionDraft.ShapeOf(study.Source) !=
-                SectionDraft.Shape.Instruction) return;
+                DraftShape.Blocks) return;
         var kept = SectionDraft.Parse(assist.Draft);
         var blocks = kept["blocks"]?.AsArray() ?? [];
         await new StudySources(db, study, clock.GetUtcNow())

@@ -28,7 +28,7 @@ public sealed partial class AssistantRunner
                          && a.HeadingId == heading.Id && !a.Whole)
                 .OrderByDescending(a => a.StartedAt)
                 .FirstOrDefaultAsync(ct);
-            if (line?.Status == AssistStatus.Done && line.SectionBlocks != null)
+            if (line?.Status == AssistStatus.Written && line.SectionBlocks != null)
                 headings.Add((heading, line,
                     JsonNode.Parse(line.SectionBlocks)!.AsArray()));
         }
@@ -90,9 +90,9 @@ public sealed partial class AssistantRunner
                 line.Draft = SectionDraft.With(line.Draft, whole,
                     JsonNode.Parse(turn.Sources ?? "[]"));
                 line.Edits = changes.ToJsonString();
-                // Revised waits on the writer; the whole-section pass ends in Writing when it
+                // Drafted waits on the writer; the whole-section pass ends in Writing when it
                 // meets this.
-                line.Status = AssistStatus.Revised;
+                line.Status = AssistStatus.Drafted;
                 line.UpdatedAt = answered;
                 KeepVersion(db, line, whole,
                     $"Changed from {study.HeadingLabel}: “{instruction}”",

@@ -32,8 +32,8 @@ public sealed partial class AssistantRunner
     // the state a pass in this state started from
     public static AssistStatus? Before(AssistStatus pass) => pass switch
     {
-        AssistStatus.Researching or AssistStatus.Writing => AssistStatus.AwaitingAnswers,
-        AssistStatus.Revising => AssistStatus.Done,
+        AssistStatus.Thinking or AssistStatus.Writing => AssistStatus.Answering,
+        AssistStatus.Editing => AssistStatus.Written,
         _ => null,
     };
 
@@ -45,13 +45,13 @@ public sealed partial class AssistantRunner
         await using (var scope = scopes.CreateAsyncScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<SollanexDbContext>();
-            // AwaitingAnswers, Done, Revised and Failed wait on the writer or are finished, so
+            // Answering, Written, Drafted and Failed wait on the writer or are finished, so
             // they are not restarted.
             foreach (var id in await db.SectionAssists
-                .Where(a => a.Status == AssistStatus.Queued
-                         || a.Status == AssistStatus.Researching
+                .Where(a => a.Status == AssistStatus.Planning
+                         || a.Status == AssistStatus.Thinking
                          || a.Status == AssistStatus.Writing
-                         || a.Status == AssistStatus.Revising)
+                         || a.Status == AssistStatus.Editing)
                 .Select(a => a.Id)
                 .ToListAsync(stoppingToken))
                 Enqueue(id);

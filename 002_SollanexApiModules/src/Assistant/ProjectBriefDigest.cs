@@ -3,6 +3,7 @@ using System.Text;
 using Microsoft.EntityFrameworkCore;
 using Sollanex.Api.Modules.Templates;
 using Sollanex.Core.Data;
+using Sollanex.Core.Domain;
 
 namespace Sollanex.Api.Modules.Assistant;
 

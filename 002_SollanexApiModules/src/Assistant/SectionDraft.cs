@@ -655,7 +655,7 @@ public static class SectionDraft
         .Select(run => (JsonNode)new JsonObject
         {
             ["text"] = run.Text,
-            ["placeholder"] = run.Placeholder
+            ["placeholder"] = run.IsPlaceholder
         }).ToArray());
 
     /// <summary>
