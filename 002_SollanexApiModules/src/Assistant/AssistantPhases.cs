@@ -682,6 +682,52 @@ public sealed partial class AssistantPhases(OpenAiResponses openAi, SaudiCities 
         }
     }
 
+    /// <summary>
+    /// The template's research steps as this study runs them: the {placeholders} in each step's title and input filled with the study's details, and a step that names a product's search term, tariff heading, a location or a region run once for each of them, for each product it names. A step naming a detail the study has none of is not run, unless the template's assistant gives a value for that placeholder.
+    /// </summary>
+    private IEnumerable<(string Title, string Tool, Dictionary<string, JsonElement>? Input, ResearchStep Step)> Expand(StudyContext study, IReadOnlyList<ResearchStep> steps)
+    {
+        List<string> Or(string name, IEnumerable<string> values) => values.Where(v => !string.IsNullOrWhiteSpace(v)).ToList() is { Count: > 0 } given ? given
+            : study.Assistant.Placeholders.TryGetValue(name, out var stand) ? [stand] : [];
+        var regions = Regions(study.Locations);
+        foreach (var step in steps)
+        {
+            var used = (step.Input ?? []).Values.SelectMany(Strings).Prepend(step.Title)
+                .SelectMany(text => Placeholder().Matches(text)).Select(m => m.Groups[1].Value).ToHashSet();
+            // A step about no product in particular runs once, not once for each product.
+            foreach (var product in used.Overlaps(["product", "generic", "regulators", "term", "hs"]) ? study.Products : study.Products.Take(1))
+            {
+                var profile = study.Profile.FirstOrDefault(p => p.Product == product);
+                var details = new Dictionary<string, List<string>>
+                {
+                    ["name"] = Or("name", [study.Project.Name]),
+                    ["client"] = Or("client", [study.Project.Client]),
+                    ["products"] = Or("products", [string.Join(", ", study.Products)]),
+                    ["locations"] = Or("locations", [string.Join(", ", study.Locations)]),
+                    ["year"] = [study.Project.CreatedAt.Year.ToString()],
+                    ["product"] = [product],
+                    ["generic"] = [profile?.Generic is { Length: > 0 } generic ? generic : product],
+                    ["regulators"] = Or("regulators", [string.Join(", ", profile?.Regulators ?? [])]),
+                    ["term"] = Or("term", (profile?.Terms ?? []).Take(MaxTerms)),
+                    ["hs"] = Or("hs", (profile?.Hs ?? []).Take(MaxHeadings).Select(h => h.Code)),
+                    ["location"] = Or("location", study.Locations),
+                    ["region"] = Or("region", regions),
+                };
+                // Every combination of the values the step names; an unknown name is left as written.
+                IEnumerable<Dictionary<string, string>> fills = [new Dictionary<string, string>()];
+                foreach (var name in used.Where(details.ContainsKey))
+                {
+                    fills = fills.SelectMany(fill => details[name].Select(value => new Dictionary<string, string>(fill) { [name] = value }));
+                }
+                foreach (var fill in fills)
+                {
+                    string Fill(string text) => Placeholder().Replace(text, m => fill.GetValueOrDefault(m.Groups[1].Value, m.Value));
+                    yield return (Fill(step.Title), step.Tool, step.Input?.ToDictionary(i => i.Key, i => Filled(i.Value, Fill)), step);
+                }
+            }
+        }
+    }
+
     /// <summary>Every string in a JSON value, however deep.</summary>
     private static IEnumerable<string> Strings(JsonElement value) => value.ValueKind switch
     {
