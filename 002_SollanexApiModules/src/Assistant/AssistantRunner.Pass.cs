@@ -111,6 +111,84 @@ public sealed partial class AssistantRunner
         });
     }
 
+    // answers the conversation about one heading: the model replies, and may
+    // change the section, a section of blocks by edits or by an earlier
+    // version brought back, any other by a rewrite; true when it changed
+    private async Task<bool> ReplyToSectionAsync(SollanexDbContext db, StudyContext study,
+        SectionAssist assist, AssistantTools tools, AssistantPhases phases,
+        AssistantPhases.Progress progress, CancellationToken ct)
+    {
+        var current = JsonNode.Parse(assist.SectionBlocks ?? "[]")!.AsArray();
+        var scope = SectionEdits.Under(current, assist.Scope);
+        var history = assist.Messages.OrderBy(m => m.At).ToList();
+        var turn = await phases.ReplyAsync(study, tools, new SectionRecord(
+                assist.Rounds, assist.Research, assist.StepResults, assist.Draft,
+                assist.SectionText, assist.SectionBlocks,
+                [.. assist.Versions.OrderBy(v => v.Number)
+                    .Select(v => new VersionRecord(v.Number, v.Note, v.By, v.At, v.Blocks))],
+                [.. history.Select(m => (m.Role == AssistRole.User, m.Text))], scope),
+            progress, ct);
+        var answered = clock.GetUtcNow();
+        await StudyFacts.KeepAsync(db, study, turn.Facts, answered, ct);
+        if (turn.Findings is { } findings)
+            assist.Research = WithFindings(assist.Research, findings, answered);
+
+        JsonArray? after = null;
+        if (turn.Edits is { } edits)
+        {
+            // A conversation about one sub-heading changes that sub-heading only.
+            if (scope is not null && !SectionEdits.Within(edits, scope.Blocks))
+                throw new OpenAiException("The assistant changed a part of the section outside " +
+                    "the sub-heading you asked about. Ask it again.");
+            after = SectionEdits.Apply(current, edits);
+        }
+        else if (turn.Restore is { } number)
+        {
+            after = JsonNode.Parse(assist.Versions.FirstOrDefault(v => v.Number == number)?.Blocks
+                ?? throw new OpenAiException($"The assistant asked for version {number}, " +
+                    "which isn't kept. Ask it again."))!.AsArray();
+        }
+
+        var changed = false;
+        if (after is not null)
+        {
+            // what the change cites is merged with the sources the section already carried
+            await new StudySources(db, study, answered).CiteAsync(after,
+                new([.. (SectionDraft.Parse(assist.Draft)["sources"]?.AsArray() ?? [])
+                    .Concat(JsonNode.Parse(turn.Sources ?? "[]")!.AsArray())
+                    .Select(s => s?.DeepClone())]), ct);
+            var changes = SectionEdits.Diff(current, after);
+            // Edits that change nothing make no version and leave the section as it was.
+            if (changes.Count > 0)
+            {
+                var whole = SectionEdits.After(current, changes);
+                assist.Draft = SectionDraft.With(assist.Draft, whole,
+                    JsonNode.Parse(turn.Sources ?? "[]"));
+                assist.Edits = changes.ToJsonString();
+                KeepVersion(db, assist, whole, turn.Edits is null
+                        ? $"Version {turn.Restore} brought back"
+                        : $"“{history.LastOrDefault(m => m.Role == AssistRole.User)?.Text}”",
+                    AssistantAuthor, answered);
+                changed = true;
+            }
+        }
+        else if (turn.Rewrite is { } rewrite)
+        {
+            // A section of fields or rows comes back whole, as a new draft.
+            assist.Draft = rewrite;
+            assist.Edits = null;
+            changed = true;
+        }
+
+        db.AssistMessages.Add(new()
+        {
+            AssistId = assist.Id, Role = AssistRole.Assistant, Text = turn.Reply,
+            Highlights = changed ? SectionDraft.Highlights(assist.Draft) : null,
+            Author = AssistantAuthor, At = answered,
+        });
+        return changed;
+    }
+
     private static JsonObject Round(string questions) =>
         new()
         {
