@@ -1,5 +1,12 @@
+using System.Diagnostics;
 using System.Net;
 using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Sollanex.Core;
+using Sollanex.Core.Data;
 
 namespace Sollanex.Tests;
 
@@ -41,5 +48,48 @@ public sealed class EngineTests
         using var engine = new Engine();
         var document = await engine.CreateClient().GetStringAsync("/openapi/v1.json");
         Assert.Contains("/api/projects/{projectId}/versions", document);
+    }
+
+    [Fact]
+    public async Task Stops_when_the_parent_process_ends()
+    {
+        using var parent = Process.Start("sleep", "60");
+        using var engine = new Engine(("Engine:ParentPid", parent.Id.ToString()));
+        engine.CreateClient();
+        var stopping = engine.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping;
+        Assert.False(stopping.IsCancellationRequested);
+
+        parent.Kill();
+        await Task.Delay(TimeSpan.FromSeconds(10), stopping).ContinueWith(_ => { });
+        Assert.True(stopping.IsCancellationRequested);
+    }
+
+    [Fact]
+    public async Task In_production_an_older_data_generation_is_cleared_and_a_database_is_backed_up_before_migrating()
+    {
+        // A database of this generation with one migration still to run is copied aside first.
+        using (var current = new Engine(("environment", "Production")))
+        {
+            await using (var services = new ServiceCollection()
+                .AddSollanexData($"Data Source={Path.Combine(current.DataPath, "sollanex.db")}").BuildServiceProvider())
+            {
+                await services.CreateScope().ServiceProvider.GetRequiredService<SollanexDbContext>()
+                    .GetService<IMigrator>().MigrateAsync("20261004192656_WholeHeadings");
+            }
+            SqliteConnection.ClearAllPools();
+            File.WriteAllText(Path.Combine(current.DataPath, "data-generation"), "2");
+
+            Assert.Equal("Healthy", await current.CreateClient().GetStringAsync("/health/ready"));
+            Assert.Single(Directory.GetFiles(Path.Combine(current.DataPath, "backups"), "sollanex-*.db"));
+        }
+
+        // Without the marker the folder is of the first generation: its data goes before the start.
+        using var older = new Engine(("environment", "Production"));
+        Directory.CreateDirectory(Path.Combine(older.DataPath, "storage", "briefs"));
+        File.WriteAllText(Path.Combine(older.DataPath, "sollanex.db"), "an old database");
+
+        Assert.Equal("Healthy", await older.CreateClient().GetStringAsync("/health/ready"));
+        Assert.False(Directory.Exists(Path.Combine(older.DataPath, "storage")));
+        Assert.Equal("2", File.ReadAllText(Path.Combine(older.DataPath, "data-generation")));
     }
 }
