@@ -230,6 +230,23 @@ public sealed class WTable : Entity, IWTable
         for (var c = startCell + 1; c <= endCell; c++) Rows[row].Cells[c].Continued = true;
     }
 
+    /// <summary>Widths read from a file's grid; otherwise worked out from the cells.</summary>
+    internal float[]? Grid;
+
+    /// <summary>Column widths in points: a column takes the first width set on a cell of its own, and
+    /// the columns without one share what is left of the available width.</summary>
+    internal float[] ColumnWidths(float available)
+    {
+        var count = Rows.Count == 0 ? 0 : Rows.Max(r => r.Placed().Sum(p => p.Cell.Span));
+        if (Grid?.Length == count) return Grid;
+        var widths = new float[count];
+        foreach (var (cell, column) in Rows.SelectMany(r => r.Placed()))
+            if (cell.Span == 1 && widths[column] == 0) widths[column] = cell.Width;
+        var unset = widths.Count(w => w == 0);
+        var share = unset == 0 ? 0 : Math.Max(available - widths.Sum(), 24f * unset) / unset;
+        return widths.Select(w => w > 0 ? w : share).ToArray();
+    }
+
     internal WTableRow AddRow()
     {
         var row = new WTableRow(Document) { Owner = this };
@@ -244,6 +261,17 @@ public sealed class WTableRow : Entity
 
     public bool IsHeader { get; set; }
     public List<WTableCell> Cells { get; } = [];
+
+    /// <summary>The cells that are written, each with the grid column it starts at.</summary>
+    internal IEnumerable<(WTableCell Cell, int Column)> Placed()
+    {
+        var column = 0;
+        foreach (var cell in Cells.Where(c => !c.Continued))
+        {
+            yield return (cell, column);
+            column += cell.Span;
+        }
+    }
 
     internal WTableCell AddCell()
     {
