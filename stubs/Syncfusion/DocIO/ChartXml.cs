@@ -158,7 +158,7 @@ internal static class ChartXml
     private static C.ChartShapeProperties? Shape(Color fill, Color line) => fill.IsEmpty && line.IsEmpty ? null
         : new C.ChartShapeProperties(Of(
             fill.IsEmpty ? null : new A.SolidFill(Rgb(fill)),
-            line.IsEmpty ? null : new A.Outline(new A.SolidFill(Rgb(line))) { Width = 19050 }));
+            line.IsEmpty ? null : new A.Outline(new A.SolidFill(Rgb(line))) { Width = 12700 }));
 
     private static A.RgbColorModelHex Rgb(Color color) => new() { Val = color.Hex };
 

@@ -370,7 +370,7 @@ internal static class Docx
                 var section = doc.Sections[i];
                 var setup = section.PageSetup;
                 var width = setup.PageSize.Width - setup.Margins.Left - setup.Margins.Right;
-                var blocks = section.Body.ChildEntities.Select(e => Block(e, width)).ToList();
+                var blocks = section.Body.Blocks.Select(e => Block(e, width)).ToList();
                 var properties = new W.SectionProperties(
                     new W.PageSize { Width = (uint)Twips(setup.PageSize.Width), Height = (uint)Twips(setup.PageSize.Height) },
                     new W.PageMargin
@@ -533,7 +533,7 @@ internal static class Docx
                 {
                     Val = format.VerticalAlignment == VerticalAlignment.Middle ? W.TableVerticalAlignmentValues.Center : W.TableVerticalAlignmentValues.Bottom,
                 }));
-            var blocks = cell.ChildEntities.Select(e => Block(e, width)).ToList();
+            var blocks = cell.Blocks.Select(e => Block(e, width)).ToList();
             // A cell ends in a paragraph, even an empty one.
             if (blocks.LastOrDefault() is not W.Paragraph) blocks.Add(new W.Paragraph());
             return new W.TableCell([properties, .. blocks]);

@@ -73,6 +73,9 @@ public class WTextBody : Entity
     public IEnumerable<WParagraph> Paragraphs => ChildEntities.OfType<WParagraph>();
     public IWParagraph AddParagraph() => ChildEntities.Add(new WParagraph(Document));
 
+    /// <summary>The blocks that are written out: a table with no rows is none (Word won't open one).</summary>
+    internal IEnumerable<Entity> Blocks => ChildEntities.Where(e => e is not WTable { Rows.Count: 0 });
+
     internal IEnumerable<Entity> All() => ChildEntities.SelectMany(e => e switch
     {
         WParagraph p => p.ChildEntities.Prepend(p),

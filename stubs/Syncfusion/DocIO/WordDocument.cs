@@ -1,7 +1,6 @@
 // Stands in for Syncfusion's library (Syncfusion.DocIO.DLS): an in-memory Word document, read from
 // and written to .docx by Docx.cs, to SFDT by the editor stand-in and to PDF by the renderer.
 using System.Text;
-using Syncfusion.DocIO;
 using Syncfusion.Drawing;
 
 namespace Syncfusion.DocIO.DLS;
@@ -96,7 +95,7 @@ public sealed class StyleCollection : IEnumerable<WParagraphStyle>
 
 public abstract class Style
 {
-    public string Name { get; internal set; } = "";
+    internal string Name = "";
 }
 
 public sealed class WParagraphStyle : Style

@@ -60,7 +60,7 @@ internal sealed class Sfdt : JsonConverter<WordDocument>
             ("levels", new JArray(Obj(("listLevelPattern", numbered ? "Arabic" : "Bullet"), ("numberFormat", numbered ? "%1." : "•"),
                 ("startAt", 1), ("paragraphFormat", Obj(("leftIndent", 36), ("firstLineIndent", -18)))))))))));
 
-    private static JArray Blocks(WTextBody body) => new(body.ChildEntities.Select(entity => entity switch
+    private static JArray Blocks(WTextBody body) => new(body.Blocks.Select(entity => entity switch
     {
         WTable table => Obj(
             ("tableFormat", Obj([
@@ -80,7 +80,7 @@ internal sealed class Sfdt : JsonConverter<WordDocument>
                         ("borders", Obj(("top", Border(placed.Cell.CellFormat.Borders.Top)))),
                         .. Paddings(placed.Cell.CellFormat.Paddings)])),
                     // A cell holds at least a paragraph, as in a .docx.
-                    ("blocks", placed.Cell.ChildEntities.Count > 0 ? Blocks(placed.Cell) : new JArray(Obj(("inlines", new JArray()))))))))))))),
+                    ("blocks", placed.Cell.Blocks.Any() ? Blocks(placed.Cell) : new JArray(Obj(("inlines", new JArray()))))))))))))),
         WParagraph p => Obj(
             ("paragraphFormat", Paragraph(p.ParagraphFormat, p.StyleName, p.ListFormat.ListId)),
             ("inlines", new JArray(p.ChildEntities.SelectMany(Inlines)))),

@@ -73,7 +73,7 @@ internal sealed class Layout(WordDocument word, bool formFields) : P.PdfPageEven
 
     private IEnumerable<T.IElement> Blocks(WTextBody body, float width)
     {
-        foreach (var entity in body.ChildEntities)
+        foreach (var entity in body.Blocks)
         {
             if (entity is WTable table) yield return Table(table, width);
             else if (entity is WParagraph paragraph)
