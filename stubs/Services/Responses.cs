@@ -160,8 +160,8 @@ static partial class Responses
         }
 
         /// <summary>
-        /// The tool to call now: with nothing called since the user's last message, the one whose name and description share the most words
-        /// with what the user sent (the first on a tie); after an output, one whose parameters say they come from
+        /// The tool to call now: with nothing called since the user's last message, one the instructions name (first) or the user names, else the one whose
+        /// name and description share the most words with what the user sent (the first on a tie); after an output, one whose parameters say they come from
         /// the tool just called; past <see cref="MaxCalls"/>, none.
         /// </summary>
         JsonObject? NextCall(List<JsonObject> functions)
@@ -174,7 +174,7 @@ static partial class Responses
             if (calls.Count == 0 && answered == 0)
             {
                 var asked = Stems(_asked);
-                return functions.MaxBy(f => (_asked.Contains(f["name"]!.ToString()) ? 100 : 0)
+                return functions.MaxBy(f => (_asked.Contains(f["name"]!.ToString()) ? 100 : 0) + (Named(f["name"]!.ToString()) ? 1000 : 0)
                     + 3 * Stems(f["name"]!.ToString().Replace('_', ' ')).Count(asked.Contains)
                     + Stems(f["description"]?.ToString() ?? "").Count(asked.Contains));
             }
@@ -183,6 +183,9 @@ static partial class Responses
             return functions.FirstOrDefault(f => f["name"]?.ToString() != last
                 && (f["parameters"]?["properties"] as JsonObject ?? []).Any(p => p.Value?["description"]?.ToString().Contains(last) == true));
         }
+
+        /// <summary>Whether the instructions name a tool, by its name or, for a server's tool (server__tool), by the tool's own.</summary>
+        bool Named(string tool) => Regex.IsMatch(_instructions, $@"\b{Regex.Escape(tool[(tool.LastIndexOf("__") is >= 0 and var at ? at + 2 : 0)..])}\b");
 
         /// <summary>A value fitting <paramref name="schema"/>, for the property <paramref name="name"/>, as the <paramref name="index"/>th of its list.</summary>
         JsonNode? Make(JsonObject schema, string name, int index)
@@ -284,7 +287,7 @@ static partial class Responses
         /// <summary>
         /// What a reference may name: values the input labels with the property's name or the names its description
         /// uses (`"id": "…"`, `heading_id 3_1`), the newest tool output first; then the keys the input writes in square
-        /// brackets, made-up ids before plain words and numbers; for a heading, the input's own headings. Those the
+        /// brackets, those listed under a heading naming the property first, made-up ids before plain words and numbers; for a heading, the input's own headings. Those the
         /// instructions mention come first.
         /// </summary>
         List<string> Candidates(string name, JsonObject schema)
@@ -296,8 +299,10 @@ static partial class Responses
                 foreach (var label in labels.Distinct())
                     found.AddRange(Regex.Matches(text, $"\"{Regex.Escape(label)}\"\\s*:\\s*(?:\"(?<v>[^\"]+)\"|(?<v>\\d+))|(?<![\\w\"]){Regex.Escape(label)}[ :=]+(?<v>[\\w-]*\\d[\\w-]*)")
                         .Select(m => m.Groups["v"].Value));
-            found.AddRange(_texts.SelectMany(t => Bracketed().Matches(t)).Select(m => m.Groups[1].Value)
-                .OrderBy(k => k.Any(char.IsDigit) && k.Any(char.IsLetter) ? k.Length >= 6 ? 0 : 1 : 2));
+            // Keys listed under a heading that names the property (a "block by block" listing for a block) come first.
+            found.AddRange(_texts.SelectMany(t => Bracketed().Matches(t).Select(m => (Key: m.Groups[1].Value,
+                    Under: MarkdownHeading().Matches(t).LastOrDefault(h => h.Index < m.Index)?.Value.Contains(name, StringComparison.OrdinalIgnoreCase) == true)))
+                .OrderBy(k => k.Under ? 0 : 1).ThenBy(k => k.Key.Any(char.IsDigit) && k.Key.Any(char.IsLetter) ? k.Key.Length >= 6 ? 0 : 1 : 2).Select(k => k.Key));
             if (name.Contains("heading")) found.AddRange(_texts.SelectMany(t => MarkdownHeading().Matches(t)).Select(m => m.Groups[1].Value));
             return found.Distinct().OrderBy(f => f.Length >= 4 && _instructions.Contains(f) ? 0 : 1).ToList();
         }
