@@ -113,6 +113,8 @@ builder.Services.ConfigureHttpJsonOptions(o =>
 builder.Services.AddHealthChecks().AddDbContextCheck<SollanexDbContext>("database", tags: ["ready"]);
 
 var app = builder.Build();
+// Read now, so a template that names an MCP server neither it nor the app has stops the start.
+app.Services.GetRequiredService<McpServers>();
 // Registered before EngineKey so exceptions thrown there also become problem details.
 app.UseExceptionHandler();
 app.UseStatusCodePages();
