@@ -259,8 +259,7 @@ public sealed class SigningService(
         var open = await OpenAsync(project, ct);
         using (WordDocument doc = WordDocuments.ToWord(open.DraftSfdt ?? open.Sfdt))
         {
-            // This reads the saved document, so fields added in the editor but not yet saved don't
-            // count.
+            // This reads the open version as the editor has it: its draft, else its save.
             if (SignatureFields.In(doc).Any(f => f.SignerId == signerId))
                 throw new SigningRefusal(409,
                     $"{signer.Name} still has signature fields in the document. Delete them first.");
