@@ -194,7 +194,9 @@ public sealed class BriefStore(SollanexDbContext db, BriefFiles files, TemplateL
         if (answer is null)
         {
             answer = new BriefAnswer { EntryId = entry.Id, QuestionId = questionId, UpdatedBy = user.Name };
-            entry.Answers.Add(answer);
+            // Added through its set: its id is already set, so found only on the entry's list it
+            // would be taken for a stored row and updated.
+            db.BriefAnswers.Add(answer);
         }
         answer.Text = question.Kind == BriefQuestion.Cities ? "" : (text ?? "").Trim();
         answer.Cities = answerCities;
