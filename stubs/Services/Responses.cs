@@ -301,7 +301,7 @@ static partial class Responses
                         .Select(m => m.Groups["v"].Value));
             // Keys listed under a heading that names the property (a "block by block" listing for a block) come first.
             found.AddRange(_texts.SelectMany(t => Bracketed().Matches(t).Select(m => (Key: m.Groups[1].Value,
-                    Under: MarkdownHeading().Matches(t).LastOrDefault(h => h.Index < m.Index)?.Value.Contains(name, StringComparison.OrdinalIgnoreCase) == true)))
+                    Under: MarkdownHeading().Matches(t).LastOrDefault(h => h.Index < m.Index) is { } h && Regex.IsMatch(h.Value, $@"\b{Regex.Escape(name)}\b", RegexOptions.IgnoreCase))))
                 .OrderBy(k => k.Under ? 0 : 1).ThenBy(k => k.Key.Any(char.IsDigit) && k.Key.Any(char.IsLetter) ? k.Key.Length >= 6 ? 0 : 1 : 2).Select(k => k.Key));
             if (name.Contains("heading")) found.AddRange(_texts.SelectMany(t => MarkdownHeading().Matches(t)).Select(m => m.Groups[1].Value));
             return found.Distinct().OrderBy(f => f.Length >= 4 && _instructions.Contains(f) ? 0 : 1).ToList();
