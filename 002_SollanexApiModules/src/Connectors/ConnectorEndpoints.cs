@@ -95,6 +95,8 @@ public static class ConnectorEndpoints
         connection.Host = host;
         connection.Secret = secrets.Protect(System.Text.Json.JsonSerializer.Serialize(access, Json));
         connection.Enabled = true;
+        // Connecting again is the reconnect a lapsed sign-in asks for.
+        connection.NeedsReconnect = false;
         // Reconnecting resets the connected time as well as the update time.
         connection.ConnectedAt = now;
         connection.UpdatedAt = now;
