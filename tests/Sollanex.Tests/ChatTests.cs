@@ -26,7 +26,7 @@ public sealed class ChatTests
         using var engine = new Engine(services.Settings);
         var http = engine.CreateClient();
         var project = await Chat.ProjectAsync(http, "market-study");
-        var document = (await http.GetFromJsonAsync<JsonObject>($"/api/projects/{project}/document"))!["sfdt"]!.ToString();
+        var document = (await http.GetFromJsonAsync<JsonObject>($"/api/projects/{project}/document"))!["version"]!["sfdt"]!.ToString();
 
         // The stand-in calls the tool the question names, and answers from what it gave back.
         var section = await Chat.AnswerAsync(http, project, "Use read_section on the first heading.", document);
@@ -35,7 +35,7 @@ public sealed class ChatTests
         Assert.NotEmpty(section["draft"]!.AsArray());
 
         var sum = await Chat.AnswerAsync(http, project, "Use calculate to add 1,320,000 and 1,450,000.", document);
-        Assert.Contains("2,770,000", sum.ToJsonString());
+        Assert.Contains("= 2770000", sum.ToJsonString());
         // The conversation so far goes with each question: both answers are kept, in order.
         var chat = await http.GetFromJsonAsync<JsonObject>($"/api/projects/{project}/chat");
         Assert.Equal(["User", "Assistant", "User", "Assistant"], chat!["messages"]!.AsArray().Select(m => m!["role"]!.ToString()));
@@ -81,6 +81,25 @@ public sealed class ChatTests
     }
 
     [Fact]
+    public async Task A_look_at_the_chat_as_an_answer_ends_keeps_it_done()
+    {
+        await using var services = await Services.StartAsync();
+        using var engine = new Engine(services.Settings);
+        var http = engine.CreateClient();
+        var project = await Chat.ProjectAsync(http);
+
+        // The app asks again and again while an answer runs; none of those looks may take the
+        // answer just finished for one a restart cut off.
+        for (var i = 0; i < 5; i++)
+        {
+            (await http.PostAsJsonAsync($"/api/projects/{project}/chat", new { text = "How long is the lease?" })).EnsureSuccessStatusCode();
+            await Task.WhenAll(Enumerable.Range(0, 2).Select(_ => Chat.SettledAsync(http, project, pause: 0)));
+        }
+        var chat = await http.GetFromJsonAsync<JsonObject>($"/api/projects/{project}/chat");
+        Assert.All(chat!["messages"]!.AsArray(), m => Assert.Equal("Done", m!["status"]!.ToString()));
+    }
+
+    [Fact]
     public async Task A_pending_answer_left_by_a_restart_shows_as_failed()
     {
         using var silent = new TcpListener(IPAddress.Loopback, 0);
@@ -112,13 +131,13 @@ static class Chat
     }
 
     /// <summary>The conversation once nothing runs in it.</summary>
-    public static async Task<JsonObject> SettledAsync(HttpClient http, string project)
+    public static async Task<JsonObject> SettledAsync(HttpClient http, string project, int pause = 50)
     {
         for (var i = 0; ; i++)
         {
             var chat = (await http.GetFromJsonAsync<JsonObject>($"/api/projects/{project}/chat"))!;
-            if (!chat["working"]!.GetValue<bool>() || i == 200) return chat;
-            await Task.Delay(50);
+            if (!chat["working"]!.GetValue<bool>() || i == 10_000 / Math.Max(pause, 1)) return chat;
+            await Task.Delay(pause);
         }
     }
 

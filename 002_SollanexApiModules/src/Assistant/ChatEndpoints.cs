@@ -114,8 +114,8 @@ public static class ChatEndpoints
         Guid projectId, SollanexDbContext db, ChatRunner runner, CancellationToken ct)
     {
         // Stop only asks the runner to end the run; the stored answer still reads as pending until
-        // the runner records the stop, so the view returned here may show it pending with working
-        // already false.
+        // the runner records the stop, so the view returned here may show it pending and still
+        // working.
         runner.Stop(projectId);
 
         // The runner records the stop as the answer comes to an end: say so at once instead of
@@ -176,12 +176,14 @@ public static class ChatEndpoints
             return null;
         }
 
+        // Asked before the rows are read: a run saves its answer before it stops being listed, so
+        // rows read after it ends are its final ones, never a pending row it has just finished.
+        var working = runner.IsRunning(projectId);
+
         var rows = await db.ChatMessages
             .Where(m => m.ProjectId == projectId)
             .OrderBy(m => m.At).ThenBy(m => m.Id)
             .ToListAsync(ct);
-
-        var working = runner.IsRunning(projectId);
 
         // An answer that says it is pending, though nothing of this process is running it, is one
         // a restart or a deploy cut off: the task went with the process, so it must not be left to look
