@@ -160,13 +160,15 @@ public sealed class AssistantTests
     }
 
     [Fact]
-    public async Task Research_steps_run_once_for_each_search_term_of_each_product()
+    public async Task Research_steps_run_once_for_each_search_term_of_each_product_and_each_region_of_the_briefs_cities()
     {
         await using var services = await Services.StartAsync();
         using var engine = new Engine(services.Settings);
         var http = engine.CreateClient();
         var project = await ProjectAsync(http);
         var url = $"/api/projects/{project}/assistant/{await HeadingAsync(http, project, "2.1")}";
+        var cities = (string)(await Send(http, HttpMethod.Post, $"/api/projects/{project}/brief/sections/locations/entries"))["id"]!;
+        await Send(http, HttpMethod.Put, $"/api/projects/{project}/brief/entries/{cities}/answers/cities", new { cities = new[] { "Riyadh", "Jeddah" } });
 
         await Send(http, HttpMethod.Post, url);
         Assert.Equal("Answering", (string)(await SettledAsync(http, url))["status"]!);
@@ -180,6 +182,12 @@ public sealed class AssistantTests
         var steps = JsonNode.Parse((await db.SectionAssists.SingleAsync()).StepResults!)!.AsArray().Where(s => (string)s!["tool"]! == "web_search");
         Assert.Equal(expected, steps.Select(s => (string)s!["title"]!));
         Assert.All(steps, s => Assert.Contains("Sources: http://127.0.0.1", (string)s!["output"]!));
+
+        // The group's first planned heading is the usual "Demand by region": one step for each region, for each product.
+        var group = $"/api/projects/{project}/assistant/{await HeadingAsync(http, project, "2.3")}";
+        await Send(http, HttpMethod.Post, group);
+        var demand = (await SettledAsync(http, group))["activity"]!.AsArray().Select(a => (string)a!).Where(a => a.StartsWith("Demand in "));
+        Assert.Equal(products.SelectMany(_ => new[] { "Demand in Riyadh", "Demand in Makkah" }), demand);
     }
 
     [Fact]
