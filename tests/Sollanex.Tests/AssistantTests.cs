@@ -217,7 +217,7 @@ public sealed class AssistantTests
 
     /// <summary>A study made from the built-in template.</summary>
     internal static async Task<Guid> ProjectAsync(HttpClient http) =>
-        Guid.Parse((string)(await Send(http, HttpMethod.Post, "/api/projects", new { name = "Dairy plant", client = "Almarai Trading", templateId = "market-study" }))["id"]!);
+        await http.ProjectAsync("Dairy plant", "market-study", "Almarai Trading");
 
     /// <summary>The id of the outline's heading with this number.</summary>
     internal static async Task<string> HeadingAsync(HttpClient http, Guid project, string number) =>

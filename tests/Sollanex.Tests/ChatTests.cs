@@ -120,8 +120,7 @@ public sealed class ChatTests
 static class Chat
 {
     public static async Task<string> ProjectAsync(HttpClient http, string? template = null) =>
-        (await (await http.PostAsJsonAsync("/api/projects", new { name = "Riyadh Park lease", templateId = template }))
-            .Content.ReadFromJsonAsync<JsonObject>())!["id"]!.ToString();
+        (await http.ProjectAsync("Riyadh Park lease", template)).ToString();
 
     /// <summary>Asks, waits for the answer to end, and gives it back.</summary>
     public static async Task<JsonNode> AnswerAsync(HttpClient http, string project, string text, string? document = null)

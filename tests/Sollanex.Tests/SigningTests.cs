@@ -161,11 +161,7 @@ public sealed class SigningTests : IAsyncLifetime
         Assert.Single(Regex.Matches(again.GetProperty("sfdt").GetString()!, "Signed by Amal Saleh"));
     }
 
-    private async Task<Guid> ProjectAsync()
-    {
-        var response = await _http.PostAsJsonAsync("/api/projects", new { name = "Cement plant study" });
-        return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetGuid();
-    }
+    private Task<Guid> ProjectAsync() => _http.ProjectAsync("Cement plant study");
 
     private async Task<string> SignerAsync(Guid project, string name, string email)
     {
