@@ -22,12 +22,9 @@ sealed class Accounts
     readonly ConcurrentDictionary<string, bool> _withdrawn = new();
     readonly ConcurrentDictionary<string, Request> _requests = new();
 
-    /// <summary>
-    /// Whether a service takes this access token: any the engine connected with, unless it was withdrawn or,
-    /// issued here, has expired.
-    /// </summary>
+    /// <summary>Whether a service takes this access token: one issued here, neither withdrawn nor expired.</summary>
     public bool Accepts(string? token) => token is not null && !_withdrawn.ContainsKey(token)
-        && !(_expires.TryGetValue(token, out var until) && until <= DateTimeOffset.UtcNow);
+        && _expires.TryGetValue(token, out var until) && until > DateTimeOffset.UtcNow;
 
     /// <summary>The engine's key for this server: `jrs_…`, or a GUID (renewal takes either).</summary>
     static bool Key(string? key) => key is not null && (key.StartsWith("jrs_", StringComparison.Ordinal) || Guid.TryParse(key, out _));

@@ -80,8 +80,7 @@ sealed partial class Mail(JsonObject data, Accounts accounts)
         }, statusCode: 401)));
         gmail.MapGet("/profile", () => Results.Json(new JsonObject
         {
-            ["emailAddress"] = _owner["address"]!.DeepClone(), ["messagesTotal"] = _mail.Count,
-            ["threadsTotal"] = _mail.Select(m => m["thread"]!.ToString()).Distinct().Count(), ["historyId"] = "1000",
+            ["emailAddress"] = _owner["address"]!.DeepClone(),
         }));
         gmail.MapGet("/messages", (string? q, int? maxResults, string? pageToken) =>
         {
@@ -100,7 +99,7 @@ sealed partial class Mail(JsonObject data, Accounts accounts)
             _mail.Where(m => m["thread"]!.ToString() == id).Reverse().ToList() is { Count: > 0 } thread
                 ? Results.Json(new JsonObject
                 {
-                    ["id"] = id, ["historyId"] = "1000",
+                    ["id"] = id,
                     ["messages"] = new JsonArray([.. thread.Select(m => (JsonNode)GmailMessage(m, format ?? "full", http.Request.Query["metadataHeaders"]))]),
                 })
                 : GmailMissing());
@@ -251,7 +250,7 @@ sealed partial class Mail(JsonObject data, Accounts accounts)
         {
             ["id"] = m["id"]!.DeepClone(), ["threadId"] = m["thread"]!.DeepClone(),
             ["labelIds"] = new JsonArray(m["from"]?["address"]?.ToString() == _owner["address"]!.ToString() ? "SENT" : "INBOX"),
-            ["snippet"] = WebUtility.HtmlEncode(Preview(m, 200)), ["historyId"] = "1000",
+            ["snippet"] = WebUtility.HtmlEncode(Preview(m, 200)),
             ["internalDate"] = Received(m).ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture),
             ["sizeEstimate"] = Encoding.UTF8.GetByteCount(m.ToJsonString()), ["payload"] = payload,
         };

@@ -6,7 +6,7 @@
 //   called (a search, then the read of what it found) may be called once more.
 // - The final answer is a message whose text is JSON fitting the request's text.format schema (plain text
 //   without one), its strings taken from the request's own input: the tool outputs, then what the user sent.
-// - With web_search offered, the answer carries a web_search_call and a url_citation to a page served here.
+// - With web_search offered, the answer carries a web_search_call and a url_citation whose link is on this server.
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -35,12 +35,6 @@ static partial class Responses
             }
             var output = new Turn(body, StandIn.Self(http)).Output();
             await StreamAsync(http, body, output);
-        });
-        // The pages a web search cites: their words are the query's.
-        app.MapGet("/pages/{slug}", (string slug) =>
-        {
-            var words = System.Net.WebUtility.HtmlEncode(slug.Replace('-', ' '));
-            return Results.Content($"<html><head><title>{words}</title></head><body><h1>{words}</h1><p>A page found for: {words}.</p></body></html>", "text/html");
         });
     }
 

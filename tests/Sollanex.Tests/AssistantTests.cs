@@ -52,7 +52,9 @@ public sealed class AssistantTests
         Assert.Equal("Written", (string)written["status"]!);
         Assert.StartsWith("I’ve written 1.2", (string)written["messages"]![0]!["text"]!);
         Assert.Contains(drafted["headingId"]!.ToString(), (await Json(http, $"/api/projects/{project}/assistant"))["written"]!.AsArray().Select(h => h!.ToString()));
-        Assert.All((await Json(http, $"/api/projects/{project}/citations")).AsArray(), c => Assert.Equal(drafted["headingId"]!.ToString(), (string)c!["headingId"]!));
+        var citations = (await Json(http, $"/api/projects/{project}/citations")).AsArray();
+        Assert.NotEmpty(citations);
+        Assert.All(citations, c => Assert.Equal(drafted["headingId"]!.ToString(), (string)c!["headingId"]!));
         using (var scope = engine.Services.CreateScope())
         {
             // The research steps ran: the past studies once, though the study has more than one product.

@@ -181,8 +181,8 @@ public sealed class SigningTests : IAsyncLifetime
     }
 
     /// <summary>
-    /// Keeps, as the editor's draft of the open version, an SFDT document with a signature field for each
-    /// signer: a text form field named <c>jural_sig_{signer}_{field}</c>.
+    /// Keeps, as the editor's draft of the open version, and then saves, an SFDT document with a signature
+    /// field for each signer: a text form field named <c>jural_sig_{signer}_{field}</c>.
     /// </summary>
     private async Task DocumentAsync(Guid project, params string[] signers)
     {
@@ -206,9 +206,10 @@ public sealed class SigningTests : IAsyncLifetime
         var sfdt = new JsonObject { ["sections"] = new JsonArray(new JsonObject { ["blocks"] = blocks }) }.ToJsonString();
 
         var version = await VersionAsync(project);
-        var kept = await _http.PutAsJsonAsync($"/api/projects/{project}/versions/{version.GetProperty("id")}/draft",
-            new { sfdt, revision = version.GetProperty("revision").GetInt32() });
-        Assert.Equal(HttpStatusCode.OK, kept.StatusCode);
+        var path = $"/api/projects/{project}/versions/{version.GetProperty("id")}";
+        var revision = version.GetProperty("revision").GetInt32();
+        Assert.Equal(HttpStatusCode.OK, (await _http.PutAsJsonAsync($"{path}/draft", new { sfdt, revision })).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await _http.PostAsJsonAsync($"{path}/save", new { sfdt, text = "Agreed and signed:", revision = revision + 1 })).StatusCode);
     }
 
     /// <summary>The project's open version, as the editor is offered it.</summary>

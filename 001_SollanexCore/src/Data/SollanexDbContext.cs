@@ -312,12 +312,12 @@ public sealed class SollanexDbContext : DbContext
 
 public static class SollanexDbContextExtensions
 {
-    /// <summary>Appends an audit row (save with SaveChangesAsync).</summary>
     /// <summary>The (Major, Minor) numbers of every version of the project.</summary>
     public static async Task<List<(int Major, int Minor)>> VersionNumbersAsync(this SollanexDbContext db, Guid projectId, CancellationToken ct) =>
         (await db.ReportVersions.Where(v => v.ProjectId == projectId).Select(v => new { v.Major, v.Minor }).ToListAsync(ct))
             .Select(v => (v.Major, v.Minor)).ToList();
 
+    /// <summary>Appends an audit row (save with SaveChangesAsync).</summary>
     public static void Audit(this SollanexDbContext db, string? actor, string action, Guid? projectId, string? detail, DateTimeOffset now) =>
         db.AuditEvents.Add(new AuditEvent
         {

@@ -575,8 +575,7 @@ public sealed partial class AssistantPhases(OpenAiResponses openAi, SaudiCities 
         await steps.FinishAsync();
         var planned = Expand(study, template.Where(s => s.Tool != "web_search" || tools.WebSearch).ToList()).ToList();
         using var atOnce = new SemaphoreSlim(StepsAtOnce);
-        // A server that failed once is not asked again: its later steps answer with the same failure. A tool
-        // that answered with an error of its own (about its arguments) was reached, so its other steps still run.
+        // A server that failed once is not asked again: its later steps answer with the same failure.
         var unreachable = new ConcurrentDictionary<string, string>(StringComparer.Ordinal);
         var running = planned.Select(async step =>
         {
@@ -589,7 +588,7 @@ public sealed partial class AssistantPhases(OpenAiResponses openAi, SaudiCities 
                     return (Output: reason, Failed: true);
                 }
                 var result = await RunStepAsync(study, tools, step.Tool, step.Input, ct);
-                if (server is not null && result.Failed && !result.Output.StartsWith("The tool reported an error"))
+                if (server is not null && result.Failed)
                 {
                     unreachable.TryAdd(server, result.Output);
                 }

@@ -111,7 +111,7 @@ public static class BriefEndpoints
             limit.MaxRequestBodySize = BriefFiles.MaxFileSize + 1;
 
         // A declared length over the cap is refused up front, so nothing is streamed to disk;
-        // chunked bodies without a length are still caught while saving.
+        // chunked bodies without a length are caught while saving (BriefStore.StoreAsync).
         if (request.ContentLength is > BriefFiles.MaxFileSize)
             throw new BriefException(new FileTooLargeException(BriefFiles.MaxFileSize).Message, false);
     }

@@ -277,6 +277,11 @@ public sealed class BriefStore(SollanexDbContext db, BriefFiles files, TemplateL
         {
             throw new BriefException(tooLarge.Message);
         }
+        // A body without a length is stopped by the server itself once it passes the limit.
+        catch (BadHttpRequestException tooLarge) when (tooLarge.StatusCode == StatusCodes.Status413PayloadTooLarge)
+        {
+            throw new BriefException(new FileTooLargeException(BriefFiles.MaxFileSize).Message);
+        }
     }
 
     private IReadOnlyList<BriefSection> Sections(Project project) =>

@@ -70,8 +70,8 @@ public sealed class SigningService(
         ?? throw new SigningRefusal(404, "That document isn't there.");
 
     /// <summary>
-    /// The study document lives in the project's open version: its draft when there is one, else
-    /// its save, as the editor is offered it (VersionEndpoints.ToDetail).
+    /// The study document lives in the project's open version; its saved document is
+    /// <see cref="ReportVersion.Sfdt"/>.
     /// </summary>
     private Task<ReportVersion> OpenAsync(Project project, CancellationToken ct) =>
         db.ReportVersions.FirstAsync(v => v.Id == project.OpenVersionId, ct);
@@ -257,9 +257,10 @@ public sealed class SigningService(
         // A signer with fields in the document stays until those fields are gone —
         // otherwise their field would be signed and never answered for.
         var open = await OpenAsync(project, ct);
-        using (WordDocument doc = WordDocuments.ToWord(open.DraftSfdt ?? open.Sfdt))
+        using (WordDocument doc = WordDocuments.ToWord(open.Sfdt))
         {
-            // This reads the open version as the editor has it: its draft, else its save.
+            // This reads the saved document, so fields added in the editor but not yet saved don't
+            // count.
             if (SignatureFields.In(doc).Any(f => f.SignerId == signerId))
                 throw new SigningRefusal(409,
                     $"{signer.Name} still has signature fields in the document. Delete them first.");
@@ -374,7 +375,7 @@ public sealed class SigningService(
     private static (byte[] Pdf, List<CloudFieldInput> Fields) Render(
         ReportVersion open, List<DocumentSigner> signers)
     {
-        using var doc = WordDocuments.ToWord(open.DraftSfdt ?? open.Sfdt);
+        using var doc = WordDocuments.ToWord(open.Sfdt);
         var markers = SignatureFields.In(doc);
         if (markers.Count == 0)
             throw new SigningRefusal(400, "Add a signature field first (Jural › Signature Field)");
@@ -712,7 +713,7 @@ public sealed class SigningService(
         }
 
         var open = await OpenAsync(project, ct);
-        using (WordDocument doc = WordDocuments.ToWord(open.DraftSfdt ?? open.Sfdt))
+        using (WordDocument doc = WordDocuments.ToWord(open.Sfdt))
         {
             // Returns how many fields actually received a signature. Fields already replaced on an
             // earlier run match no name and count zero, so a repeated apply leaves the document
@@ -720,9 +721,9 @@ public sealed class SigningService(
             int applied = SignatureFields.Apply(doc, images, TimeZoneInfo.Local);
             if (applied > 0)
             {
-                // Written back where it was read; the revision moves, so a tab still holding the
-                // unsigned document gets a conflict instead of saving over the signatures.
-                if (open.HasDraft) open.DraftSfdt = WordDocuments.ToSfdt(doc); else open.Sfdt = WordDocuments.ToSfdt(doc);
+                // The revision moves, so a tab still holding the unsigned document gets a conflict
+                // instead of saving over the signatures.
+                open.Sfdt = WordDocuments.ToSfdt(doc);
                 open.Revision++;
                 project.SearchText = DocumentSearchText.Cut(doc.GetText());
                 project.UpdatedAt = clock.GetUtcNow();
