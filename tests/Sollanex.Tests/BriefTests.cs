@@ -97,6 +97,10 @@ public sealed class BriefTests
         Assert.Equal(("Note", "Plan"), (note.Text("kind"), note.Text("title")));
         var changed = await http.Patch($"{information}/{note.Id()}", new { title = "Plan B", text = "Jeddah first" }).Json();
         Assert.Equal(("Plan B", "Jeddah first"), (changed.Text("title"), changed.Text("text")));
+        // A part left out stays as it is.
+        var retitled = await http.Patch($"{information}/{note.Id()}", new { title = "Plan C" }).Json();
+        Assert.Equal(("Plan C", "Jeddah first"), (retitled.Text("title"), retitled.Text("text")));
+        Assert.Equal("Plan C", (await http.Patch($"{information}/{note.Id()}", new { text = "Dammam first" }).Json()).Text("title"));
         // A note needs its text; a title is never blank.
         Assert.Equal(HttpStatusCode.BadRequest, await http.Patch($"{information}/{note.Id()}", new { title = "Plan", text = " " }).Status());
         Assert.Equal(HttpStatusCode.BadRequest, await http.Post(information, new { kind = "Documents", title = "", text = "" }).Status());

@@ -146,6 +146,9 @@ public sealed class ConnectorTests
 
         var outlook = await Chat.AnswerAsync(http, project, "Search my Outlook email for the disclosure letter.");
         Assert.Contains(Chat.Sources(outlook), s => s.StartsWith("Email: “Re: Share purchase agreement: disclosure letter”") && s.Contains("<https://outlook.office365.com/"));
+        // The calendar is searched by what its events say, an accented name included.
+        var calendar = await Chat.AnswerAsync(http, project, "Look in my Outlook calendar from 2026-12-01 to 2027-01-31 for meetings with Zoë.");
+        Assert.Contains("Call with Omar Khalil: Riyadh Park renewal", calendar.ToJsonString());
         var gmail = await Chat.AnswerAsync(http, project, "Search my Gmail for the hearing date.");
         Assert.Contains(Chat.Sources(gmail), s => s.StartsWith("Email: “Hearing date set: case 4471/2026”") && s.Contains("<https://mail.google.com/"));
         var clio = await Chat.AnswerAsync(http, project, "Search my Clio matters for Al Noor.");

@@ -67,7 +67,8 @@ public sealed class EngineTests
     [Fact]
     public async Task In_production_an_older_data_generation_is_cleared_and_a_database_is_backed_up_before_migrating()
     {
-        // A database of this generation with one migration still to run is copied aside first.
+        // A database of a newer generation with one migration still to run is copied aside first,
+        // and its marker is kept.
         using (var current = new Engine(("environment", "Production")))
         {
             await using (var services = new ServiceCollection()
@@ -77,10 +78,11 @@ public sealed class EngineTests
                     .GetService<IMigrator>().MigrateAsync("20261004192656_WholeHeadings");
             }
             SqliteConnection.ClearAllPools();
-            File.WriteAllText(Path.Combine(current.DataPath, "data-generation"), "2");
+            File.WriteAllText(Path.Combine(current.DataPath, "data-generation"), "3");
 
             Assert.Equal("Healthy", await current.CreateClient().GetStringAsync("/health/ready"));
             Assert.Single(Directory.GetFiles(Path.Combine(current.DataPath, "backups"), "sollanex-*.db"));
+            Assert.Equal("3", File.ReadAllText(Path.Combine(current.DataPath, "data-generation")));
         }
 
         // Without the marker the folder is of the first generation: its data goes before the start.

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 
 namespace Sollanex.Tests;
 
@@ -99,6 +100,36 @@ public sealed class TemplateTests
         Assert.Equal("Project details", outline.GetProperty("items")[1].GetProperty("children")[0].Text("title"));
         Assert.Empty((await http.GetAsync($"/api/projects/{await http.ProjectAsync("Blank")}/outline").Json()).GetProperty("items").EnumerateArray());
         Assert.Equal(HttpStatusCode.NotFound, await http.GetAsync($"/api/projects/{Guid.NewGuid()}/outline").Status());
+    }
+
+    [Fact]
+    public async Task A_front_parts_sub_headings_are_bookmarked_under_it_one_level_below_it()
+    {
+        // The built-in template, with a front part that has sub-headings.
+        var source = Path.Combine(Engine.Repository, "002_SollanexApiModules", "templates");
+        var templates = Directory.CreateTempSubdirectory("sollanex-templates-").FullName;
+        foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+        {
+            var copy = Path.Combine(templates, Path.GetRelativePath(source, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+            File.Copy(file, copy);
+        }
+        var outlineFile = Path.Combine(templates, "market-study", "outline.json");
+        var outline = JsonNode.Parse(File.ReadAllText(outlineFile))!;
+        outline["front"]!.AsArray().Add(JsonNode.Parse("""{ "title": "Abbreviations", "stage": "report", "children": [{ "title": "Terms", "step": "summary", "kind": "written" }] }"""));
+        File.WriteAllText(outlineFile, outline.ToJsonString());
+
+        using var engine = new Engine(("Templates:Path", templates));
+        var http = engine.CreateClient();
+        var sfdt = (await http.GetAsync($"/api/projects/{await http.ProjectAsync("Dates market", "market-study")}/document").Json()).GetProperty("version").Text("sfdt");
+        // Each bookmarked heading's text, with its style and bookmark.
+        var headings = JsonNode.Parse(sfdt)!["sections"]!.AsArray().SelectMany(s => s!["blocks"]!.AsArray())
+            .Select(b => (Style: b!["paragraphFormat"]?["styleName"]?.ToString(), Inlines: b["inlines"]?.AsArray() ?? []))
+            .Where(p => p.Inlines.Any(i => i!["bookmarkType"] is not null))
+            .ToDictionary(p => string.Concat(p.Inlines.Select(i => i!["text"]?.ToString())), p => (p.Style, p.Inlines[0]!["name"]!.ToString()));
+        Assert.Equal(("Heading 2", "_TzF2_1"), headings["Terms"]);
+        Assert.Equal(("Heading 1", "_Tz1"), headings["SECTION 1: PROJECT"]);
+        Directory.Delete(templates, recursive: true);
     }
 
     [Fact]

@@ -318,7 +318,7 @@ public static class SollanexDbContextExtensions
             .Select(v => (v.Major, v.Minor)).ToList();
 
     /// <summary>Appends an audit row (save with SaveChangesAsync).</summary>
-    public static void Audit(this SollanexDbContext db, string? actor, string action, Guid? projectId, string? detail, DateTimeOffset now) =>
+    public static void Audit(this SollanexDbContext db, string actor, string action, Guid? projectId, string? detail, DateTimeOffset now) =>
         db.AuditEvents.Add(new AuditEvent
         {
             Actor = actor,

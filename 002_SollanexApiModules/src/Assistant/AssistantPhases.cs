@@ -480,9 +480,9 @@ public sealed partial class AssistantPhases(OpenAiResponses openAi, SaudiCities 
     }
 
     /// <summary>The consultant's answers to each round of questions, as the assistant is shown them.</summary>
-    private static string Answers(string rounds)
+    private static string Answers(string? rounds)
     {
-        var all = JsonNode.Parse(rounds)?.AsArray() ?? [];
+        var all = JsonNode.Parse(rounds ?? "[]")?.AsArray() ?? [];
         var lines = new List<string>();
         for (var i = 0; i < all.Count; i++)
         {

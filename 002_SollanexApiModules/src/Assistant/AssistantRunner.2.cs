@@ -181,8 +181,9 @@ public sealed partial class AssistantRunner : BackgroundService
             // Part changed, so watchers of the whole pass learn which heading it is on.
             Changed(assist.Id);
             // Set after the save so the heading's changes reach the whole pass only while it is
-            // followed.
-            _followers[line.Id] = assist.Id;
+            // followed; the id is kept, since line is read again below.
+            var followed = line.Id;
+            _followers[followed] = assist.Id;
             try
             {
                 while (line != null && Working(line.Status))
@@ -204,7 +205,7 @@ public sealed partial class AssistantRunner : BackgroundService
             }
             finally
             {
-                if (line != null) _followers.TryRemove(line.Id, out _);
+                _followers.TryRemove(followed, out _);
             }
             // Re-read because the tracker was cleared; the messages are loaded with it.
             assist = await db.SectionAssists

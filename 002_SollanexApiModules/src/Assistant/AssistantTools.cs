@@ -432,8 +432,12 @@ public sealed class AssistantTools
         var asDocument = Documents.Contains(extension);
         // .eml is read as text, neither as a document nor as an image.
         if (!asDocument && !Images.Contains(extension) && !extension.Equals(".eml", StringComparison.OrdinalIgnoreCase))
+        {
+            // Unmarked too: nothing of the file went back to the model.
+            _read.Remove(file.Key);
             return ($"{file.Name} is a {extension} file, which can't be read here. Say what the brief says it is ({file.Where}), "
                 + "and ask the consultant for what it says if this subheading needs it.", IsError: true);
+        }
 
         // Refused before the file is read, so a file over what the pass can still take is never loaded.
         if (_readBytes + file.Size > MaxFileBytesPerPass)

@@ -391,7 +391,8 @@ public sealed class StudyContext {
         var order = stages.SelectMany(s =>
             s.Steps.Select((t, i) => (s, t, i + 1))).ToList();
 
-        var ids = Flatten([heading]).Select(i => i.Step).OfType<string>().ToHashSet();
+        // A heading with its own step is placed by that step alone, as WrittenIn places it.
+        var ids = (heading.Step is { } own ? [own] : Flatten([heading]).Select(i => i.Step).OfType<string>()).ToHashSet();
         // Item3 is the step's 1-based number within its own stage, not across all stages. For
         // example, the third step of the second stage gives 3.
         var at = order.FindIndex(o => ids.Contains(o.t.Id));

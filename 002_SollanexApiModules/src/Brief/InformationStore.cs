@@ -45,11 +45,11 @@ public sealed class InformationStore(SollanexDbContext db, BriefFiles files, IUs
         return View(item);
     }
 
-    /// <summary>Retitles an item and replaces its text.</summary>
+    /// <summary>Retitles an item and replaces its text; a part left out (null) stays as it is.</summary>
     public async Task<InformationView> ChangeAsync(Guid projectId, Guid informationId, string? title, string? text, CancellationToken ct)
     {
         var item = await ItemAsync(projectId, informationId, ct);
-        (item.Title, item.Text) = Check(item.Kind, title, text);
+        (item.Title, item.Text) = Check(item.Kind, title ?? item.Title, text ?? item.Text);
         await TouchAsync(item, ct);
         return View(item);
     }

@@ -228,8 +228,10 @@ public sealed class OutlookTools(ConnectorSession session, List<ChatSource> sour
                 ["attendees"] = Addresses(e?["attendees"], 20),
                 ["link"] = Str(e?["webLink"])
             });
+        // Only the fields the tool describes are searched, as the text they hold.
         if (query is not null)
-            events = events.Where(e => e.ToJsonString().Contains(query, StringComparison.OrdinalIgnoreCase));
+            events = events.Where(e => string.Join('\n', new[] { e["subject"], e["location"] }.Concat(e["attendees"]!.AsArray()).Select(Str))
+                .Contains(query, StringComparison.OrdinalIgnoreCase));
 
         var kept = events.ToList();
         // The result is marked as having more when Graph has another page or when more than 50

@@ -196,6 +196,8 @@ public sealed class SigningService(
         if (!problems.ContainsKey("email") && existing.Any(s => s.Email.Equals(email, StringComparison.OrdinalIgnoreCase)))
             problems["email"] = ["Another signer already has this email address."];
         if (problems.Count > 0) throw new SigningValidation(problems);
+        if (await IsLockedAsync(db, projectId, ct))
+            throw new SigningRefusal(409, "The document was sent for signature, so its signers can't be changed. Cancel the request first.");
 
         string id;
         // The alphabet leaves out look-alike characters such as l, o, 0 and 1. An id like "s7k2mq"

@@ -46,9 +46,9 @@ public static class StudyDocument
         for (var i = 0; i < front.Count; i++)
         {
             // Front matter is bookmarked by its index and has no section number. Each front part
-            // starts on a new page.
+            // starts on a new page, and its sub-headings are bookmarked under it ("_TzF2_1").
             Heading(body, front[i].Title, BuiltinStyle.Heading1, TemplateOutline.FrontBookmark(i)).ParagraphFormat.PageBreakBefore = true;
-            WriteBody(body, front[i], info, []);
+            WriteBody(body, front[i], info, [i + 1], TemplateOutline.FrontBookmark(i));
         }
 
         for (var i = 0; i < template.Sections.Count; i++)
@@ -59,7 +59,7 @@ public static class StudyDocument
             Heading(body, TemplateOutline.SectionHeading(i + 1, section.Title), BuiltinStyle.Heading1, TemplateOutline.Bookmark(path))
                 .ParagraphFormat.PageBreakBefore = true;
 
-            WriteBody(body, section, info, path);
+            WriteBody(body, section, info, path, TemplateOutline.Bookmark(path));
         }
 
         ApplyHouseStyles(word);
@@ -154,7 +154,7 @@ public static class StudyDocument
         if (spacing > 0) run.CharacterFormat.CharacterSpacing = spacing;
     }
 
-    private static void WriteBody(IWSection section, TemplateSection s, StudyInfo info, int[] path)
+    private static void WriteBody(IWSection section, TemplateSection s, StudyInfo info, int[] path, string bookmark)
     {
         if (s.Table is { } spec) WriteTable(section, spec, info);
 
@@ -174,13 +174,13 @@ public static class StudyDocument
         for (var i = 0; i < children.Count; i++)
         {
             // The child path extends the parent path, so [2] gives children [2,1], [2,2] and so
-            // on, and each bookmark stays unique.
+            // on, and the child's bookmark extends the parent's, so each bookmark stays unique.
             int[] child = [.. path, i + 1];
             // The path depth selects the heading level: depth 2 is Heading 2, depth 3 is Heading
             // 3, and anything deeper stays at Heading 4.
             var style = child.Length switch { 2 => BuiltinStyle.Heading2, 3 => BuiltinStyle.Heading3, _ => BuiltinStyle.Heading4 };
-            Heading(section, children[i].Title, style, TemplateOutline.Bookmark(child));
-            WriteBody(section, children[i], info, child);
+            Heading(section, children[i].Title, style, $"{bookmark}_{i + 1}");
+            WriteBody(section, children[i], info, child, $"{bookmark}_{i + 1}");
         }
     }
 

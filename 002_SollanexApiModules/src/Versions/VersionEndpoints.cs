@@ -68,7 +68,7 @@ public static class VersionEndpoints
             .ToListAsync(ct);
 
         // Newest first, and within the instant of a save, the higher number first.
-        var ordered = summaries.OrderByDescending(v => v.SavedAt).ThenByDescending(v => v.Number).ToList();
+        var ordered = summaries.OrderByDescending(v => v.SavedAt).ThenByDescending(v => Version.Parse(v.Number)).ToList();
 
         return TypedResults.Ok(ordered);
     }
@@ -139,7 +139,7 @@ public static class VersionEndpoints
         return TypedResults.Ok(new DraftResponse(version.Revision, now));
     }
 
-    static async Task<Results<Ok<VersionDetail>, NotFound>> Discard(
+    static async Task<Results<Ok<VersionDetail>, NotFound, Conflict<VersionConflict>>> Discard(
         Guid projectId,
         Guid versionId,
         SollanexDbContext db,
@@ -165,7 +165,10 @@ public static class VersionEndpoints
             // still holding the dropped draft get a conflict on its next keep or save.
             version.Revision++;
             db.Audit(user.Name, "version.changes-discarded", projectId, version.Name, now);
-            await db.SaveChangesAsync(ct);
+            if (!await TrySaveAsync(db, ct))
+            {
+                return Conflict(await ReloadAsync(db, versionId, ct));
+            }
         }
 
         return TypedResults.Ok(ToDetail(version));

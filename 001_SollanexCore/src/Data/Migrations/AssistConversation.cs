@@ -23,10 +23,11 @@ public partial class AssistConversation : Migration
         // Re-shape any already-persisted drafts: a paragraph that is still the legacy JSON
         // string is wrapped in a one-element array of objects. Already-shaped paragraphs carry
         // a JSON array at path 0, so the `json_type(...) = 'text'` guard leaves both re-runs
-        // and fresh drafts untouched.
+        // and fresh drafts untouched. The subquery's array is passed through json(), so json_set
+        // stores it as an array and not as a string.
         migrationBuilder.Sql(
             @"UPDATE section_assists SET draft = json_set(draft, '$.paragraphs',
-    (SELECT json_group_array(json_array(json_object('text', p.value, 'review', json('false')))) FROM json_each(draft, '$.paragraphs') p))
+    json((SELECT json_group_array(json_array(json_object('text', p.value, 'review', json('false')))) FROM json_each(draft, '$.paragraphs') p)))
 WHERE draft IS NOT NULL AND json_type(draft, '$.paragraphs[0]') = 'text';");
 
         migrationBuilder.AddColumn<string>(

@@ -58,8 +58,8 @@ public static class LocalDatabase
         }
 
         // The marker is written even when there was no database to delete, so a fresh install is
-        // stamped with the current generation.
-        if (generation != DataGeneration)
+        // stamped with the current generation; a newer generation's marker is left as it is.
+        if (generation < DataGeneration)
         {
             File.WriteAllText(markerFile, DataGeneration.ToString());
         }
