@@ -17,7 +17,7 @@ public sealed class Engine(params (string Key, string? Value)[] settings) : WebA
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.UseSetting("Sollanex:DataPath", DataPath);
-        builder.UseSetting("Templates:Path", Path.Combine(Repository, "002_SollanexApiModules", "templates"));
+        builder.UseSetting("Templates:Path", Path.Combine(Repository, "Sollanex.Api", "templates"));
         builder.UseSetting("Mcp:Path", Path.Combine(Repository, "stubs", "mcp"));
         foreach (var (key, value) in settings)
             builder.UseSetting(key, value);

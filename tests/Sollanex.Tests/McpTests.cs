@@ -90,7 +90,7 @@ public sealed class McpTests
     [Fact]
     public void A_template_naming_a_server_that_isnt_there_is_refused()
     {
-        using var engine = new Engine(("Mcp:Path", Path.Combine(Engine.Repository, "002_SollanexApiModules")));
+        using var engine = new Engine(("Mcp:Path", Path.Combine(Engine.Repository, "Sollanex.Api")));
         var error = Assert.Throws<InvalidDataException>(() => engine.CreateClient());
         Assert.Equal("Template market-study uses MCP servers that neither it nor the app has: trade-data.", error.Message);
     }

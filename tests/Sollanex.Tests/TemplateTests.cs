@@ -106,7 +106,7 @@ public sealed class TemplateTests
     public async Task A_front_parts_sub_headings_are_bookmarked_under_it_one_level_below_it()
     {
         // The built-in template, with a front part that has sub-headings.
-        var source = Path.Combine(Engine.Repository, "002_SollanexApiModules", "templates");
+        var source = Path.Combine(Engine.Repository, "Sollanex.Api", "templates");
         var templates = Directory.CreateTempSubdirectory("sollanex-templates-").FullName;
         foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
         {
