@@ -1,7 +1,7 @@
 namespace Sollanex.Core.Search;
 
 /// <summary>Sørensen–Dice on character trigrams over the best word-window — the "find things even if the
-/// user is not exactly sure" half of Search (O-2026051118-04) that `list`'s case-insensitive LIKE alone can't
+/// user is not exactly sure" half of Search that `list`'s case-insensitive LIKE alone can't
 /// give. Unlike LIKE's binary match this is a sorting signal, so the panel ranks by it.</summary>
 public static class NameMatch
 {

@@ -37,7 +37,7 @@ public static class Snippets
             var raw = text[tokens[i].Start..(tokens[i].Start + tokens[i].Length)];
             // The STX and ETX control characters wrap each hit so that a later display step can
             // mark it.
-            if (hits[i]) sb.Append('\u0002').Append(raw).Append('\u0003');
+            if (hits[i]) sb.Append(ProjectSearch.HighlightStart).Append(raw).Append(ProjectSearch.HighlightEnd);
             else sb.Append(raw);
         }
         // The ellipses are added after the loop, so they are never wrapped as hits.
