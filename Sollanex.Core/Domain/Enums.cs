@@ -1,5 +1,3 @@
-using System.ComponentModel.DataAnnotations.Schema;
-
 namespace Sollanex.Core.Domain;
 
 /// <summary>

@@ -17,14 +17,14 @@ public sealed class OwnTemplate
     /// so the prefix tells a template of the server's own from a provider's.</summary>
     public string TemplateId => Prefix + Id.ToString("N");
 
-    /// Null when the reference names no template of the server's own.
-    public static Guid? IdOf(string? templateId) =>
-        templateId is not null && templateId.StartsWith(Prefix, StringComparison.Ordinal)
-        && Guid.TryParseExact(templateId[Prefix.Length..], "N", out var id) ? id : null;
     /// <summary>
+    /// Null when the reference names no template of the server's own.
     /// IdOf accepts only the 32-digit "N" form that TemplateId writes. "own-" followed by a
     /// hyphenated Guid gives null.
     /// </summary>
+    public static Guid? IdOf(string? templateId) =>
+        templateId is not null && templateId.StartsWith(Prefix, StringComparison.Ordinal)
+        && Guid.TryParseExact(templateId[Prefix.Length..], "N", out var id) ? id : null;
     public required string Name { get; set; }
     public string Description { get; set; } = "";
 

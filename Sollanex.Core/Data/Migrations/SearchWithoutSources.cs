@@ -4,9 +4,9 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Sollanex.Core.Data.Migrations;
 
-// Убирает колонку sources из полнотекстового поиска: FTS5-таблица
-// пересоздаётся с колонками имени, клиента и текста, данные переносятся.
-// Откат возвращает колонку sources пустой.
+// Takes the sources column out of the full-text search: the FTS5 table is
+// rebuilt with the name, client and body columns, and its rows are carried over.
+// Rolling back brings the sources column back empty.
 public partial class SearchWithoutSources : Migration
 {
     protected override void Up(MigrationBuilder migrationBuilder)
