@@ -42,7 +42,7 @@ var connectorsKey = templatesKey is not null ? Console.In.ReadLine()?.Trim() : n
 builder.Services.AddSingleton(_ =>
     new TemplateLibrary(TemplatesSetup.From(builder.Configuration, builder.Environment, templatesKey)));
 
-// The Saudi Post district index the destination fields are answered from.
+// The bundled list of Saudi regions and cities the brief's city questions are answered from.
 // One read, held for the life of the process: it never changes once shipped.
 builder.Services.AddSingleton<SaudiCities>();
 
@@ -53,8 +53,8 @@ builder.Services.AddSingleton(
         services.GetRequiredService<TemplateLibrary>(),
         services.GetRequiredService<ILoggerFactory>()));
 
-// The online research persisted on the study, scoped to its folder. One per
-// folder: a study of several dissertations does not share a silo.
+// The stored files of the study briefs (attachments and information files), one folder per
+// project under the data path.
 builder.Services.AddSingleton(_ => BriefFiles.In(dataPath));
 builder.Services.AddScoped<BriefStore>();
 

@@ -147,7 +147,7 @@ public static class LocalDatabase
     public static async Task<int> AdoptHeadingsAsync(
         SollanexDbContext db, TemplateLibrary library)
     {
-        var n = 0;
+        var adopted = 0;
 
         // Read once: the checks below run for every subsection of every study.
         var assisted = (await db.SectionAssists.Select(a => new { a.ProjectId, a.HeadingId }).Distinct().ToListAsync())
@@ -187,7 +187,7 @@ public static class LocalDatabase
                     }
 
                     db.StudyHeadings.AddRange(StudyOutlines.AsUsual(project.Id, id, children[j], DateTimeOffset.UtcNow));
-                    n++;
+                    adopted++;
                 }
             }
         }
@@ -195,6 +195,6 @@ public static class LocalDatabase
         // All additions are saved together in a single save, and the count is how many subsections
         // were adopted.
         await db.SaveChangesAsync();
-        return n;
+        return adopted;
     }
 }

@@ -1,4 +1,3 @@
-#pragma warning disable CS1591
 using Sollanex.Api.Infrastructure;
 using Sollanex.Core.Data;
 using Sollanex.Core.Domain;
@@ -172,8 +171,8 @@ public sealed class InformationStore(SollanexDbContext db, BriefFiles files, IUs
     {
         var cleanTitle = (title ?? "").Trim();
         var cleanText = (text ?? "").Trim();
-        if (cleanTitle.Length is 0 or > MaxItems)
-            throw new BriefException($"Give it a title of at most {MaxItems} characters.");
+        if (cleanTitle.Length is 0 or > BriefStore.MaxNameLength)
+            throw new BriefException($"Give it a title of at most {BriefStore.MaxNameLength} characters.");
         if (kind == InformationKind.Note && cleanText.Length == 0)
             throw new BriefException("Write the note's text.");
         // A note allows up to 100,000 characters and a description up to 2,000.

@@ -32,9 +32,9 @@ public static class DocumentEndpoints
     private static async Task<Results<Ok<ReportWorkspace>, NotFound>> Get(
         Guid projectId, SollanexDbContext db, CancellationToken ct)
     {
+        // AsNoTracking suits this read-only path, since nothing loaded here is ever saved back.
         var project = await db.Projects.AsNoTracking()
             .FirstOrDefaultAsync(p => p.Id == projectId, ct);
-        // AsNoTracking suits this read-only path, since nothing loaded here is ever saved back.
         if (project is null) return TypedResults.NotFound();
 
         // Every version of the project is loaded so the opened one can be matched by id and,

@@ -33,22 +33,22 @@ public static class StudyFigures
     /// <summary>The standard text width between the margins on A4 (8.27in − 2 × 1in, at 72 points an inch).</summary>
     private const float ContentWidth = 451f;
 
-    private static readonly Syncfusion.Drawing.Color Maroon = Syncfusion.Drawing.Color.FromArgb(114, 23, 35);
-    private static readonly Syncfusion.Drawing.Color Ink = Syncfusion.Drawing.Color.FromArgb(28, 28, 30);
-    private static readonly Syncfusion.Drawing.Color Muted = Syncfusion.Drawing.Color.FromArgb(110, 110, 115);
-    private static readonly Syncfusion.Drawing.Color Charcoal = Syncfusion.Drawing.Color.FromArgb(75, 79, 85);
-    private static readonly Syncfusion.Drawing.Color Rule = Syncfusion.Drawing.Color.FromArgb(209, 209, 214);
-    private static readonly Syncfusion.Drawing.Color Band = Syncfusion.Drawing.Color.FromArgb(247, 247, 249);
+    private static readonly Color Maroon = Color.FromArgb(114, 23, 35);
+    private static readonly Color Ink = Color.FromArgb(28, 28, 30);
+    private static readonly Color Muted = Color.FromArgb(110, 110, 115);
+    private static readonly Color Charcoal = Color.FromArgb(75, 79, 85);
+    private static readonly Color Rule = Color.FromArgb(209, 209, 214);
+    private static readonly Color Band = Color.FromArgb(247, 247, 249);
 
     /// <summary>House series palette — maroon first, then charcoal, the neutrals and dark ink.</summary>
-    private static readonly Syncfusion.Drawing.Color[] Palette =
+    private static readonly Color[] Palette =
     [
-        Syncfusion.Drawing.Color.FromArgb(114, 23, 35),
-        Syncfusion.Drawing.Color.FromArgb(75, 79, 85),
-        Syncfusion.Drawing.Color.FromArgb(184, 107, 116),
-        Syncfusion.Drawing.Color.FromArgb(154, 157, 163),
-        Syncfusion.Drawing.Color.FromArgb(217, 179, 184),
-        Syncfusion.Drawing.Color.FromArgb(43, 45, 49),
+        Maroon,
+        Charcoal,
+        Color.FromArgb(184, 107, 116),
+        Color.FromArgb(154, 157, 163),
+        Color.FromArgb(217, 179, 184),
+        Color.FromArgb(43, 45, 49),
     ];
 
     /// <summary>A captioned table; numeric columns right-align like a schedule, the first column stays left.</summary>
@@ -75,7 +75,7 @@ public static class StudyFigures
             var cell = grid[0, c];
             cell.CellFormat.BackColor = Charcoal;
             var paragraph = cell.AddParagraph();
-            Text(paragraph, columns[c], 9.5f, Syncfusion.Drawing.Color.White, bold: true);
+            Text(paragraph, columns[c], 9.5f, Color.White, bold: true);
             paragraph.ParagraphFormat.HorizontalAlignment = numeric[c] ? HorizontalAlignment.Right : HorizontalAlignment.Left;
         }
         // Marks the header row to repeat at the top of each page when a long table breaks.
@@ -94,7 +94,7 @@ public static class StudyFigures
                 foreach (var (text, placeholder) in Placeholders.Runs(Cell(rows[r], c)))
                 {
                     var range = Text(paragraph, text, 9.5f, Ink, bold: false);
-                    if (placeholder) range.CharacterFormat.HighlightColor = Syncfusion.Drawing.Color.Yellow;
+                    if (placeholder) range.CharacterFormat.HighlightColor = Color.Yellow;
                 }
                 paragraph.ParagraphFormat.HorizontalAlignment = numeric[c] ? HorizontalAlignment.Right : HorizontalAlignment.Left;
             }
@@ -137,7 +137,7 @@ public static class StudyFigures
             number.CellFormat.VerticalAlignment = VerticalAlignment.Middle;
             var numberText = number.AddParagraph();
             numberText.ParagraphFormat.HorizontalAlignment = HorizontalAlignment.Center;
-            Text(numberText, $"Step {i + 1}", 9.5f, Syncfusion.Drawing.Color.White, bold: true);
+            Text(numberText, $"Step {i + 1}", 9.5f, Color.White, bold: true);
 
             var text = grid[i, 1];
             text.Width = 387f;
@@ -147,7 +147,7 @@ public static class StudyFigures
             foreach (var (run, placeholder) in Placeholders.Runs(items[i].Trim()))
             {
                 var range = Text(textParagraph, run, 10f, Ink, bold: false);
-                if (placeholder) range.CharacterFormat.HighlightColor = Syncfusion.Drawing.Color.Yellow;
+                if (placeholder) range.CharacterFormat.HighlightColor = Color.Yellow;
             }
         }
         section.AddParagraph();
@@ -286,7 +286,7 @@ public static class StudyFigures
             Text(paragraph, " – Source: " + source.Trim().TrimEnd('.'), 9.5f, Muted, bold: false);
     }
 
-    private static WTextRange Text(IWParagraph paragraph, string text, float size, Syncfusion.Drawing.Color color, bool bold)
+    private static WTextRange Text(IWParagraph paragraph, string text, float size, Color color, bool bold)
     {
         var range = (WTextRange)paragraph.AppendText(text);
         range.CharacterFormat.FontName = "Arial";

@@ -32,7 +32,7 @@ public static class ProjectEndpoints
         var problems = new Dictionary<string, string[]>();
         // Requests over the limits are turned away as a whole rather than trimmed, so the caller
         // learns why nothing came back.
-        if (q?.Length > 200) problems["q"] = [$"Search text can be at most {200} characters."];
+        if (q?.Length > SearchText.MaxQueryLength) problems["q"] = [$"Search text can be at most {SearchText.MaxQueryLength} characters."];
         // A missing limit is allowed and defaults to 60 below; zero or negative counts are
         // rejected, not treated as "all".
         if (limit is < 1 or > 100) problems["limit"] = ["Use a limit between 1 and 100."];
@@ -111,9 +111,9 @@ public static class ProjectEndpoints
         {
             // The month comes from the server's local clock reading of the creation instant, so
             // near a month boundary it can differ from the UTC month stored as CreatedAt.
-            var (dataset, searchText) = StudyDocument.Build(template, new StudyInfo(
+            var (builtSfdt, searchText) = StudyDocument.Build(template, new StudyInfo(
                 project.Name, project.Client, DateOnly.FromDateTime(at.LocalDateTime)));
-            sfdt = dataset;
+            sfdt = builtSfdt;
             project.SearchText = searchText;
         }
         else if (own is not null)
@@ -122,8 +122,8 @@ public static class ProjectEndpoints
             var ownText = WordDocuments.GetText(own.Sfdt);
             // The search text is capped at 200000 characters; a longer saved document is still
             // copied whole, only its searchable text is cut.
-            project.SearchText = ownText.Length > 200000
-                ? ownText[..200000]
+            project.SearchText = ownText.Length > DocumentSearchText.MaxChars
+                ? ownText[..DocumentSearchText.MaxChars]
                 : ownText;
         }
 

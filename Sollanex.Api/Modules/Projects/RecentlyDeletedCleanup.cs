@@ -10,9 +10,9 @@ namespace Sollanex.Api.Modules.Projects;
 /// </summary>
 public sealed class RecentlyDeletedCleanup(
     IServiceScopeFactory scopes,
-    Microsoft.Extensions.Configuration.IConfiguration config,
+    IConfiguration config,
     TimeProvider clock,
-    ILogger<RecentlyDeletedCleanup> log) : Microsoft.Extensions.Hosting.BackgroundService
+    ILogger<RecentlyDeletedCleanup> log) : BackgroundService
 {
     private static readonly TimeSpan Every = TimeSpan.FromHours(1);
 

@@ -1,9 +1,9 @@
 namespace Sollanex.Api.Modules.Templates;
 
-/// <summary>قالب يملكه صاحب الحساب بنفسه.</summary>
-/// <param name="Front">الواجهة: الغلاف والشكر والفهرس والمختصرات — وكلٌّ منها عنوان ومتنٌ يظهر دون ترقيم.</param>
-/// <param name="Sections">شجرة الأقسام، عنوانٌ وأبناؤه — ترقيمها وأسماؤها لصاحب الخطة.</param>
-/// <param name="Source">مرجع المستند الذي رُفع منه.</param>
+/// <summary>A template the account holder owns.</summary>
+/// <param name="Front">The front: cover, acknowledgements, contents and abbreviations, each a heading with unnumbered text.</param>
+/// <param name="Sections">The tree of sections, each heading with its children; their numbering and names are the template owner's.</param>
+/// <param name="Source">The document it was uploaded from.</param>
 public sealed record OwnTemplateDetail(
     string Id,
     string Name,

@@ -49,10 +49,10 @@ public static class StudyOutlines
                 HeadingId = $"{id}_{j + 1}",
                 ParentId = id,
                 Position = j + 1,
+                Title = deeper.Title,
                 // Under the category's own name: as a bare section title two categories sharing one, as
                 // the valuations' "Comparables" does, would not be told apart.
-                Title = deeper.Title,
-                Usual = usual.Title + " / " + deeper.Title,
+                Usual = usual.Title + TemplateSection.UsualSeparator + deeper.Title,
                 At = at,
             }).Prepend(new StudyHeading
             {

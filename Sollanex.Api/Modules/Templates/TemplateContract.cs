@@ -11,7 +11,7 @@ public sealed record TemplateRow(string Label, string? Value = null);
 /// item.</summary>
 public sealed record OutlineItem(string Id, string Number, string Title, int Level,
     string? Stage, string? Step,
-    IReadOnlyList<OutlineItem> Children, string Kind = "written", OutlineForm? Form = null,
+    IReadOnlyList<OutlineItem> Children, string Kind = TemplateSection.Written, OutlineForm? Form = null,
     bool Work = false, bool Planned = false);
 
 /// <summary>The sheet an <see cref="OutlineItem.Form"/> names.

@@ -2,8 +2,8 @@ namespace Sollanex.Api.Modules.Templates;
 
 using System.ComponentModel.DataAnnotations;
 
-/// <param name="Sfdt">المستند محوَّلاً إلى SFDT — يُحوَّل في المتصفح حيث المحرر، فيحفظ الشكل كما هو دون تعديل.</param>
-/// <param name="KeepText">إبقاء المتن كما كان — وإلا قُصَّ المستند إلى عناوينه وحدها.</param>
+/// <param name="Sfdt">The document converted to SFDT, in the browser where the editor is, so its look is kept unchanged.</param>
+/// <param name="KeepText">Keep the text as it was; otherwise the document is cut to its headings alone.</param>
 public sealed record TemplateFromDocumentRequest(
     [property: Required, StringLength(200, MinimumLength = 1)]
     string Name,

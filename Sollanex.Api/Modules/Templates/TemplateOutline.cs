@@ -5,8 +5,6 @@ namespace Sollanex.Api.Modules.Templates;
 
 public static partial class TemplateOutline {
 
-    const string Sep = " / ";
-
     // The outline of a study: the front headings, then the numbered sections, with the study's own headings under the subsections planned from usual ones.
     public static StudyOutline Build(StudyTemplate template, IReadOnlyCollection<StudyHeading>? own = null) {
         var items = new List<OutlineItem>();
@@ -17,9 +15,9 @@ public static partial class TemplateOutline {
         for (var i = 0; i < template.Sections.Count; i++) items.Add(Item(template, template.Sections[i], [i + 1], null, null, owned));
         // The sources heading is found by title among the front headings only, and only the first
         // match is used. It is null when Sources is unset or names no front heading.
-        var formatting = front.Select((f, i) => (f, i)).Where(x => x.f.Title == template.Sources)
+        var sourcesId = front.Select((f, i) => (f, i)).Where(x => x.f.Title == template.Sources)
             .Select(x => FrontBookmark(x.i)).FirstOrDefault();
-        return new(template.Stages, items, formatting);
+        return new(template.Stages, items, sourcesId);
     }
 
     // Numbered level one: "SECTION 3: RESEARCH", in the document and everywhere it is counted.
@@ -89,11 +87,11 @@ public static partial class TemplateOutline {
             // gives instructions; a grouping own heading without instructions is left to its
             // children.
             return new OutlineItem(heading.HeadingId, string.Join('.', number), heading.Title, number.Length, stage, headingStep,
-                below, "written", null, Work: below.Count == 0 || custom?.Instructions is not null, Planned: false);
+                below, TemplateSection.Written, null, Work: below.Count == 0 || custom?.Instructions is not null, Planned: false);
         }).ToList();
 
     // The usual sub-headings under a subsection, in their order, each followed by its own usual sub-headings, named "parent / child".
-    public static IEnumerable<(string Title, TemplateSection Section, bool Deeper)> Usual(TemplateSection subsection) => (subsection.Usual ?? []).SelectMany(usual => new[] { (usual.Title, usual, false) }.Concat((usual.Usual ?? []).Select(deeper => (usual.Title + " / " + deeper.Title, deeper, true))));
+    public static IEnumerable<(string Title, TemplateSection Section, bool Deeper)> Usual(TemplateSection subsection) => (subsection.Usual ?? []).SelectMany(usual => new[] { (usual.Title, usual, false) }.Concat((usual.Usual ?? []).Select(deeper => (usual.Title + TemplateSection.UsualSeparator + deeper.Title, deeper, true))));
 
     // The subsection a study's heading was planned under, when its id says so ("_Tz3_2_1" lies under 3.2) and the template names it.
     static TemplateSection? SubsectionOf(StudyTemplate template, string bookmark) {
@@ -118,7 +116,7 @@ public static partial class TemplateOutline {
                 Step = usual.Step ?? subsection.Step,
                 Instructions = heading.Brief is null ? usual.Instructions : (usual.Instructions + "\nIn this study: " + heading.Brief).Trim(),
             };
-        return new(heading.Title, null, null, null, null, subsection.Step, null, "written", heading.Brief,
+        return new(heading.Title, null, null, null, null, subsection.Step, null, TemplateSection.Written, heading.Brief,
             subsection.Mcp, subsection.Tools, Ask: subsection.Ask, Words: subsection.Words);
     }
 
@@ -141,7 +139,7 @@ public static partial class TemplateOutline {
             if (item.Id == id) return item.Children.Count == 0 ? item : null;
             // Any card below the top level yields the direct child that is it or contains it, so a
             // deep id resolves to its level-two ancestor.
-            var sub = item.Children.FirstOrDefault(sub => sub.Id == id || Flatten(sub.Children).Any(d => d.Id == id));
+            var sub = item.Children.FirstOrDefault(child => child.Id == id || Flatten(child.Children).Any(d => d.Id == id));
             if (sub is not null) return sub;
         }
         return null;
@@ -207,7 +205,7 @@ public static partial class TemplateOutline {
         // under it or it has instructions.
         foreach (var (section, work) in Flatten(Build(template).Items).Select(item => (SectionAt(template, item.Id)!, item.Work)).Concat(usual.Select(u => (u, u.Usual is null or { Count: 0 } || u.Instructions is not null)))) {
             if (section.Research is null) continue;
-            if (!work && section.Research is not null) { yield return $"“{section.Title}” has research steps, but no text of its own: say what its own text is with instructions, or put the research on the headings under it"; continue; }
+            if (!work) { yield return $"“{section.Title}” has research steps, but no text of its own: say what its own text is with instructions, or put the research on the headings under it"; continue; }
             foreach (var step in section.Research.Steps ?? []) {
                 var where = $"“{section.Title}”, step “{step.Title}”";
                 // Placeholders are collected from every string input value and from the step's
@@ -216,7 +214,7 @@ public static partial class TemplateOutline {
                     if (!Placeholders.Contains(placeholder)) yield return $"{where} uses {{{placeholder}}}, which isn't a study detail";
                 }
                 if (step.Tool == "read_section") {
-                    if (step.Input?.GetValueOrDefault("heading") is not { ValueKind: JsonValueKind.String } o || !headings.Contains(o.GetString()!))
+                    if (step.Input?.GetValueOrDefault("heading") is not { ValueKind: JsonValueKind.String } heading || !headings.Contains(heading.GetString()!))
                         yield return $"{where} reads a heading that isn't in the template";
                     continue;
                 }
@@ -239,7 +237,7 @@ public static partial class TemplateOutline {
         foreach (var section in template.Sections) {
             // Usual sub-headings and plans belong one level down, on subsections, not on main
             // sections.
-            if ((section.Usual is { Count: > 0 } || section.Plan is not null))
+            if (section.Usual is { Count: > 0 } || section.Plan is not null)
                 yield return $"“{section.Title}” is a main section: usual sub-headings and their plan go on its subsections";
             foreach (var sub in section.Children ?? []) {
                 if (sub.Children is { Count: > 0 }) yield return $"“{sub.Title}” has headings under it: below a subsection a study has its own, so list the usual ones under “usual”";
@@ -268,8 +266,8 @@ public static partial class TemplateOutline {
     // Problems with the headings' kinds, lengths and tools.
     public static IEnumerable<string> KindProblems(StudyTemplate template) {
         foreach (var heading in (template.Front ?? []).Concat(template.Sections).SelectMany(s => Filled(s, null)).Select(f => f.Heading)) {
-            if (heading.Kind is not ("written" or "form" or "compiled")) yield return $"“{heading.Title}” has the unknown kind “{heading.Kind}”";
-            else if (heading.Kind == "form" && OutlineForm.Of(heading.Table) is null) yield return $"“{heading.Title}” is a form without a table to fill";
+            if (heading.Kind is not (TemplateSection.Written or TemplateSection.Form or TemplateSection.Compiled)) yield return $"“{heading.Title}” has the unknown kind “{heading.Kind}”";
+            else if (heading.Kind == TemplateSection.Form && OutlineForm.Of(heading.Table) is null) yield return $"“{heading.Title}” is a form without a table to fill";
             if (heading.Words is { } w && w <= 0) yield return $"“{heading.Title}” has a length of {heading.Words} words";
             foreach (var t in (heading.Tools ?? []).Where(t => !TemplateSection.BuiltInTools.Contains(t))) yield return $"“{heading.Title}” is given “{t}”, which isn't one of the engine's tools ({string.Join(", ", TemplateSection.BuiltInTools)})";
         }
@@ -281,13 +279,13 @@ public static partial class TemplateOutline {
         var assistant = template.Assistant;
         if (assistant is null) {
             // No folder is only right for a template writing its headings itself: one with research or an instruction on a heading needs the assistant, and one wanting anything else needs one to say it.
-            if (headings.Any(h => h.Research is not null || h.Instructions is not null || h.Kind != "written"))
+            if (headings.Any(h => h.Research is not null || h.Instructions is not null || h.Kind != TemplateSection.Written))
                 yield return $"its headings are written by the assistant, but it has no assistant folder saying how";
             yield break;
         }
         // Written headings need no kind prompt, but every other kind in use does; the shape
         // prompts are all required, whatever kinds are used.
-        foreach (var kind in headings.Select(h => h.Kind).Where(k => k != "written").Distinct().Where(k => !assistant.Kinds.ContainsKey(k)))
+        foreach (var kind in headings.Select(h => h.Kind).Where(k => k != TemplateSection.Written).Distinct().Where(k => !assistant.Kinds.ContainsKey(k)))
             yield return $"its assistant has no kinds/{kind}.md, which its {kind} headings need";
         foreach (var shape in TemplateAssistant.ShapeNames.Where(s => !assistant.Shapes.ContainsKey(s)))
             yield return $"its assistant has no shapes/{shape}.md";
@@ -307,7 +305,7 @@ public static partial class TemplateOutline {
             foreach (var question in section.Questions) {
                 if (!IdPattern().IsMatch(question.Id)) yield return $"brief question id “{question.Id}” must be lower-case words joined by hyphens";
                 if (!questions.Add(question.Id)) yield return $"two questions in “{section.Title}” share the id “{question.Id}”";
-                if (question.Kind is not ("text" or "cities")) yield return $"brief question “{question.Id}” has the unknown kind “{question.Kind}”";
+                if (question.Kind is not (BriefQuestion.Text or BriefQuestion.Cities)) yield return $"brief question “{question.Id}” has the unknown kind “{question.Kind}”";
             }
         }
     }
@@ -339,8 +337,8 @@ public static partial class TemplateOutline {
         if (usual.Children is { Count: > 0 }) yield return $"“{usual.Title}” is a usual sub-heading with headings under it: list them under “usual”";
         // The " / " separator is how Usual joins parent and child titles, so a title containing it
         // could not be told apart from a nested name.
-        if (usual.Title.Contains(Sep, StringComparison.Ordinal)) yield return $"“{usual.Title}” has “{Sep.Trim()}” in its title, which parts the names of usual sub-headings";
-        if (usual.Kind != "written" || usual.Table is not null || usual.Items is not null) yield return $"“{usual.Title}” is a usual sub-heading: it is written text, without a table, a list or a kind of its own";
+        if (usual.Title.Contains(TemplateSection.UsualSeparator, StringComparison.Ordinal)) yield return $"“{usual.Title}” has “{TemplateSection.UsualSeparator.Trim()}” in its title, which parts the names of usual sub-headings";
+        if (usual.Kind != TemplateSection.Written || usual.Table is not null || usual.Items is not null) yield return $"“{usual.Title}” is a usual sub-heading: it is written text, without a table, a list or a kind of its own";
         if (usual.Plan is not null || usual.Stage is not null) yield return $"“{usual.Title}” is a usual sub-heading: it has no plan or stage of its own";
         if (usual.Instructions is null) yield return $"“{usual.Title}” is a usual sub-heading that doesn't say how it is written: give it instructions";
     }

@@ -390,7 +390,7 @@ public static class VersionEndpoints
 
         try
         {
-            return Documents.WordDocuments.GetText(sfdt);
+            return WordDocuments.GetText(sfdt);
         }
         catch (Exception)
         {

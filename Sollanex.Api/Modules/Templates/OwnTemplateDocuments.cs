@@ -8,19 +8,19 @@ using Syncfusion.DocIO.DLS;
 
 using Sollanex.Api.Modules.Documents;
 
-/// <summary>نقطة من الفهرس: العنوان وما تحته — وتبقى الأسماء والترقيم في الخطة لصاحبها.</summary>
+/// <summary>One entry of the outline: a heading and the headings under it. Their names and numbering stay the template owner's.</summary>
 public sealed record OwnHeading(string Title, IReadOnlyList<OwnHeading>? Children = null);
 
 /// <summary>
-/// قالب يرفعه صاحب الحساب بنفسه — لا القالب الجاهز ولا المَسوَّدة.<br/>
-/// ويحفظ المستند كما هو في الفئتين اللتين تصلُحان صندوقاً للملف: الحقيبة (sfdt) والفهرس (قائمةٌ عادية) —
-/// فالخطة تبقى شجرةً وحسب، وتِيك الصديق يُولَّد لها من الفهرس.
+/// A template the account holder uploads: not a built-in template, and not a draft.<br/>
+/// The document is kept as it is, as SFDT, together with its outline (a plain list of headings),
+/// so the template's plan stays a tree and is built from the outline.
 /// </summary>
 public static partial class OwnTemplateDocuments
 {
     public static readonly string[] Extensions = [".docx", ".doc", ".dotx", ".dot", ".docm", ".rtf", ".odt"];
 
-    /// <summary>المستند كما تفتحه الحقيبة — أيّ شكلٍ كان، أو لا شيء.</summary>
+    /// <summary>The document as Word opens it, whatever its format, or null.</summary>
     public static WordDocument? Read(Stream file)
     {
         // Any read failure, whatever the format or corruption, yields null rather than an
@@ -29,8 +29,9 @@ public static partial class OwnTemplateDocuments
     }
 
     /// <summary>
-    /// حقيبة تحويل التوقع، والفهرس من المستند نفسه — وبغير هذا لا يكون قالباً ولا يرفعه أحد.<br/>
-    /// والمستند يُقَصُّ إلى عناوينه وحدها إن لم يُطلب إبقاء المتن: فتحويل مستندٍ عشرين ميجا لا يصلح للحفظ، والعنوان وحده يفي.
+    /// The document as SFDT, and its outline read from the document itself: without both it is no template.<br/>
+    /// Unless the text is to be kept, the document is first cut to its headings alone: a twenty-megabyte
+    /// document is no use to store, and the headings are enough.
     /// </summary>
     public static (string Sfdt, List<OwnHeading> Outline) Make(WordDocument word, bool keepText)
     {
@@ -135,7 +136,7 @@ public static partial class OwnTemplateDocuments
         }
     }
 
-    /// <summary>مستوى العنوان: بأسلوبه، ثم بمخطَّطه العام — ويُسقَط الأول لأن صفحة الغلاف عنوانٌ أيضاً.</summary>
+    /// <summary>The heading level: from its style, then from its outline level. Title and Subtitle count as none, since a cover page is a heading too.</summary>
     private static int? Level(WParagraph paragraph)
     {
         // Title and Subtitle count as no level even when their style carries an outline level, so
