@@ -111,7 +111,7 @@ public sealed class ClioTools(ConnectorSession session, List<ChatSource> sources
         // display numbers and ids stay whole.
         var matters = Data(page).Select(m =>
         {
-            var result = ConnectorTools.CutStrings(m, 500).AsObject();
+            var result = CutStrings(m, 500).AsObject();
             // A matter without a numeric id gets no link and isn't remembered; it is still
             // returned, so the model sees everything Clio sent.
             if (Long(m?["id"]) is { } id) { Remember(id, m); result["link"] = MatterLink(id); }
@@ -135,13 +135,13 @@ public sealed class ClioTools(ConnectorSession session, List<ChatSource> sources
         Remember(id, doc);
         // A single matter gets 4,000 characters per string, against 500 in a search, because the
         // description and custom fields are what was asked for.
-        var matter = ConnectorTools.CutStrings(doc, 4000).AsObject();
+        var matter = CutStrings(doc, 4000).AsObject();
         matter["link"] = MatterLink(id);
         // An empty or missing description leaves the citation as the bare number, for example
         // "Clio matter 00123" instead of "Clio matter 00123: ".
         var summary = Str(doc["description"]) is { Length: > 0 } description ? ": " + description : "";
         Cite("Clio matter " + _matters[id] + summary, MatterLink(id));
-        return matter.ToJsonString(ConnectorTools.Options);
+        return matter.ToJsonString(Options);
     }
     /// <summary>What a matter has on it: its notes, tasks or communications, or its documents,
     ///          seen from the matter. One page of each: the newest first. The link goes to the
@@ -162,16 +162,16 @@ public sealed class ClioTools(ConnectorSession session, List<ChatSource> sources
         var page = await Session.GetJsonAsync($"{Api}/{kind}.json?{query}&fields={Fields(fields)}&limit={limit}", what, ct);
         // Every item's strings are cut to 2,000 characters, so one long note or mail can't use up
         // the budget for the rest of the page.
-        return Results(Data(page).Select(item => ConnectorTools.CutStrings(item, 2000)), More(page), 23_800);
+        return Results(Data(page).Select(item => CutStrings(item, 2000)), More(page), 23_800);
     }
     /// <summary>Entries between two dates: hearings, deadlines, meetings on the lawyer's calendar,
     ///          for one matter or all.</summary>
     private async Task<string> CalendarAsync(JsonObject args, CancellationToken ct)
     {
-        var start = ConnectorTools.When(args, "start", false) ?? throw new ArgumentException("Give start, a date (YYYY-MM-DD).");
+        var start = When(args, "start", false) ?? throw new ArgumentException("Give start, a date (YYYY-MM-DD).");
         // End is read with its flag set, which the tool's description calls the whole day
         // included, so a start and end on the same date still form a range.
-        var end = ConnectorTools.When(args, "end", true) ?? throw new ArgumentException("Give end, a date (YYYY-MM-DD).");
+        var end = When(args, "end", true) ?? throw new ArgumentException("Give end, a date (YYYY-MM-DD).");
         // After end has been widened, an equal start and end can only come from two identical
         // times, and these are refused.
         if (end <= start) throw new ArgumentException("end must be after start.");
@@ -179,8 +179,8 @@ public sealed class ClioTools(ConnectorSession session, List<ChatSource> sources
         if (end - start > TimeSpan.FromDays(366)) throw new ArgumentException("Ask for a year at most at a time.");
         // A matter_id given as JSON null is not a JsonValue and means every matter; any other
         // value must be a valid id.
-        var matter = args["matter_id"] is JsonValue ? ConnectorTools.Id(args, "matter_id") : (long?)null;
-        var range = $"from={Uri.EscapeDataString(ConnectorTools.Iso(start))}&to={Uri.EscapeDataString(ConnectorTools.Iso(end))}"
+        var matter = args["matter_id"] is JsonValue ? Id(args, "matter_id") : (long?)null;
+        var range = $"from={Uri.EscapeDataString(Iso(start))}&to={Uri.EscapeDataString(Iso(end))}"
             + (matter is { } id ? $"&matter_id={id}" : "");
         return await ListAsync("calendar_entries", range, "id,summary,description,start_at,end_at,all_day,location,matter{id,display_number}", Limit, "calendar entries", ct);
     }
@@ -216,9 +216,9 @@ public sealed class ClioTools(ConnectorSession session, List<ChatSource> sources
             ["id"] = id,
             ["name"] = name,
             ["matter"] = matter,
-            ["text"] = text.Length == 0 ? "(The document has no text.)" : ConnectorTools.Cut(text, MaxDocumentChars),
+            ["text"] = text.Length == 0 ? "(The document has no text.)" : Cut(text, MaxDocumentChars),
         };
-        return page.ToJsonString(ConnectorTools.Options);
+        return page.ToJsonString(Options);
     }
 
     /// <summary>Remembers a matter's number for the next page of results.</summary>

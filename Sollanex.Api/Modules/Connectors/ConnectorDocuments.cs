@@ -1,3 +1,11 @@
+using System.Collections.Concurrent;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Microsoft.EntityFrameworkCore;
+using Sollanex.Core.Data;
+using Sollanex.Core.Domain;
+
 namespace Sollanex.Api.Modules.Connectors;
 
 /// <summary>
@@ -27,8 +35,8 @@ public static class ConnectorDocuments
             return Kind(name, contentType) switch
             {
                 "word" => WordText(file),
-                "pdf" => Pdf(file),
-                "text" => System.Text.Encoding.UTF8.GetString(file).Trim(),
+                "pdf" => PdfText(file),
+                "text" => Encoding.UTF8.GetString(file).Trim(),
                 _ => null,
             };
         }
@@ -57,10 +65,10 @@ public static class ConnectorDocuments
         return document.GetText().Trim();
     }
 
-    private static string Pdf(byte[] file)
+    private static string PdfText(byte[] file)
     {
         using var pdf = new Syncfusion.Pdf.Parsing.PdfLoadedDocument(file);
-        var builder = new System.Text.StringBuilder();
+        var builder = new StringBuilder();
         // Pages are joined one per line, in page order.
         foreach (Syncfusion.Pdf.PdfPageBase page in pdf.Pages) builder.AppendLine(page.ExtractText(true));
         return builder.ToString().Trim();
@@ -76,9 +84,9 @@ public sealed class ConnectorReadException(string message) : Exception(message);
 /// Reading from an external service on the lawyer's behalf, renewing the access when it has
 /// expired and marking the connection for reconnecting when it cannot be renewed.
 /// </summary>
-public sealed class ConnectorSession(Core.Domain.Connection connection, ConnectorService service, Core.Data.SollanexDbContext db, ConnectorSecrets secrets, IConnectorApi api, IConnectorRenewal renewal, TimeProvider clock)
+public sealed class ConnectorSession(Connection connection, ConnectorService service, SollanexDbContext db, ConnectorSecrets secrets, IConnectorApi api, IConnectorRenewal renewal, TimeProvider clock)
 {
-    private static readonly System.Text.Json.JsonSerializerOptions Json = new(System.Text.Json.JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     /// <summary>
     /// Access is renewed when it has two minutes or less left, so a token expiring at 10:02 is
     /// renewed from 10:00 on.
@@ -89,7 +97,7 @@ public sealed class ConnectorSession(Core.Domain.Connection connection, Connecto
     /// One gate per service. Sessions talking to the same service at once must not spend each
     /// other's refresh token, because the first would win and the second would lose.
     /// </summary>
-    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, SemaphoreSlim> Renewing = new();
+    private static readonly ConcurrentDictionary<string, SemaphoreSlim> Renewing = new();
 
     public string Name => service.Name;
     public string Host => connection.Host;
@@ -99,7 +107,7 @@ public sealed class ConnectorSession(Core.Domain.Connection connection, Connecto
 
     /// <summary>A GET against the service, renewing the access first if it is dead.</summary>
     public async Task<ConnectorReply> GetAsync(string url, string what, CancellationToken ct,
-        IReadOnlyDictionary<string, string>? headers = null, long maxBytes = 4L * 1024 * 1024)
+        IReadOnlyDictionary<string, string>? headers = null, long maxBytes = ConnectorGet.DefaultMaxBytes)
     {
         var access = Open() ?? throw await Lapsed();
         // Access with no refresh token is used as it stands even when near expiry; only an actual
@@ -126,14 +134,14 @@ public sealed class ConnectorSession(Core.Domain.Connection connection, Connecto
     /// A GET that ought to answer with JSON. A body that does not parse is its own error rather
     /// than being thrown at the model.
     /// </summary>
-    public async Task<System.Text.Json.Nodes.JsonNode> GetJsonAsync(string url, string what, CancellationToken ct,
+    public async Task<JsonNode> GetJsonAsync(string url, string what, CancellationToken ct,
         IReadOnlyDictionary<string, string>? headers = null)
     {
         var reply = await GetAsync(url, what, ct, headers);
         // An answer that was cut short would be read as a wrong answer, so the ask is for less at a time.
         if (reply.Truncated) throw new ConnectorReadException(Name + "’s answer about " + what + " was too large to read. Ask for less at a time.");
-        try { return System.Text.Json.Nodes.JsonNode.Parse(reply.Body) ?? throw new System.Text.Json.JsonException("empty"); }
-        catch (System.Text.Json.JsonException) { throw new ConnectorReadException(Name + " sent an answer about " + what + " that couldn’t be read."); }
+        try { return JsonNode.Parse(reply.Body) ?? throw new JsonException("empty"); }
+        catch (JsonException) { throw new ConnectorReadException(Name + " sent an answer about " + what + " that couldn’t be read."); }
     }
 
     /// <summary>
@@ -151,7 +159,7 @@ public sealed class ConnectorSession(Core.Domain.Connection connection, Connecto
     {
         var json = secrets.Unprotect(connection.Secret);
         // Null when the secret cannot be unprotected, which callers treat as a lapsed connection.
-        return json is null ? null : System.Text.Json.JsonSerializer.Deserialize<ConnectorAccess>(json, Json);
+        return json is null ? null : JsonSerializer.Deserialize<ConnectorAccess>(json, Json);
     }
 
     private bool Expiring(ConnectorAccess access) => access.ExpiresAt is { } at && at - Margin <= clock.GetUtcNow();
@@ -173,8 +181,8 @@ public sealed class ConnectorSession(Core.Domain.Connection connection, Connecto
             var entry = db.Entry(connection);
             // Reloaded under the gate so the check below sees a token another session saved while
             // this one waited; a row deleted meanwhile leaves the entry detached.
-            if (entry.State != Microsoft.EntityFrameworkCore.EntityState.Detached) await entry.ReloadAsync(ct);
-            if (entry.State == Microsoft.EntityFrameworkCore.EntityState.Detached)
+            if (entry.State != EntityState.Detached) await entry.ReloadAsync(ct);
+            if (entry.State == EntityState.Detached)
                 throw new ConnectorReadException(Name + " was disconnected on the Connectors screen, so it can’t be read.");
 
             var current = Open();
@@ -198,7 +206,7 @@ public sealed class ConnectorSession(Core.Domain.Connection connection, Connecto
             var access = new ConnectorAccess(renewed.AccessToken, renewed.RefreshToken ?? refreshToken,
                 renewed.ExpiresIn is > 0 ? now.AddSeconds(renewed.ExpiresIn.Value) : null);
 
-            connection.Secret = secrets.Protect(System.Text.Json.JsonSerializer.Serialize(access, Json));
+            connection.Secret = secrets.Protect(JsonSerializer.Serialize(access, Json));
             connection.NeedsReconnect = false;
             connection.UpdatedAt = now;
             // Not cancellable, so a rotated refresh token already spent on the server is always
@@ -220,7 +228,7 @@ public sealed class ConnectorSession(Core.Domain.Connection connection, Connecto
         try
         {
             // Written once, and only while the connection is still tracked.
-            if (!connection.NeedsReconnect && db.Entry(connection).State != Microsoft.EntityFrameworkCore.EntityState.Detached)
+            if (!connection.NeedsReconnect && db.Entry(connection).State != EntityState.Detached)
             {
                 connection.NeedsReconnect = true;
                 connection.UpdatedAt = clock.GetUtcNow();
@@ -239,12 +247,12 @@ public sealed class ConnectorSession(Core.Domain.Connection connection, Connecto
         string? reason = null;
         try
         {
-            var node = System.Text.Json.Nodes.JsonNode.Parse(reply.Body);
-            var error = node?["error"] as System.Text.Json.Nodes.JsonObject;
+            var node = JsonNode.Parse(reply.Body);
+            var error = node?["error"] as JsonObject;
             var message = error is null ? node?["message"] : error["message"];
-            reason = message is System.Text.Json.Nodes.JsonValue value && value.TryGetValue<string>(out var text) ? text : null;
+            reason = message is JsonValue value && value.TryGetValue<string>(out var text) ? text : null;
         }
-        catch (System.Text.Json.JsonException) { }
+        catch (JsonException) { }
         // The service's reason is kept to 200 characters plus an ellipsis so a long body can't
         // flood the message.
         if (reason is not null && reason.Length > 200) reason = reason[..200] + "…";

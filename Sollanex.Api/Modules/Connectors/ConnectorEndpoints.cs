@@ -1,7 +1,7 @@
+using System.Text.Json;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.EntityFrameworkCore;
 using Sollanex.Api.Infrastructure;
-using Sollanex.Api.Modules.Connectors;
 using Sollanex.Core.Data;
 using Sollanex.Core.Domain;
 
@@ -18,8 +18,8 @@ public static class ConnectorEndpoints
     /// Web defaults give camelCase names, so the stored sign-in reads the same shape the API
     /// speaks.
     /// </summary>
-    private static readonly System.Text.Json.JsonSerializerOptions Json =
-        new(System.Text.Json.JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions Json =
+        new(JsonSerializerDefaults.Web);
 
     public static IEndpointRouteBuilder MapConnectorEndpoints(this IEndpointRouteBuilder app)
     {
@@ -93,7 +93,7 @@ public static class ConnectorEndpoints
         // The account is cut to 300 characters, and the audit records the cut form.
         connection.Account = account.Length > 300 ? account[..300] : account;
         connection.Host = host;
-        connection.Secret = secrets.Protect(System.Text.Json.JsonSerializer.Serialize(access, Json));
+        connection.Secret = secrets.Protect(JsonSerializer.Serialize(access, Json));
         connection.Enabled = true;
         // Connecting again is the reconnect a lapsed sign-in asks for.
         connection.NeedsReconnect = false;

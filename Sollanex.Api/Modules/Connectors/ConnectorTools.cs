@@ -208,7 +208,7 @@ public abstract partial class ConnectorTools : IChatToolSet
         var kept = new JsonArray();
         // Measured in characters of each item's compact JSON, not bytes; the array's commas and
         // the wrapper are not counted, which is what the 200 held back from MaxOutputChars is for.
-        int bytes = 0, left = 0;
+        int chars = 0, left = 0;
         foreach (var item in items)
         {
             // A null item serializes as "null", four characters.
@@ -216,8 +216,8 @@ public abstract partial class ConnectorTools : IChatToolSet
             // Once one item does not fit, every later one is only counted, even a smaller one, so
             // the kept results stay a prefix in the server's order and "left" is exactly what
             // follows them.
-            if (left > 0 || bytes + size > maxChars) left++;
-            else { kept.Add(item?.DeepClone()); bytes += size; }
+            if (left > 0 || chars + size > maxChars) left++;
+            else { kept.Add(item?.DeepClone()); chars += size; }
         }
 
         var result = new JsonObject { ["count"] = kept.Count, ["results"] = kept };

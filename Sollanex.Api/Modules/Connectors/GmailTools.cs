@@ -90,9 +90,9 @@ public sealed partial class GmailTools(
             $"{Api}/messages?maxResults={top}{(query.Length > 0 ? "&q=" + Uri.EscapeDataString(query) : "")}", "email", ct);
         // Take(top) bounds the per-email reads by top even if the list returns more ids than
         // maxResults asked for.
-        var ids = ((list["messages"] as JsonArray ?? []).OfType<JsonNode>().Select(m => Str(m?["id"]))
+        var ids = (list["messages"] as JsonArray ?? []).OfType<JsonNode>().Select(m => Str(m?["id"]))
                   .OfType<string>()
-                  .Take(top)).ToList();
+                  .Take(top).ToList();
         using var gate = new SemaphoreSlim(AtOnce);
         // Task.WhenAll keeps the input order, so zipping ids with read below pairs each id with
         // its own response even though the reads finish in any order.
@@ -255,13 +255,13 @@ public sealed partial class GmailTools(
         catch (FormatException) { return from; }
     }
 
-    /// <summary>When an email was received, from GMAIL's own millisecond counter on the message itself.</summary>
+    /// <summary>When an email was received, from Gmail's own millisecond counter on the message itself.</summary>
     private static DateTimeOffset? Received(JsonNode m)
         => long.TryParse(Str(m["internalDate"]), NumberStyles.None, CultureInfo.InvariantCulture, out var internalDate)
             ? DateTimeOffset.FromUnixTimeMilliseconds(internalDate)
             : null;
 
-    /// <summary>When an email was received: GMAIL's own epoch on the message, the DATE header only when it's missing.</summary>
+    /// <summary>When an email was received: Gmail's own epoch on the message, the Date header only when it's missing.</summary>
     private static string? Date(JsonNode m)
         => Received(m) is { } at ? Iso(at) : Header(m, "Date");
 
@@ -327,7 +327,7 @@ public sealed partial class GmailTools(
         {
             // Trailing '=' is removed before decoding, so both padded and unpadded data decode the
             // same way.
-            var bytes = Base64Url.DecodeFromChars((data.Trim().TrimEnd('=')).AsSpan());
+            var bytes = Base64Url.DecodeFromChars(data.Trim().TrimEnd('=').AsSpan());
             var encoding = Encoding.UTF8;
             if (charset is { Length: > 0 })
                 try { encoding = Encoding.GetEncoding(charset); } catch (ArgumentException) { }

@@ -6,8 +6,9 @@ namespace Sollanex.Api.Modules.Connectors;
 public interface IConnectorRenewal
 {
     /// <summary>
-    /// A fresh access token for the service, or `null` when the renewal was refused.
+    /// A fresh access token for the service. A refusal throws <see cref="ConnectorRenewalException"/>;
+    /// its Reconnect says whether the connection itself is gone.
     /// </summary>
-    Task<RenewedAccess?> RenewAsync(
+    Task<RenewedAccess> RenewAsync(
         ConnectorService service, string host, string refreshToken, CancellationToken ct);
 }

@@ -56,12 +56,12 @@ public sealed partial class McpServers : IAsyncDisposable
                                       .Concat(_own.Values.Select(b => b.Info))];
     }
     /// <summary>
-    /// Gets a manifest by its template id and server id.
+    /// Gets a server by its template id and server id.
     /// </summary>
     /// <param name="template">The active template id, or null.</param>
     /// <param name="id">The server id.</param>
-    /// <returns>The manifest, or null when no such server is bundled.</returns>
-    public McpServerInfo Find(string template, string id)
+    /// <returns>The server, or null when neither the app nor the template has it.</returns>
+    public McpServerInfo? Find(string template, string id)
     {
         // App servers are looked up first, so an app server shadows a template server with the
         // same id.
@@ -176,11 +176,11 @@ public sealed partial class McpServers : IAsyncDisposable
             {
                 throw new InvalidDataException($"MCP server '{entry.Id}' has no manifest at {manifestFile}.");
             }
-            var m = JsonSerializer.Deserialize<Manifest>(File.ReadAllText(manifestFile), ManifestJson)
+            var manifest = JsonSerializer.Deserialize<Manifest>(File.ReadAllText(manifestFile), ManifestJson)
                         ?? throw new InvalidDataException($"MCP server '{entry.Id}' has an empty manifest.");
-            if (m.Server.Type != "node")
+            if (manifest.Server.Type != "node")
             {
-                throw new InvalidDataException($"MCP server '{entry.Id}' is a {m.Server.Type} server; only Node servers can run inside the app.");
+                throw new InvalidDataException($"MCP server '{entry.Id}' is a {manifest.Server.Type} server; only Node servers can run inside the app.");
             }
             // App servers write under DataPath/<id>, template servers under
             // DataPath/<template>/<id>, so same-named servers never share data.
@@ -188,13 +188,13 @@ public sealed partial class McpServers : IAsyncDisposable
                                         : Path.Combine(_setup.DataPath, template, entry.Id);
             // Expands ${__dirname} to the server's folder and ${data} to its data folder, e.g.
             // "${data}/db" becomes "<DataPath>/<template>/<id>/db" for a template server.
-            string? Bin(string value) => value.Replace("${__dirname}", directory).Replace("${data}", data);
+            string Expand(string value) => value.Replace("${__dirname}", directory).Replace("${data}", data);
             var environment = new Dictionary<string, string>(StringComparer.Ordinal);
             // Manifest env comes first and the list entry's env second, so a list entry overrides
             // a manifest variable of the same name.
-            foreach (var (name, value) in (m.Server.McpConfig.Env ?? new()).Concat(entry.Env ?? new()))
+            foreach (var (name, value) in (manifest.Server.McpConfig.Env ?? new()).Concat(entry.Env ?? new()))
             {
-                environment[name] = Bin(value)!;
+                environment[name] = Expand(value);
             }
             if (_setup.NodeIsElectron)
             {
@@ -204,12 +204,12 @@ public sealed partial class McpServers : IAsyncDisposable
             }
             yield return new Bundle(template is null ? entry.Id : $"{template}/{entry.Id}",
                 new McpServerInfo(entry.Id,
-                                m.DisplayName ?? m.Name,
-                                m.Version,
-                                m.Description,
+                                manifest.DisplayName ?? manifest.Name,
+                                manifest.Version,
+                                manifest.Description,
                                 Template: template),
                 directory,
-                [.. (m.Server.McpConfig.Args ?? []).Select(Bin)!],
+                [.. (manifest.Server.McpConfig.Args ?? []).Select(Expand)],
                 environment,
                 data);
         }

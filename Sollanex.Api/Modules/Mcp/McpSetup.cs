@@ -6,9 +6,9 @@ using Microsoft.Extensions.Hosting;
 namespace Sollanex.Api.Modules.Mcp;
 
 /// <summary>
-/// How the Node-hosted MCP server is found and launched - from <c>Mcp:*</c> configuration falling
-/// back to defaults. The server path is resolved against the content root and can be overridden
-/// for deployments where the MCP layout differs.
+/// How the Node-hosted MCP servers are found and launched - from <c>Mcp:*</c> configuration falling
+/// back to defaults. The servers' folder (the one holding servers.json) is resolved against the
+/// content root and can be overridden for deployments where the MCP layout differs.
 /// </summary>
 public sealed record McpSetup(string ListPath, string Node, bool NodeIsElectron, string DataPath)
 {

@@ -12,7 +12,7 @@ public sealed record SignatureField(string Name, string SignerId, string FieldId
 public sealed record AppliedSignature(string FieldName, byte[] Image, string SignerName,
     DateTimeOffset SignedAt);
 
-/// <summary>The name a template gives a signature field in a cell.</summary>
+/// <summary>Signature fields in a document: their names, finding them, and putting the signatures in their place.</summary>
 public static partial class SignatureFields
 {
     /// <summary>Signature fields are named <c>jural_sig_{signer}_{field}</c>.</summary>
@@ -89,7 +89,7 @@ public static partial class SignatureFields
 
             var start = paragraph.ChildEntities.IndexOf(field);
             var end = start;
-            var fields = 0;
+            var depth = 0;
             // Nested fields each open a level, so only the end mark seen at depth zero closes this
             // field; if none is found, only the field itself is removed.
             for (var i = start + 1; i < paragraph.ChildEntities.Count; i++)
@@ -97,17 +97,17 @@ public static partial class SignatureFields
                 var item = paragraph.ChildEntities[i];
                 if (item is WField)
                 {
-                    fields++;
+                    depth++;
                     continue;
                 }
                 if (item is WFieldMark { Type: FieldMarkType.FieldEnd })
                 {
-                    if (fields == 0)
+                    if (depth == 0)
                     {
                         end = i;
                         break;
                     }
-                    fields--;
+                    depth--;
                 }
             }
 

@@ -102,16 +102,16 @@ public static class SignaturePdf
             ?? [];
         foreach (var field in fields)
         {
-            if (field is not WTextFormField tff
-                || !SignatureFields.IsSignatureField(tff.Name))
+            if (field is not WTextFormField formField
+                || !SignatureFields.IsSignatureField(formField.Name))
             {
                 continue;
             }
-            var paragraph = tff.OwnerParagraph;
+            var paragraph = formField.OwnerParagraph;
             var items = paragraph.Items;
             // Only runs after the field start and before its end mark are recoloured, so text
             // elsewhere in the paragraph keeps its colour.
-            var end = items.IndexOf(tff) + 1;
+            var end = items.IndexOf(formField) + 1;
             // If no end mark follows, every later run in the paragraph is whitened.
             while (end < items.Count)
             {

@@ -256,7 +256,7 @@ public sealed class SigningCloud(HttpClient http, IConfiguration config) : ISign
             // cancellation.
             throw new SigningCloudException(
                 CloudFailure.Unreachable,
-                "Couldn't reach Ixlevio's signing service. Check the internet connection."
+                SigningMessages.Unreachable
             );
         }
     }
@@ -274,7 +274,7 @@ public sealed class SigningCloud(HttpClient http, IConfiguration config) : ISign
         {
             throw new SigningCloudException(
                 CloudFailure.Unreachable,
-                "Couldn't reach Ixlevio's signing service. Check the internet connection."
+                SigningMessages.Unreachable
             );
         }
     }
@@ -288,17 +288,17 @@ public sealed class SigningCloud(HttpClient http, IConfiguration config) : ISign
         string? message = null;
         try
         {
-            var root = System.Text.Json.Nodes.JsonNode.Parse(text) as System.Text.Json.Nodes.JsonObject;
-            var error = root?["error"] as System.Text.Json.Nodes.JsonObject;
+            var root = JsonNode.Parse(text) as JsonObject;
+            var error = root?["error"] as JsonObject;
             // Handles both {"error":{"message":…}} and a flat {"error":"…"} or {"message":"…"}; a
             // non-string value leaves message null.
             var said = error is null ? root?["error"] ?? root?["message"] : error["message"];
-            message = said is System.Text.Json.Nodes.JsonValue value
+            message = said is JsonValue value
                 && value.TryGetValue<string>(out var words)
                     ? words
                     : null;
         }
-        catch (System.Text.Json.JsonException)
+        catch (JsonException)
         {
             // Not the service's shape, so the fixed wording below is what the app shows.
         }
@@ -311,7 +311,7 @@ public sealed class SigningCloud(HttpClient http, IConfiguration config) : ISign
             // Signing needs an account sign-in — a question for the surface running this,
             // not a failure to be "recovered" from.
             System.Net.HttpStatusCode.Unauthorized => new SigningCloudException(
-                CloudFailure.SignedOut, "Sign in to send for signature", code
+                CloudFailure.SignedOut, SigningMessages.SignIn, code
             ),
             System.Net.HttpStatusCode.NotFound => new SigningCloudException(
                 CloudFailure.NotFound, message ?? "Ixlevio's signing service doesn't have this request.", code
@@ -321,7 +321,7 @@ public sealed class SigningCloud(HttpClient http, IConfiguration config) : ISign
             ),
             // A deployment problem on the other side — worth saying so, because "try again"
             // is the honest advice and "refused" is not the whole truth of it.
-            _ when (int)status >= 500 => new SigningCloudException(
+            _ when code >= 500 => new SigningCloudException(
                 CloudFailure.Refused,
                 message ?? $"Ixlevio's signing service had a problem ({code}). Try again in a minute.",
                 code

@@ -57,13 +57,13 @@ public sealed class SigningService(
         db.SignatureRequests.AnyAsync(r => r.ProjectId == projectId
             && (r.Status == SignatureRequestStatus.Sent || r.Status == SignatureRequestStatus.Completed), ct);
 
-    private static IQueryable<SignatureRequest> Active(Sollanex.Core.Data.SollanexDbContext db, Guid projectId) =>
+    private static IQueryable<SignatureRequest> Active(SollanexDbContext db, Guid projectId) =>
         db.SignatureRequests.Where(r => r.ProjectId == projectId
             && (r.Status == SignatureRequestStatus.Sent || r.Status == SignatureRequestStatus.Completed));
 
     /// <summary>Who is signed in to Jural, or a refusal asking to sign in.</summary>
     private string Session() =>
-        SigningSession.Current(key, config) ?? throw new SigningRefusal(401, "Sign in to send for signature");
+        SigningSession.Current(key, config) ?? throw new SigningRefusal(401, SigningMessages.SignIn);
 
     private async Task<Project> ProjectAsync(Guid projectId, CancellationToken ct) =>
         await db.Projects.FirstOrDefaultAsync(p => p.Id == projectId, ct)
@@ -395,7 +395,7 @@ public sealed class SigningService(
                 "Two signature fields are copies of each other. Delete the copy, and place a new field with Jural › Signature Field.");
 
         // A field whose signer has gone would be signed by nobody.
-        if (markers.FirstOrDefault(f => signers.All(s => s.Id != f.SignerId)) is { } orphan)
+        if (markers.FirstOrDefault(f => signers.All(s => s.Id != f.SignerId)) is not null)
             throw new SigningRefusal(400, "A signature field is for someone who is no longer a signer. Delete that field, or place it again for a signer.");
 
         RenderedPdf rendered;
@@ -781,7 +781,7 @@ public sealed class SigningService(
     /// </summary>
     private static SigningRefusal Refusal(SigningCloudException ex) => ex.Failure switch
     {
-        CloudFailure.SignedOut => new SigningRefusal(401, "Sign in to send for signature"),
+        CloudFailure.SignedOut => new SigningRefusal(401, SigningMessages.SignIn),
         CloudFailure.Unreachable => new SigningRefusal(503, "Couldn't reach Jural's signing service. Check the internet connection."),
         CloudFailure.Conflict => new SigningRefusal(409, ex.Message),
         _ => new SigningRefusal(502, ex.Message),

@@ -61,7 +61,7 @@ public sealed class SigningSync : BackgroundService
     }
 
     /// <summary>
-    /// Runs a single pass in its own scope and returns what the signing service reports.
+    /// Runs a single pass in its own scope and returns how many requests were brought up to date.
     /// </summary>
     public static async Task<int> RunOnceAsync(
         IServiceScopeFactory scopes,

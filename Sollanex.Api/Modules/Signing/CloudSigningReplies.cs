@@ -3,14 +3,14 @@ using Sollanex.Api.Utilities;
 
 namespace Sollanex.Api.Modules.Signing;
 
-/// <summary>What we got back after handing a PDF + signer list to the provider.</summary>
+/// <summary>The service's answer to a new request: its id and where to upload the PDF.</summary>
+/// <param name="Upload">Where to upload the document; CreateAsync refuses an answer without it.</param>
 public sealed record CreatedCloudRequest(
     string? Id,
-    /// <summary>Present when the provider returns the upload target with the order (InfoTrack does; Docusign handoff will).</summary>
     CloudUpload? Upload);
 
 /// <summary>One person to sign, and where in the PDF their mark goes.</summary>
-/// <param name="Id">Who the signer maps to (a mortgagor's party id, or the LIXI signer element id for a reused order).</param>
+/// <param name="Id">The app's signer id, as sent in CloudSignerInput.Id.</param>
 /// <param name="Link">Where they land when they tap the signing email — the provider's own page, never ours.</param>
 public sealed record CloudSigner(
     string? Id,
@@ -22,14 +22,14 @@ public sealed record CloudSigner(
     [property: JsonConverter(typeof(LenientTimeConverter))] DateTimeOffset? SignedAt);
 
 /// <summary>A named signature box on a page of the PDF.</summary>
-/// <param name="Image">The drawn signature itself — our backup copy, beyond the provider's own PDF.</param>
+/// <param name="Image">The drawn signature as a data URL; it is written into the document and left out of the stored snapshot.</param>
 public sealed record CloudSignature(
     string? FieldId,
     string? SignerId,
     string? Image,
     [property: JsonConverter(typeof(LenientTimeConverter))] DateTimeOffset? SignedAt);
 
-/// <summary>Requests we've sent, flattened to what the console renders.</summary>
+/// <summary>One request as the signing service reports it; stored as the snapshot the signing panel shows.</summary>
 public sealed record CloudRequestView
 {
     /// <summary>Our own signing id — never the provider's.</summary>
