@@ -1,5 +1,5 @@
 // Stand-in for the OpenAI Responses API: POST {OpenAI:BaseUrl}/responses, answered with server-sent events
-// in the form the engine's Assistant/Prompt.cs reads them. No model can be had here, so this is a plain
+// in the form the engine's Assistant/OpenAiResponses.cs reads them. No model can be had here, so this is a plain
 // stand-in, not a model: every answer is built from the request it answers.
 // - A request offering function tools that holds no tool output yet first gets a call of one of them, with
 //   arguments fitting the tool's schema; after that output, a tool whose parameters name the tool just

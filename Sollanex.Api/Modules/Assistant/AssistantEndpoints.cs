@@ -381,7 +381,7 @@ public static class AssistantEndpoints
         if (assist.Messages.Count == 0
             && await StudyContext.LoadAsync(db, library, projectId, headingId, ct) is { } study)
         {
-            db.AssistMessages.Add(new AssistMessage { AssistId = assist.Id, Role = AssistRole.Assistant, Text = WrittenMessage(study, assist), Highlights = SectionDraft.Highlights(assist.Draft), Author = "Sollanex Assistant", At = clock.GetUtcNow() });
+            db.AssistMessages.Add(new AssistMessage { AssistId = assist.Id, Role = AssistRole.Assistant, Text = WrittenMessage(study, assist), Highlights = SectionDraft.Highlights(assist.Draft), Author = AssistantRunner.AssistantAuthor, At = clock.GetUtcNow() });
         }
 
         // Edits held against the draft are dropped once it is in the document.
@@ -405,10 +405,10 @@ public static class AssistantEndpoints
     /// what it holds.</summary>
     private static string WrittenMessage(StudyContext study, SectionAssist assist)
     {
-        var sections = study.Heading.Number ?? study.Heading.Title;
+        var heading = study.Heading.Number ?? study.Heading.Title;
         var rounds = JsonNode.Parse(assist.Rounds ?? "[]")?.AsArray() ?? new JsonArray();
         // Research counts as answered by the user only when some round actually held questions.
-        var researching = rounds.Any(r => r?["questions"]?.AsArray().Count > 0);
+        var asked = rounds.Any(r => r?["questions"]?.AsArray().Count > 0);
         string Count(int n, string one) => $"{n} {one}{(n == 1 ? "" : "s")}";
         var (tables, charts, sources) = SectionDraft.Counts(assist.Draft);
         // For example 2 tables and 1 chart read "2 tables and 1 chart"; with neither, the ", with"
@@ -416,7 +416,7 @@ public static class AssistantEndpoints
         var pieces = string.Join(" and ", new[] { tables > 0 ? Count(tables, "table") : null, charts > 0 ? Count(charts, "chart") : null }.OfType<string>());
         var bibliography = sources > 0 && study.Template.Sources is { } listedIn ? $", and listed its {Count(sources, "source")} in the {listedIn} table" : "";
 
-        return $"I’ve written {sections} into the document from {(researching ? "your answers and the research" : "the research")}{(pieces.Length > 0 ? ", with " + pieces : "")}{bibliography}.\n\nAsk me here about {sections}, or for any changes to it.";
+        return $"I’ve written {heading} into the document from {(asked ? "your answers and the research" : "the research")}{(pieces.Length > 0 ? ", with " + pieces : "")}{bibliography}.\n\nAsk me here about {heading}, or for any changes to it.";
     }
 
     /// <summary>Stops the model, and moves where the work had got to back one step. For a group the
@@ -447,7 +447,7 @@ public static class AssistantEndpoints
         if (shown.Whole && shown.Status != AssistStatus.Editing)
         {
             // The group's work may be running on the subsection it was handed to: that is stopped too.
-            var live = shown.Part is { } moving ? await Latest(db, projectId, moving, false, ct) : null;
+            var live = shown.Part is { } part ? await Latest(db, projectId, part, false, ct) : null;
             if (live is not null)
             {
                 await runner.StopAsync(live.Id);
@@ -646,25 +646,25 @@ public static class AssistantEndpoints
         var result = new List<CitationView>();
         foreach (var record in shown)
         {
-            foreach (var block in SectionDraft.Blocks(record.Draft).SelectMany(b => b?["citations"]?.AsArray() ?? []).OfType<JsonObject>())
+            foreach (var citation in SectionDraft.Blocks(record.Draft).SelectMany(b => b?["citations"]?.AsArray() ?? []).OfType<JsonObject>())
             {
                 // A citation without an id can't be referred to and is skipped.
-                if (block["id"]?.GetValue<string>() is not { } id)
+                if (citation["id"]?.GetValue<string>() is not { } id)
                 {
                     continue;
                 }
 
                 // The source it names, where that source is still stored.
-                var name = block["source"]?.GetValue<string>() ?? "";
+                var sourceId = citation["source"]?.GetValue<string>() ?? "";
                 // Sources are keyed by their id without dashes; a citation naming a source no
                 // longer stored is left out.
-                if (!sources.TryGetValue(name, out var source))
+                if (!sources.TryGetValue(sourceId, out var source))
                 {
                     continue;
                 }
                 // A source whose heading isn't in the outline is described as used in the document
                 // as a whole.
-                result.Add(new CitationView(id, record.HeadingId, new CitedSource(source.Name, source.Link, source.Kind), block["took"]?.GetValue<string>(), block["where"]?.GetValue<string>(), under.GetValueOrDefault(source.HeadingId, "the document"), source.At, block["fact"] is not null));
+                result.Add(new CitationView(id, record.HeadingId, new CitedSource(source.Name, source.Link, source.Kind), citation["took"]?.GetValue<string>(), citation["where"]?.GetValue<string>(), under.GetValueOrDefault(source.HeadingId, "the document"), source.At, citation["fact"] is not null));
             }
         }
 
@@ -684,10 +684,10 @@ public static class AssistantEndpoints
         var written = await db.SectionAssists.Where(a => a.ProjectId == projectId && !a.Whole && (a.Status == AssistStatus.Written || a.Status == AssistStatus.Editing || a.Messages.Any())).Select(a => a.HeadingId).Distinct().ToListAsync(ct);
         // Subsections with a draft waiting to go into the document.
         var drafted = await db.SectionAssists.Where(a => a.ProjectId == projectId && !a.Whole && a.Status == AssistStatus.Drafted).OrderBy(a => a.UpdatedAt).Select(a => a.HeadingId).Distinct().ToListAsync(ct);
-        var instructions = await db.StudyHeadings.Where(h => h.ProjectId == projectId).Select(h => h.At).ToListAsync(ct);
+        var noteTimes = await db.StudyHeadings.Where(h => h.ProjectId == projectId).Select(h => h.At).ToListAsync(ct);
 
         // The stamp is the number of notes and the latest time among them, so adding, removing or
         // changing a note changes it; with no notes it is empty.
-        return TypedResults.Ok(new AssistantProgress(written, drafted, instructions.Count == 0 ? "" : $"{instructions.Count}:{instructions.Max(at => at.UtcTicks)}"));
+        return TypedResults.Ok(new AssistantProgress(written, drafted, noteTimes.Count == 0 ? "" : $"{noteTimes.Count}:{noteTimes.Max(at => at.UtcTicks)}"));
     }
 }

@@ -1,4 +1,4 @@
 namespace Sollanex.Api.Modules.Assistant;
 
-/// <summary>Задать (непустая строка) или сбросить (null/пусто) OI-ключ.</summary>
+/// <summary>Sets the OpenAI API key used while the engine runs; a blank or over-long key is refused.</summary>
 public sealed record AssistantKeyChange(string? ApiKey);

@@ -73,7 +73,7 @@ public sealed partial class AssistantPhases(OpenAiResponses openAi, SaudiCities 
     }));
 
     // The tools the planner reads the document with.
-    public static readonly TemplateSection PlanTools = new("", null, null, null, null, null, null, "written", null, [],
+    public static readonly TemplateSection PlanTools = new("", null, null, null, null, null, null, TemplateSection.Written, null, [],
         ["get_study", "read_section", "read_brief_file"], true, null, null, null);
 
     private const int MaxGroupMessages = 40;
@@ -160,14 +160,14 @@ public sealed partial class AssistantPhases(OpenAiResponses openAi, SaudiCities 
         }
         var shown = await RunAsync(study.Assistant.Profile, Brief(input), ProfileSchema, tools,
             new Steps(progress), $"Working out what {study.Project.Name} makes", ct);
-        var s = JsonNode.Parse(shown.GetProperty("products").GetRawText())!;
-        Plain(s);
-        return s.ToJsonString();
+        var products = JsonNode.Parse(shown.GetProperty("products").GetRawText())!;
+        Plain(products);
+        return products.ToJsonString();
     }
 
     private static JsonObject PlanSchema(TemplateSection subsection)
     {
-        /// <summary>A planned heading: its title, which of the usual headings at its level it is, if any, its brief, and the headings under it where it has a level below.</summary>
+        // A planned heading: its title, which of the usual headings at its level it is, if any, its brief, and the headings under it where it has a level below.
         JsonObject Nested(bool nested, JsonObject? under)
         {
             var properties = new Dictionary<string, JsonNode?>
@@ -176,7 +176,7 @@ public sealed partial class AssistantPhases(OpenAiResponses openAi, SaudiCities 
                 ["usual"] = new JsonObject
                 {
                     ["type"] = new JsonArray((JsonNode)"string", (JsonNode)"null"),
-                    ["enum"] = new JsonArray([.. TemplateOutline.Usual(subsection).Where(u => u.Item3 == nested).Select(u => (JsonNode?)u.Item1), null]),
+                    ["enum"] = new JsonArray([.. TemplateOutline.Usual(subsection).Where(u => u.Deeper == nested).Select(u => (JsonNode?)u.Title), null]),
                 },
                 ["brief"] = Nullable(Str()),
             };
@@ -200,15 +200,15 @@ public sealed partial class AssistantPhases(OpenAiResponses openAi, SaudiCities 
         AssistantTools tools, Progress progress, CancellationToken ct)
     {
         var usual = TemplateOutline.Usual(subsection).ToList();
-        var needs = usual.SelectMany(u => (u.Item2.Research?.Steps ?? [])
+        var needs = usual.SelectMany(u => (u.Section.Research?.Steps ?? [])
                 .Where(step => step is { Tool: "read_section", Required: true }
                     && step.Input?.GetValueOrDefault("heading") is { ValueKind: JsonValueKind.String })
-                .Select(step => (u.Item1, usual.FirstOrDefault(other => other.Item2.Title == step.Input!["heading"].GetString()).Item1)))
-            .Where(n => n.Item2 is not null && n.Item2 != n.Item1).ToList();
+                .Select(step => (Heading: u.Title, ReadFrom: usual.FirstOrDefault(other => other.Section.Title == step.Input!["heading"].GetString()).Title)))
+            .Where(n => n.ReadFrom is not null && n.ReadFrom != n.Heading).ToList();
         var listing = string.Join('\n', usual.Select(u =>
-            $"{(u.Item3 ? "  - " : "- ")}“{u.Item1}”{(u.Item2.Words is int w ? $" (about {w} words)" : "")}: {u.Item2.Instructions}"
-                + (needs.Where(n => n.Item2 == u.Item1).Select(n => $"“{n.Item1}”").Distinct().ToList() is { Count: > 0 } n
-                    ? $" Written first, and read by {string.Join(", ", n)}: where any of those is in the plan, so is this." : "")));
+            $"{(u.Deeper ? "  - " : "- ")}“{u.Title}”{(u.Section.Words is int w ? $" (about {w} words)" : "")}: {u.Section.Instructions}"
+                + (needs.Where(n => n.ReadFrom == u.Title).Select(n => $"“{n.Heading}”").Distinct().ToList() is { Count: > 0 } readers
+                    ? $" Written first, and read by {string.Join(", ", readers)}: where any of those is in the plan, so is this." : "")));
         var input = $"{study.Brief()}\n\nThe sub-headings a study usually has under {study.HeadingLabel}, in their order, each by its name and what it holds:\n{listing}";
         var system = string.Join('\n', new[] { study.Assistant.Role, study.Assistant.Plan, subsection.Plan }.Where(p => !string.IsNullOrWhiteSpace(p)));
         var shown = await RunAsync(system, Brief(input),
@@ -236,8 +236,8 @@ public sealed partial class AssistantPhases(OpenAiResponses openAi, SaudiCities 
             throw new OpenAiException($"The assistant planned “{doubled.Key}” twice under {study.HeadingLabel}. Start it again.");
         }
         // A heading the plan kept that reads from one it dropped could not be written: its research reaches for a heading that is not there.
-        var planned_titles = existing.Where(h => h.Usual is not null).Select(h => h.Usual!).ToHashSet();
-        if (needs.FirstOrDefault(n => planned_titles.Contains(n.Item1) && !planned_titles.Contains(n.Item2)) is ({ } kept, var dropped))
+        var plannedUsual = existing.Where(h => h.Usual is not null).Select(h => h.Usual!).ToHashSet();
+        if (needs.FirstOrDefault(n => plannedUsual.Contains(n.Heading) && !plannedUsual.Contains(n.ReadFrom)) is ({ } kept, var dropped))
         {
             throw new OpenAiException($"The assistant's plan for {study.HeadingLabel} has “{kept}” without “{dropped}”, which it is written from. Start it again.");
         }
@@ -303,9 +303,9 @@ public sealed partial class AssistantPhases(OpenAiResponses openAi, SaudiCities 
         {
             results.Add(new StepResult("What the assistant found while preparing the questions", "assistant", found, false));
         }
-        var qs = JsonNode.Parse(shown.GetProperty("questions").GetRawText())!;
-        Plain(qs);
-        return new Understood(qs.ToJsonString(), results);
+        var questions = JsonNode.Parse(shown.GetProperty("questions").GetRawText())!;
+        Plain(questions);
+        return new Understood(questions.ToJsonString(), results);
     }
 
     /// <summary>
@@ -354,8 +354,8 @@ public sealed partial class AssistantPhases(OpenAiResponses openAi, SaudiCities 
         var sent = $"{input}\n\nYour draft, to tighten:\n{SectionDraft.Read(draft)}";
         var given = SectionDraft.Normalise(await RunAsync(Instructions(study, told, Writing(study)), Brief(sent),
             DraftSchema(study), tools, steps, "Tightening the section", ct), study.Source);
-        var said = SectionDraft.Words(given);
-        return said > 0 && said < SectionDraft.Words(draft) ? given : draft;
+        var givenWords = SectionDraft.Words(given);
+        return givenWords > 0 && givenWords < SectionDraft.Words(draft) ? given : draft;
     }
 
     /// <summary>
@@ -522,7 +522,7 @@ public sealed partial class AssistantPhases(OpenAiResponses openAi, SaudiCities 
                 ["text"] = new JsonObject { ["format"] = format.DeepClone() },
             }, async chunk =>
             {
-                if (chunk["type"]?.GetValue<string>() is "response.output_item.added" and { } && Type(chunk["item"]) == "web_search_call")
+                if (chunk["type"]?.GetValue<string>() is "response.output_item.added" && Type(chunk["item"]) == "web_search_call")
                 {
                     await steps.BeginAsync("Searching the web");
                 }
@@ -613,16 +613,15 @@ public sealed partial class AssistantPhases(OpenAiResponses openAi, SaudiCities 
         // A required step is what its heading is written from: when none of its runs brought anything back, the section is not written.
         foreach (var required in template.Where(s => s.Required))
         {
-            ResearchStep r = required;
-            var answers = Enumerable.Range(0, planned.Count).Where(i => planned[i].Step == r).Select(i => record[i]).ToList();
-            if (answers.Count > 0 && !answers.Any(a => !a.Failed && a.Output != "Nothing is written under this heading yet."))
+            var answers = Enumerable.Range(0, planned.Count).Where(i => planned[i].Step == required).Select(i => record[i]).ToList();
+            if (answers.Count > 0 && !answers.Any(a => !a.Failed && a.Output != AssistantTools.NothingWritten))
             {
                 var answer = answers[0];
-                if (answer.Output != "Nothing is written under this heading yet.") // It failed, rather than finding its heading unwritten.
+                if (answer.Output != AssistantTools.NothingWritten) // It failed, rather than finding its heading unwritten.
                 {
                     throw new OpenAiException($"{study.HeadingLabel} can't be written without “{answer.Title}”, and it got no answer. {answer.Output}");
                 }
-                var needs = r.Input?.GetValueOrDefault("heading").ToString() ?? "";
+                var needs = required.Input?.GetValueOrDefault("heading").ToString() ?? "";
                 var from = study.Find(needs) is { } heading ? (heading.Number + " " + heading.Title).Trim() : "another heading";
                 throw new OpenAiException($"{study.HeadingLabel} is worked out from {from}, which isn't written yet. Write that heading first, then start this one.");
             }

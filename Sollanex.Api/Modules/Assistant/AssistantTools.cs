@@ -26,7 +26,7 @@ namespace Sollanex.Api.Modules.Assistant;
 /// for this study.
 /// </summary>
 /// <remarks>
-/// Built once per consultation turn with <see cref="CreateAsync"/>: the definitions the model is offered,
+/// Built once per pass with <see cref="CreateAsync"/>: the definitions the model is offered,
 /// how each call is run, and what each is called.
 /// </remarks>
 public sealed class AssistantTools
@@ -102,16 +102,16 @@ public sealed class AssistantTools
     /// Builds the tool set that the template's tool list and MCP list allow for this study.
     /// Servers that are configured but unreachable are left out rather than failing the turn.
     /// </summary>
-    /// <param name="as">
-    /// The template section that owns <paramref name="study"/>; its tools and MCP list when given, else
-    /// the study's own source (StudyContext.Source).
+    /// <param name="only">
+    /// A template section whose tool and MCP lists are used instead of the study's own source
+    /// (StudyContext.Source); null uses the study's.
     /// </param>
     public static async Task<AssistantTools> CreateAsync(
         StudyContext study, McpServers mcp, BriefFiles files, IServiceScopeFactory scopes, TimeProvider clock,
-        bool webSearch, ILogger log, CancellationToken ct, TemplateSection? @as = null)
+        bool webSearch, ILogger log, CancellationToken ct, TemplateSection? only = null)
     {
         // What the template defines for this study; no tool list means every tool is offered.
-        var source = @as ?? study.Source;
+        var source = only ?? study.Source;
         // A source with no tool list, or no source at all, offers every code tool. A list offers
         // only the names it contains.
         bool Tool(string tool) => source?.Tools is not { } t || t.Contains(tool);

@@ -35,7 +35,7 @@ public sealed class Calculator
         new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
-    /// Works the expression out, and keeps the figure under [name], so the next
+    /// Works the expression out, and keeps the figure under <paramref name="name"/>, so the next
     /// expression can work from it. An empty name keeps nothing.
     /// </summary>
     public double Evaluate(string name, string expression)
@@ -279,7 +279,7 @@ public sealed class Calculator
                     if (values.Count == 1)
                         return Math.Round(values[0], MidpointRounding.AwayFromZero);
                     Need(2);
-                    // Places are clamped to the 0 to 10 range that Math.Round accepts, and a
+                    // Places are clamped to 0 to 10, the most Format shows, and a
                     // fraction is cut by the cast: round(2.345, 2.9) rounds to 2 places, giving
                     // 2.35.
                     return Math.Round(values[0], (int)Math.Clamp(values[1], 0, 10), MidpointRounding.AwayFromZero);

@@ -1,11 +1,10 @@
 namespace Sollanex.Api.Modules.Assistant;
 
 /// <summary>
-/// Карта документа целиком (для доменного ответа), её раздел и выбор письма
-/// (уровень 2) в документе каталога. <c>Blocks</c> — активный раздел;
-/// <c>Sections</c> — опциональная полная карта (если передана).
-/// <c>Scope</c> — подпись выбранного в рабочей области письма; доменный
-/// ответ не должен трактовать её как новый запрос (D-56).
+/// The user's message, with the section as text and the active section's blocks in <c>Blocks</c>;
+/// <c>Sections</c> is the optional full map of every section's blocks, read when the message is
+/// about a group heading. <c>Scope</c> is the optional id of the sub-heading block the user
+/// selected: the reply's edits stay under it.
 /// </summary>
 public sealed record MessageRequest(
     string Text,

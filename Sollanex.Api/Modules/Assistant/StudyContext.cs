@@ -164,7 +164,7 @@ public sealed class StudyContext {
         var document = versions.FirstOrDefault(v => v.Id == open)
                        ?? versions.MaxBy(v => v.SavedAt);
 
-        (TemplateStage Stage, TemplateStep Step, int StepNumber) =
+        var (stage, step, stepNumber) =
             WorkStart(outline.Stages, heading);
 
         var brief = await ProjectBriefDigest.LoadAsync(db, template, projectId, ct);
@@ -179,9 +179,9 @@ public sealed class StudyContext {
             Section = section,
             Source = whole ? null : TemplateOutline.SectionOf(template, own, heading.Id),
             Group = whole ? [.. TemplateOutline.Parts(group!)] : null,
-            Stage = Stage,
-            Step = Step,
-            StepNumber = StepNumber,
+            Stage = stage,
+            Step = step,
+            StepNumber = stepNumber,
             Text = new StudyText(document?.DraftSfdt ?? document?.Sfdt),
             ProjectBrief = brief,
 
@@ -367,7 +367,7 @@ public sealed class StudyContext {
         // Only the part after the last " / " is compared, and only for own headings that have a
         // usual name. The match is then resolved to the outline item through its HeadingId.
         var added = Own.FirstOrDefault(h => h.Usual is not null
-            && h.Usual.Split(" / ")[^1] == numberOrTitle);
+            && h.Usual.Split(TemplateSection.UsualSeparator)[^1] == numberOrTitle);
 
         return added is null ? null : all.FirstOrDefault(i => i.Id == added.HeadingId);
     }
@@ -389,16 +389,16 @@ public sealed class StudyContext {
     private static (TemplateStage? Stage, TemplateStep? Step, int Number) WorkStart(
         IReadOnlyList<TemplateStage> stages, OutlineItem heading) {
         var order = stages.SelectMany(s =>
-            s.Steps.Select((t, i) => (s, t, i + 1))).ToList();
+            s.Steps.Select((t, i) => (s, t, Number: i + 1))).ToList();
 
         // A heading with its own step is placed by that step alone, as WrittenIn places it.
         var ids = (heading.Step is { } own ? [own] : Flatten([heading]).Select(i => i.Step).OfType<string>()).ToHashSet();
-        // Item3 is the step's 1-based number within its own stage, not across all stages. For
+        // Number is the step's 1-based number within its own stage, not across all stages. For
         // example, the third step of the second stage gives 3.
         var at = order.FindIndex(o => ids.Contains(o.t.Id));
 
         // Stage and Step are null and StepNumber is 0 when nothing under the heading has a step.
         // Brief skips the work-order lines in that case.
-        return at >= 0 ? (order[at].s, order[at].t, order[at].Item3) : (null, null, 0);
+        return at >= 0 ? (order[at].s, order[at].t, order[at].Number) : (null, null, 0);
     }
 }

@@ -72,7 +72,7 @@ public sealed class OpenAiResponses
     public bool Configured => ApiKey != null;
 
     /// <summary>
-    /// Streams one turn, handing every event but the last to [onEvent], and
+    /// Streams one turn, handing every event but the last to <paramref name="onEvent"/>, and
     /// answers the completed response. A connection that drops before any event
     /// arrived is tried again, up to three times in all.
     /// </summary>

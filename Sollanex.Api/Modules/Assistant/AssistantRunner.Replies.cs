@@ -40,7 +40,7 @@ public sealed partial class AssistantRunner
             [.. history.Select(m => (m.Role == AssistRole.User, m.Text))],
             progress, ct);
         var answered = clock.GetUtcNow();
-        // what the student said about the work, kept as facts of the study
+        // the facts the reply recorded, kept as facts of the study
         await StudyFacts.KeepAsync(db, study, turn.Facts, answered, ct);
 
         var highlights = 0;
@@ -49,7 +49,7 @@ public sealed partial class AssistantRunner
         {
             // The writer's last message becomes the note on each version this reply makes.
             var instruction = history.LastOrDefault(m => m.Role == AssistRole.User)?.Text ?? "";
-            var donated = new StudySources(db, study, answered);
+            var citing = new StudySources(db, study, answered);
             // one change per heading, all of it recorded as a single new
             // version; one left exactly as read is not a version
             foreach (var part in edits.EnumerateArray().GroupBy(edit =>
@@ -79,7 +79,7 @@ public sealed partial class AssistantRunner
                     ?.AsArray() ?? [];
                 // Each heading gets its own copy of the sources, so citing one heading leaves
                 // another's unchanged.
-                await donated.CiteAsync(after,
+                await citing.CiteAsync(after,
                     new(carried.Concat(JsonNode.Parse(turn.Sources ?? "[]")!
                         .AsArray()).Select(s => s?.DeepClone()).ToArray()),
                     ct);
@@ -193,7 +193,7 @@ public sealed partial class AssistantRunner
         new()
         {
             ["questions"] = JsonNode.Parse(questions),
-            // the answers back, one student's headings at a time
+            // the consultant's answers, filled in later, keyed by question id
             ["answers"] = new JsonObject(),
         };
 }
