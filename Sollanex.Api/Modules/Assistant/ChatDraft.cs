@@ -85,7 +85,7 @@ public static class ChatDraft
                     for (var r = 0; r < rows.Count; r++)
                         for (var c = 0; c < columns; c++)
                         {
-                            var runs = Write(((WTextBody)table.Rows[r].Cells[c]).AddParagraph() as WParagraph, c < rows[r].Count ? rows[r][c] : "");
+                            var runs = Write(table.Rows[r].Cells[c].AddParagraph() as WParagraph, c < rows[r].Count ? rows[r][c] : "");
                             if (r == 0) runs.ForEach(run => run.CharacterFormat.Bold = true);
                         }
                     // Clean keeps a table only with at least one row, so row 0 always exists here;
@@ -139,12 +139,12 @@ public static class ChatDraft
     static List<WTextRange> Write(WParagraph? paragraph, string? text)
     {
         var runs = new List<WTextRange>();
-        foreach (var (value, kept) in Placeholders.Runs(text))
+        foreach (var (value, isPlaceholder) in Placeholders.Runs(text))
         {
             var run = (WTextRange)paragraph!.AppendText(value);
-            // Only the parts Placeholders marks as kept are highlighted; plain text between them
+            // Only the parts Placeholders marks as placeholders are highlighted; plain text between them
             // is left as is.
-            if (kept) run.CharacterFormat.HighlightColor = Syncfusion.Drawing.Color.Yellow;
+            if (isPlaceholder) run.CharacterFormat.HighlightColor = Syncfusion.Drawing.Color.Yellow;
             runs.Add(run);
         }
         return runs;

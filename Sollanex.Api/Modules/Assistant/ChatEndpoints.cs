@@ -332,7 +332,7 @@ public static class ChatInstructions
             {
                 "outlook" => "Outlook: their email and calendar (the outlook_ tools)",
                 "gmail" => "Gmail: their email (the gmail_ tools)",
-                "clio" => $"Clio Manage" + (account.Host.Length > 0 ? $" ({account.Host})" : "")
+                "clio" => "Clio Manage" + (account.Host.Length > 0 ? $" ({account.Host})" : "")
                           + ": their matters, contacts, documents, notes, tasks, logged communications and calendar (the clio_ tools)",
                 _ => account.Name,
             };

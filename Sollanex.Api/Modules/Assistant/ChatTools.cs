@@ -28,7 +28,7 @@ public sealed class ChatTools
     }
     private readonly DocumentText _doc;
 
-    /// <summary>The tools in the shape a chat completion expects.</summary>
+    /// <summary>The tools in the shape the Responses API expects.</summary>
     public JsonArray Definitions()
     {
         var tools = new JsonArray
@@ -135,7 +135,7 @@ public sealed class ChatTools
 
         // One calculator for the whole call, so a later line can use the names worked out before
         // it. Lines run in the given order, so a name used ahead of its own line can't be found.
-        var workbook = new Calculator();
+        var calculator = new Calculator();
         return string.Join('\n', calculations.Select(calculation =>
         {
             // A missing name or expression becomes an empty string, so the line still gets an
@@ -144,7 +144,7 @@ public sealed class ChatTools
             var expression = calculation?["expression"]?.GetValue<string>() ?? "";
             try
             {
-                return name + " = " + Calculator.Format(workbook.Evaluate(name, expression));
+                return name + " = " + Calculator.Format(calculator.Evaluate(name, expression));
             }
             catch (FormatException e)
             {
@@ -248,7 +248,7 @@ public sealed class DocumentText
             // A heading at the same level or higher ends the section; deeper headings stay in it.
             // Plain paragraphs and tables have no level and never end it.
             if (blockLevel is { } l && l <= level) break;
-            output.AppendLine(blockLevel is { } l2 ? new string('#', Math.Min(l2, 6)) + " " + text : text);
+            output.AppendLine(blockLevel is { } subLevel ? new string('#', Math.Min(subLevel, 6)) + " " + text : text);
         }
         return Cut(output.ToString().TrimEnd(), maxChars);
     }
@@ -278,7 +278,7 @@ public sealed class DocumentText
     }
 
     private static string TableText(WTable table) => string.Join('\n', table.Rows.Cast<WTableRow>().Select(row =>
-        "| " + string.Join(" | ", ((WTableRow)row).Cells.Cast<WTableCell>().Select(cell =>
+        "| " + string.Join(" | ", row.Cells.Cast<WTableCell>().Select(cell =>
             string.Join(' ', cell.Paragraphs.Cast<WParagraph>().Select(p => p.Text.Trim()).Where(t => t.Length > 0))))
         + " |"));
 }

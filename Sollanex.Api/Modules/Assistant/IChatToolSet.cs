@@ -10,7 +10,7 @@ namespace Sollanex.Api.Modules.Assistant;
 /// </summary>
 public interface IChatToolSet
 {
-    /// <summary>The tools of this set, in the shape a chat completion expects.</summary>
+    /// <summary>The tools of this set, in the shape the Responses API expects.</summary>
     IEnumerable<JsonObject> Definitions();
 
     /// <summary>Whether a tool of this name belongs to this set.</summary>

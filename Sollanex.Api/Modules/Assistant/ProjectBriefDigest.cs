@@ -87,10 +87,10 @@ public sealed class ProjectBriefDigest
             for (int slot = 0; slot < Math.Max(rows.Count, 1); slot++)
             {
                 var entry = slot < rows.Count ? rows[slot] : null;
-                if (section.Repeat is { } noun)
+                if (section.Repeat is { } repeat)
                 {
                     var title = entry?.Name.Trim() ?? "";
-                    sb.AppendLine($"### {noun.Noun} {slot + 1}: {(title.Length > 0 ? title : "not named yet")}");
+                    sb.AppendLine($"### {repeat.Noun} {slot + 1}: {(title.Length > 0 ? title : "not named yet")}");
                     if (title.Length > 0)
                         products.Add(title);
                     // Unnamed items still add an empty line here, so the mark changes when a slot

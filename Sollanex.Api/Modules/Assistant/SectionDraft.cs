@@ -278,7 +278,7 @@ public static class SectionDraft
         "heading" or "formula" when OneLine(block["text"]).TrimEnd('.', ':', ' ') is { Length: > 0 } text =>
             new JsonObject { ["type"] = block["type"]!.GetValue<string>(), ["text"] = text },
         "steps" when (block["items"]?.AsArray() ?? []).Select(OneLine).Where(step => step.Length > 0)
-                .Take(10).ToList() is { Count: >= 2 } steps =>
+                .Take(StudyFigures.MaxSteps).ToList() is { Count: >= 2 } steps =>
             new JsonObject
             {
                 ["type"] = "steps",
@@ -295,12 +295,12 @@ public static class SectionDraft
                 ["items"] = new JsonArray(bullets.Select(item => (JsonNode)item).ToArray())
             }, block["citations"], bullets),
         "table" =>
-            (((Func<JsonObject?>)(() =>
+            ((Func<JsonObject?>)(() =>
             {
                 var columns = (block["columns"]?.AsArray() ?? []).Select(c => c?.GetValue<string>()?.Trim() ?? "")
-                    .Take(12).ToList();
+                    .Take(StudyFigures.MaxColumns).ToList();
                 var rows = (block["rows"]?.AsArray() ?? []).Select(r => Cells(r, columns.Count))
-                    .Where(r => r.Any(c => c.Length > 0)).Take(60).ToList();
+                    .Where(r => r.Any(c => c.Length > 0)).Take(StudyFigures.MaxRows).ToList();
                 return columns.Count > 0 && rows.Count > 0 ? new JsonObject
                 {
                     ["type"] = "table",
@@ -309,17 +309,17 @@ public static class SectionDraft
                     ["columns"] = new JsonArray(columns.Select(c => (JsonNode)c).ToArray()),
                     ["rows"] = new JsonArray(rows.Select(r => (JsonNode)new JsonArray(r.Select(c => (JsonNode)c).ToArray())).ToArray())
                 } : null;
-            }))()),
+            }))(),
         "chart" =>
             ((Func<JsonObject?>)(() =>
             {
                 var chart = block["chart"]?.GetValue<string>();
                 var categories = (block["categories"]?.AsArray() ?? [])
-                    .Select(c => c?.GetValue<string>()?.Trim() ?? "").Take(30).ToList();
+                    .Select(c => c?.GetValue<string>()?.Trim() ?? "").Take(StudyFigures.MaxCategories).ToList();
                 var series = (block["series"]?.AsArray() ?? []).Select(s => (
                         name: s?["name"]?.GetValue<string>()?.Trim() ?? "",
                         values: (s?["values"]?.AsArray() ?? []).Select(Number).ToList()))
-                    .Where(s => s.values.Count > 0).Take(chart == "pie" ? 1 : 6).ToList();
+                    .Where(s => s.values.Count > 0).Take(chart == "pie" ? 1 : StudyFigures.MaxSeries).ToList();
                 // An unknown or missing chart kind drops the whole block, not just the kind.
                 return categories.Count > 0 && series.Count > 0 && ChartKinds.Contains(chart) ? new JsonObject
                 {
@@ -344,24 +344,24 @@ public static class SectionDraft
     private static JsonObject Cited(JsonObject block, JsonNode? citations, IReadOnlyList<string> texts)
     {
         var kept = new JsonArray();
-        var places = new List<(int Text, int Start, int Stop)>();
+        var places = new List<(int TextIndex, int Start, int Stop)>();
         foreach (var citation in (citations as JsonArray ?? new JsonArray()).OfType<JsonObject>())
         {
             var quote = OneLine(citation["quote"]);
             // The first text holding the quote wins. For bullets, this is the earliest item. The
             // match is ordinal, so case and punctuation must match exactly.
-            var text = quote.Length == 0 ? -1 : texts.ToList().FindIndex(t => t.Contains(quote, StringComparison.Ordinal));
-            if (text < 0) continue;
+            var textIndex = quote.Length == 0 ? -1 : texts.ToList().FindIndex(t => t.Contains(quote, StringComparison.Ordinal));
+            if (textIndex < 0) continue;
 
             // Only the first occurrence of the quote is placed. A repeated quote therefore lands
             // on the same range and is dropped as overlapping.
-            var from = texts[text].IndexOf(quote, StringComparison.Ordinal);
+            var from = texts[textIndex].IndexOf(quote, StringComparison.Ordinal);
             // Two citations clash only when they fall in the same text and their character ranges
             // intersect. With an earlier range of 4..10, a quote at 8..12 is dropped, while one at
             // 10..14 only touches it and is kept.
-            if (places.Any(c => c.Text == text && from < c.Stop && c.Start < from + quote.Length)) continue;
+            if (places.Any(c => c.TextIndex == textIndex && from < c.Stop && c.Start < from + quote.Length)) continue;
 
-            places.Add((text, from, from + quote.Length));
+            places.Add((textIndex, from, from + quote.Length));
             var keptCitation = citation.DeepClone().AsObject();
             keptCitation["quote"] = quote;
             kept.Add(keptCitation);
@@ -461,7 +461,7 @@ public static class SectionDraft
     /// <summary>
     /// What the draft holds: its tables, its charts, and its sources.
     /// </summary>
-    public static (int Tables, int Graphs, int Sources) Counts(string? draft)
+    public static (int Tables, int Charts, int Sources) Counts(string? draft)
     {
         var kept = Parse(draft);
         var blocks = kept["blocks"]?.AsArray() ?? [];
@@ -626,7 +626,7 @@ public static class SectionDraft
                 block.Remove("text");
                 return;
             case "steps":
-                block["sfdt"] = Sollanex.Api.Modules.Documents.StudyFigures.Render(
+                block["sfdt"] = StudyFigures.Render(
                     JsonSerializer.Deserialize<FigureSteps>(block, Web)!);
                 return;
             case "label":
@@ -640,11 +640,11 @@ public static class SectionDraft
                     Segments(item?.GetValue<string>())).ToArray());
                 return;
             case "table":
-                block["sfdt"] = Sollanex.Api.Modules.Documents.StudyFigures.Render(
+                block["sfdt"] = StudyFigures.Render(
                     JsonSerializer.Deserialize<FigureTable>(block, Web)!);
                 break;
             case "chart":
-                block["sfdt"] = Sollanex.Api.Modules.Documents.StudyFigures.Render(
+                block["sfdt"] = StudyFigures.Render(
                     JsonSerializer.Deserialize<FigureChart>(block, Web)!);
                 break;
         }

@@ -117,10 +117,10 @@ public static class SectionEdits
                     break;
                 case "label" or "bullets" or "heading" or "formula":
                     // Lines become bullet items, or run together as one line of text
-                    string[] text = (block.Text ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-                    JsonObject anyway = block.Kind is "bullets" ? new JsonObject { ["type"] = "bullets", ["items"] = new JsonArray(text.Select(line => (JsonNode)line).ToArray()) }
-                                                                 : new JsonObject { ["type"] = block.Kind, ["text"] = string.Join(' ', text) };
-                    if (SectionDraft.Block(Marked(anyway, block)) is { } marked)
+                    string[] lines = (block.Text ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                    JsonObject rebuilt = block.Kind is "bullets" ? new JsonObject { ["type"] = "bullets", ["items"] = new JsonArray(lines.Select(line => (JsonNode)line).ToArray()) }
+                                                                 : new JsonObject { ["type"] = block.Kind, ["text"] = string.Join(' ', lines) };
+                    if (SectionDraft.Block(Marked(rebuilt, block)) is { } marked)
                         blocks.Add(SectionDraft.WithId(marked, block.Id));
                     break;
                 case "table" when block.Columns is { Count: > 0 } && block.Rows is { Count: > 0 }:
@@ -135,7 +135,7 @@ public static class SectionEdits
                     filled["columns"] = new JsonArray(block.Columns.Select(c => (JsonNode)c).ToArray());
                     filled["rows"] = new JsonArray(block.Rows.Select(r => (JsonNode)new JsonArray(r.Select(c => (JsonNode)c).ToArray())).ToArray());
                     Captioned(filled, block.Text);
-                    if (SectionDraft.Block(filled) is { } all) blocks.Add(SectionDraft.WithId(all, block.Id));
+                    if (SectionDraft.Block(filled) is { } normalised) blocks.Add(SectionDraft.WithId(normalised, block.Id));
                     break;
                 }
                 // A chart is dropped when neither its id nor a spare unnamed drafted chart
@@ -285,7 +285,7 @@ public static class SectionEdits
 
         return [.. blocks];
 
-        // Returns -1 when the id is not there, which the list calls then reject.
+        // Returns -1 when the id is not there: a replace or a delete then throws, while an insert lands at the start.
         int At(JsonNode? id) => blocks.FindIndex(b => b["id"]?.GetValue<string>() == id?.GetValue<string>());
     }
 

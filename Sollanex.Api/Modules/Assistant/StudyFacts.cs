@@ -108,8 +108,8 @@ public static partial class StudyFacts
         {
             // A fact whose source is not among the study's sources is still listed, marked as not
             // on record.
-            var s = study.Sources.FirstOrDefault(s => s.Id == id);
-            return s is null ? "not on record" : s.Name + (s.Link is null ? "" : ", " + s.Link);
+            var source = study.Sources.FirstOrDefault(s => s.Id == id);
+            return source is null ? "not on record" : source.Name + (source.Link is null ? "" : ", " + source.Link);
         }
         string Heading(string id)
         {
@@ -119,9 +119,9 @@ public static partial class StudyFacts
         // Groups follow the order of the assistant's topics, facts within a group are ordered by
         // key, and topics with no facts are left out.
         return string.Join("\n\n", study.Assistant.FactTopics.Select(topic => (topic,
-                group: study.Facts.Where(f => f.Topic == topic).OrderBy(f => f.Key, StringComparer.Ordinal).ToList()))
-            .Where(group => group.group.Count > 0)
-            .Select(group => "## " + group.topic + "\n" + string.Join('\n', group.group.Select(f =>
+                facts: study.Facts.Where(f => f.Topic == topic).OrderBy(f => f.Key, StringComparer.Ordinal).ToList()))
+            .Where(group => group.facts.Count > 0)
+            .Select(group => "## " + group.topic + "\n" + string.Join('\n', group.facts.Select(f =>
                 $"- [{f.Key}] {f.Statement} (Source: {Place(f.SourceId)}; established under {Heading(f.HeadingId)} on {f.At:d MMM yyyy})"))));
     }
 }

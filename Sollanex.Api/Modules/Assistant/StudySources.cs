@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 using Microsoft.EntityFrameworkCore;
 using Sollanex.Core.Data;
@@ -88,13 +87,13 @@ public sealed class StudySources {
                 }
                 facts.TryGetValue(citation["fact"]?.GetValue<string>() ?? "", out StudyFact? fact);
                 string named = citation["source"]?.GetValue<string>()?.Trim() ?? "";
-                JsonNode? node = (listed ?? new JsonArray()).FirstOrDefault(s =>
+                JsonNode? listedSource = (listed ?? new JsonArray()).FirstOrDefault(s =>
                     string.Equals(s?["name"]?.GetValue<string>()?.Trim(), named, StringComparison.OrdinalIgnoreCase));
 
                 StudySource? source = fact is not null
                     ? (await KnownAsync(ct)).Values.FirstOrDefault(s => s.Id == fact.SourceId)
                     : await ResolveAsync(named,
-                        node?["link"]?.GetValue<string>(), node?["kind"]?.GetValue<string>(), ct);
+                        listedSource?["link"]?.GetValue<string>(), listedSource?["kind"]?.GetValue<string>(), ct);
                 if (source == null) continue;
 
                 settled.Add(new JsonObject {

@@ -1,6 +1,5 @@
 using System.Text;
 using Syncfusion.DocIO.DLS;
-using Syncfusion.EJ2.DocumentEditor;
 
 namespace Sollanex.Api.Modules.Assistant;
 
@@ -66,7 +65,7 @@ public sealed class StudyText {
     private static string TableText(WTable table)
         => string.Join('\n', table.Rows.Cast<WTableRow>().Select(row =>
             string.Join(" | ", row.Cells.Cast<WTableCell>().Select(cell =>
-                string.Join(' ', ((WTextBody)cell).Paragraphs.Cast<WParagraph>()
+                string.Join(' ', cell.Paragraphs.Cast<WParagraph>()
                     .Select(p => p.Text.Trim()).Where(t => t.Length > 0))))));
 
     private sealed record Block(string Text, int? HeadingLevel, IReadOnlyList<string> Bookmarks);
